@@ -1,0 +1,29 @@
+namespace AiWorker.Core.Abstractions;
+
+public interface ILlmClient
+{
+    string ChatModel { get; }
+    /// <summary>
+    /// Vectors from this model must match the dimension passed to
+    /// IVectorStore.EnsureCollectionAsync.
+    /// </summary>
+    string EmbeddingModel { get; }
+
+    Task<bool> IsAvailableAsync(CancellationToken ct);
+    /// <summary>구조화 JSON 응답(format 스키마)을 기대하는 호출.</summary>
+    Task<string> CompleteJsonAsync(string system, string user, string jsonSchema, CancellationToken ct);
+    Task<string> CompleteAsync(IReadOnlyList<LlmMessage> messages, CancellationToken ct);
+    /// <summary>
+    /// Streaming form of CompleteAsync; cancelling ct ends the enumeration.
+    /// </summary>
+    IAsyncEnumerable<string> StreamAsync(IReadOnlyList<LlmMessage> messages, CancellationToken ct);
+    Task<float[]> EmbedAsync(string text, CancellationToken ct);
+    Task<IReadOnlyList<float[]>> EmbedBatchAsync(IReadOnlyList<string> texts, CancellationToken ct);
+    Task<IReadOnlyList<string>> ListModelsAsync(CancellationToken ct);
+    /// <summary>로컬 모델별 다이제스트.</summary>
+    Task<IReadOnlyDictionary<string, string>> GetModelDigestsAsync(CancellationToken ct);
+    /// <summary>
+    /// Progress is reported through PullProgress while the model is fetched.
+    /// </summary>
+    Task PullAsync(string model, IProgress<PullProgress> progress, CancellationToken ct);
+}
