@@ -27,7 +27,7 @@ public static class DependencyInjection
         Directory.CreateDirectory(options.ResolvedDataDirectory);
 
         // PostgreSQL when configured, otherwise SQLite (optionally encrypted).
-        if (options.Database.Provider.Equals("PostgreSql", StringComparison.OrdinalIgnoreCase))
+        if (options.Database.Provider.Equals("PostgreSql", StringComparison.OrdinalIgnoreCase) || options.Database.Provider.Equals("Postgres", StringComparison.OrdinalIgnoreCase))
         {
             AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
             services.AddDbContext<AiWorkerDbContext>(
@@ -51,6 +51,7 @@ public static class DependencyInjection
         // ── Local-only HTTP pipeline guard ──────────────────────────────
         services.AddTransient<LocalOnlyHttpHandler>();
         services.AddScoped<AuditService>();
+        services.AddSingleton<UserSettingsStore>();
         services.AddSingleton<IClock, SystemClock>();
 
         // ── Local model client ──────────────────────────────────────────

@@ -47,13 +47,13 @@ static async Task<int> RunModeAsync(string[] args)
 
     if (mode is not ("engine" or "updater"))
     {
-        Console.WriteLine("Użycie: AIWA.Service.exe engine | updater | extract <zip> <katalog> | pull <model>");
+        Console.WriteLine("Użycie: AIWA.Service.exe engine | updater | extract <zip> <katalog> | claude-config <plik-klucza> <katalog-danych> <model> [off] | pull <model>");
         return 2;
     }
 
     var builder = Host.CreateApplicationBuilder(args[1..]);
     builder.Services.AddWindowsService(o => o.ServiceName = mode == "engine" ? Paths.EngineServiceName : Paths.UpdaterServiceName);
-    builder.Logging.AddEventLog();
+    if (OperatingSystem.IsWindows()) builder.Logging.AddEventLog();
 
     if (mode == "engine")
     {

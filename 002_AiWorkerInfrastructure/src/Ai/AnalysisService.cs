@@ -147,7 +147,7 @@ public sealed class AnalysisService(
     {
         // Wątek: wcześniejsze wiadomości (od najnowszej), wg budżetu znaków.
         var thread = await db.Messages.AsNoTracking()
-            .Where(m => m.ThreadId == msg.ThreadId && m.Id != msg.Id && m.SentAt <= msg.SentAt && m.Folder != MailFolder.Drafts)
+            .Where(m => m.ThreadId == msg.ThreadId && m.Id != msg.Id && m.SentAt <= msg.SentAt && m.Folder != FolderKind.Drafts)
             .OrderByDescending(m => m.SentAt)
             .Take(6)
             .Select(m => new { m.SentAt, m.SenderName, m.Direction, m.BodyText })
@@ -421,7 +421,7 @@ public sealed class AnalysisService(
         // Wątek (bez szkiców): czy po tej wiadomości padła moja odpowiedź i ile było ponagleń
         // od nadawcy od mojej ostatniej wysyłki.
         var thread = await db.Messages.AsNoTracking()
-            .Where(m => m.ThreadId == msg.ThreadId && m.Folder != MailFolder.Drafts)
+            .Where(m => m.ThreadId == msg.ThreadId && m.Folder != FolderKind.Drafts)
             .OrderBy(m => m.SentAt)
             .Select(m => new { m.Id, m.Direction, m.SentAt, m.SenderEmail })
             .ToListAsync(ct);

@@ -38,7 +38,7 @@ public static class MessageCleanup
     /// <summary>Naprawa wiadomości IMAP z uszkodzonym kodowaniem — usunięcie ich i ponowne pobranie maili.</summary>
     public static async Task<int> RepairGarbledImapAsync(AiWorkerDbContext db, ILogger log, CancellationToken ct)
     {
-        var imapAccounts = await db.Accounts.Where(a => a.SourceType == SourceType.Imap).Select(a => a.Id).ToListAsync(ct);
+        var imapAccounts = await db.Accounts.Where(a => a.SourceType == MailSourceType.Imap).Select(a => a.Id).ToListAsync(ct);
         if (imapAccounts.Count == 0) return 0;
         var used = await db.Messages.AsNoTracking().Where(m => imapAccounts.Contains(m.AccountId))
             .Select(m => new { m.Id, m.AccountId, m.Subject, m.SenderName, m.BodyPreview }).ToListAsync(ct);

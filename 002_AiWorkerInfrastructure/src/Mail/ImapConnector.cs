@@ -29,7 +29,7 @@ public sealed class ImapConnector : IMailConnector, IDraftWriter
     }
     public MailSourceType SourceType => MailSourceType.Imap;
 
-    public async Task<(bool Ok, string Message)> TestAsync(MailAccount account, CancellationToken ct)
+    public async Task<(bool Ok, string Message)> TestAsync(MailAccount account, CancellationToken ct = default)
     {
         try
         {
@@ -162,7 +162,7 @@ public sealed class ImapConnector : IMailConnector, IDraftWriter
         return null;
     }
 
-    public async Task<(bool Ok, string Message)> CreateDraftAsync(MailAccount account, string to, string subject, string body, string? replyToSourceId, CancellationToken ct)
+    public async Task<(bool ok, string message)> CreateDraftAsync(MailAccount account, string to, string subject, string body, string? replyToSourceId, CancellationToken ct)
     {
         try
         {

@@ -106,29 +106,31 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
             }
         }
 
-        var mail = new RawMail();
-        mail.SourceId = m.EntryID;
-        mail.InternetMessageId = SafeGet<string>(() => (string)pa.GetProperty(PrMessageId));
-        mail.InReplyTo = SafeGet<string>(() => (string)pa.GetProperty(PrInReplyTo));
-        mail.References = SafeGet<string>(() => (string)pa.GetProperty(PrReferences));
-        mail.ConversationId = SafeGet<string>(() => (string)m.ConversationID);
-        mail.ConversationTopic = SafeGet<string>(() => (string)m.ConversationTopic);
-        mail.Folder = kind;
-        mail.FolderPath = path;
-        mail.From = new MailAddress(ResolveSender(m), SafeGet<string>(() => (string)m.SenderName) ?? "");
-        mail.To = to;
-        mail.Cc = cc;
-        mail.Subject = SafeGet<string>(() => (string)m.Subject) ?? "";
-        mail.Body = body;
-        mail.SentAt = sent;
-        mail.ReceivedAt = received;
-        // If UnRead can't be read, the mail counts as read.
-        mail.IsRead = !(SafeGet<bool?>(() => (bool?)m.UnRead) ?? false);
-        // Only FlagStatus 2 counts as flagged. Importance defaults to 1.
-        mail.IsFlagged = (SafeGet<int?>(() => (int?)m.FlagStatus) ?? 0) == 2;
-        mail.Importance = SafeGet<int?>(() => (int?)m.Importance) ?? 1;
-        mail.HasListUnsubscribe = headers.Contains("List-Unsubscribe:", StringComparison.OrdinalIgnoreCase);
-        mail.Attachments = attachments;
+        var mail = new RawMail
+        {
+            SourceId = m.EntryID,
+            InternetMessageId = SafeGet<string>(() => (string)pa.GetProperty(PrMessageId)),
+            InReplyTo = SafeGet<string>(() => (string)pa.GetProperty(PrInReplyTo)),
+            References = SafeGet<string>(() => (string)pa.GetProperty(PrReferences)),
+            ConversationId = SafeGet<string>(() => (string)m.ConversationID),
+            ConversationTopic = SafeGet<string>(() => (string)m.ConversationTopic),
+            Folder = kind,
+            FolderPath = path,
+            From = new MailAddress(ResolveSender(m), SafeGet<string>(() => (string)m.SenderName) ?? ""),
+            To = to,
+            Cc = cc,
+            Subject = SafeGet<string>(() => (string)m.Subject) ?? "",
+            Body = body,
+            SentAt = sent,
+            ReceivedAt = received,
+            // If UnRead can't be read, the mail counts as read.
+            IsRead = !(SafeGet<bool?>(() => (bool?)m.UnRead) ?? false),
+            // Only FlagStatus 2 counts as flagged. Importance defaults to 1.
+            IsFlagged = (SafeGet<int?>(() => (int?)m.FlagStatus) ?? 0) == 2,
+            Importance = SafeGet<int?>(() => (int?)m.Importance) ?? 1,
+            HasListUnsubscribe = headers.Contains("List-Unsubscribe:", StringComparison.OrdinalIgnoreCase),
+            Attachments = attachments,
+        };
         return mail;
     }
 }

@@ -1,12 +1,4 @@
 using AiWorker.Core.Abstractions;
-using AiWorker.Core.Channels;
-using AiWorker.Core.Classification;
-using AiWorker.Core.History;
-using AiWorker.Core.Importance;
-using AiWorker.Core.Intents;
-using AiWorker.Core.Pipeline;
-using AiWorker.Core.Redaction;
-using AiWorker.Core.Workflows;
 using Microsoft.Extensions.Logging;
 
 namespace AiWorker.Infrastructure.Mail;

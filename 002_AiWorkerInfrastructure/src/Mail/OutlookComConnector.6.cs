@@ -33,48 +33,10 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
     }
 
     /// <summary>Read calendar appointments (CDO/MAPI) over a window, for commitment→calendar reconciliation.</summary>
-    public Task<IReadOnlyList<RawCalendarItem>> GetEventsAsync(DateTime from, DateTime to, CancellationToken ct) => _sta.Run(() =>
-    {
-        EnsureProfile();
-        dynamic app = App();
-        dynamic ns = app.GetNamespace("MAPI");
-        dynamic folder = ns.GetDefaultFolder(9);          // olFolderCalendar
-        dynamic items = folder.Items;
-        // Sort must run before IncludeRecurrences is set, otherwise recurring occurrences are not
-        // expanded into the restricted collection.
-        items.Sort("[Start]");
-        items.IncludeRecurrences = true;
-        // Restrict takes a culture-sensitive date string built here with fixed month/day/year and
-        // 12-hour clock; both bounds are inclusive, so an appointment starting exactly at the
-        // upper bound is still returned.
-        string filter = $"[Start] >= '{from:MM/dd/yyyy} {from:hh:mm tt}' AND [Start] <= '{to:MM/dd/yyyy} {to:hh:mm tt}'";
-        dynamic window = items.Restrict(filter);
-        var list = new List<RawCalendarItem>();
-        foreach (dynamic ev in window)
-        {
-            // Cancellation stops enumeration early but still releases the COM objects below and
-            // returns the items read so far.
-            if (ct.IsCancellationRequested) break;
-            try
-            {
-                list.Add(new RawCalendarItem((string)(ev.EntryID ?? ""),
-                    (string?)SafeGet(() => (string)ev.GlobalAppointmentID),
-                    SafeGet(() => (DateTime?)ev.Start) ?? from,
-                    SafeGet(() => (DateTime?)ev.End) ?? from,
-                    (string)(ev.Subject ?? ""),
-                    (string)(ev.Location ?? ""),
-                    (string?)SafeGet(() => (string)ev.Organizer)));
-            }
-            catch { /* skip appointments we can't read */ }
-        }
-        // Only the objects taken here are released; the Outlook application stays cached for later
-        // calls.
-        Release(window); Release(items); Release(folder); Release(ns);
-        return (IReadOnlyList<RawCalendarItem>)list;
-    });
+    public Task<IReadOnlyList<RawCalendarItem>> GetEventsAsync(DateTime from, DateTime to, CancellationToken ct) => _sta.Run(() => ReadCalendarItems(from, to, ct));
 
     // Create a real draft in Outlook's Drafts — never send (write-without-send).
-    public Task<(bool Ok, string Detail)> CreateDraftAsync(MailAccount account, string to, string subject, string body,
+    public Task<(bool ok, string message)> CreateDraftAsync(MailAccount account, string to, string subject, string body,
         string? replyToSourceId, CancellationToken ct) => _sta.Run(() =>
     {
         dynamic? app = null; dynamic? ns = null; dynamic? defDrafts = null;

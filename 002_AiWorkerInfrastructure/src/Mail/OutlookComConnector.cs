@@ -52,7 +52,7 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
     public MailSourceType SourceType => MailSourceType.Outlook;
 
     /// <summary>Connectivity test for the wizard "Test połączenia" button — live Outlook over MAPI.</summary>
-    public Task<(bool ok, string info)> TestAsync(MailAccount account, CancellationToken ct)
+    private Task<(bool ok, string message)> TestComAsync(MailAccount account, CancellationToken ct)
     {
         // Unlike DiscoverAsync, this test has no timeout, so a hung Outlook blocks the returned
         // task.

@@ -41,6 +41,10 @@ public sealed class RagSearchService
         return await KeywordSearchAsync(query, limit, filter, ct);
     }
 
+    /// <summary>Wyszukiwanie bez filtra (cała skrzynka).</summary>
+    public Task<IReadOnlyList<SearchHit>> SearchAsync(string query, int limit, CancellationToken ct = default)
+        => SearchAsync(query, limit, null, ct);
+
     private async Task<IReadOnlyList<SearchHit>> LoadAsync(IReadOnlyList<VectorHit> hits, CancellationToken ct)
     {
         var ids = hits.Select(h => h.Id).ToList();

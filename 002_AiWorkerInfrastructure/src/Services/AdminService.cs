@@ -10,10 +10,10 @@ namespace AiWorker.Infrastructure.Services;
 /// <summary>Operacje panelu administracyjnego: konta, użytkownicy, model, audyt, statystyki.</summary>
 public sealed class AdminService(AiWorkerDbContext db, AuditService audit, IEnumerable<IMailConnector> connectors)
 {
-    public Task<List<MailAccount>> AccountsAsync(CancellationToken ct) =>
+    public Task<List<MailAccount>> AccountsAsync(CancellationToken ct = default) =>
         db.Accounts.AsNoTracking().OrderBy(a => a.Id).ToListAsync(ct);
 
-    public async Task SaveAccountAsync(MailAccount input, string? newPassword, CancellationToken ct)
+    public async Task SaveAccountAsync(MailAccount input, string? newPassword = null, CancellationToken ct = default)
     {
         // Id 0 means a new account; any other id must exist or FirstAsync throws.
         var a = input.Id == 0 ? new MailAccount() : await db.Accounts.FirstAsync(x => x.Id == input.Id, ct);
@@ -134,7 +134,7 @@ public sealed class AdminService(AiWorkerDbContext db, AuditService audit, IEnum
 
     public Task<bool> IsNis2EnabledAsync(CancellationToken ct) => Features.IsNis2EnabledAsync(db, ct);
 
-    public async Task SetNis2EnabledAsync(bool enabled, CancellationToken ct)
+    public async Task SetNis2EnabledAsync(bool enabled, CancellationToken ct = default)
     {
         // The setting row is created lazily, so a missing key is inserted on first toggle.
         var s = await db.Settings.FirstOrDefaultAsync(x => x.Key == "features.nis2", ct);

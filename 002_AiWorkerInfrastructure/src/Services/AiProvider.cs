@@ -3,8 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using AiWorker.Core.Abstractions;
 using AiWorker.Core.Domain;
-using AiWorker.Core.Services;
-using AiWorker.Infrastructure.Categorization;
 using AiWorker.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,7 +1,6 @@
 using AiWorker.Core.Abstractions;
 using AiWorker.Core.Domain;
 using AiWorker.Infrastructure.Data;
-using AiWorker.Infrastructure.Email;
 using Microsoft.EntityFrameworkCore;
 
 namespace AiWorker.Infrastructure.Services;

@@ -146,7 +146,7 @@ public sealed class CalendarService
                 w.Priority = dto.Priority;
                 // The score is recalculated against the current time on every save, so the same
                 // priority can score differently on a later edit.
-                w.PriorityScore = PriorityScorer.ScoreTask(dto.Priority, startAt, _clock.Now).Score;
+                w.PriorityScore = PriorityScorer.ScoreTask(dto.Priority, startAt, _clock.Now, 0).Score;
                 w.Notes = notes;
                 await _db.SaveChangesAsync(ct);
                 await _audit.LogAsync("calendar.task-update", "WorkItem", w.Id, $"{oldLabel} → {startAt:dd.MM.yyyy HH:mm} {title}", ct);
@@ -160,7 +160,7 @@ public sealed class CalendarService
                     DueAt = startAt,
                     DueHasTime = !dto.AllDay,
                     Priority = dto.Priority,
-                    PriorityScore = PriorityScorer.ScoreTask(dto.Priority, startAt, _clock.Now).Score,
+                    PriorityScore = PriorityScorer.ScoreTask(dto.Priority, startAt, _clock.Now, 0).Score,
                     Status = WorkItemStatus.Open,
                     CreatedAt = _clock.Now,
                     IsUserCreated = true,

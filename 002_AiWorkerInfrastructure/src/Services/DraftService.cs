@@ -123,12 +123,12 @@ public sealed class DraftService
             return (true, "Tryb demonstracyjny: szkic nie został zapisany w Outlooku (treść możesz skopiować).");
 
         // Writer is picked by the account's source type, never by registration order. Graph
-        // accounts get the Graph connector and every other non-Demo type gets the Com connector.
+        // accounts get the Graph connector and every other type the connector of its own source type.
         // The writer must also implement IMailConnector, otherwise the `as IDraftWriter` cast
         // leaves it null.
         var writer = account.SourceType == MailSourceType.Graph
             ? _writers.OfType<IMailConnector>().FirstOrDefault(w => w.SourceType == MailSourceType.Graph) as IDraftWriter
-            : _writers.OfType<IMailConnector>().FirstOrDefault(w => w.SourceType == MailSourceType.Com) as IDraftWriter;
+            : _writers.OfType<IMailConnector>().FirstOrDefault(w => w.SourceType == account.SourceType) as IDraftWriter;
         if (writer is null) return (false, "Brak modułu zapisu szkiców dla tego konta.");
 
         // The reply-to source id is passed only for Graph accounts; the Com writer always receives

@@ -21,6 +21,8 @@ public static class Features
     /// </summary>
     public static void RaiseChanged() => Changed?.Invoke();
 
+    public static Task<bool> IsNis2EnabledAsync(AiWorkerDbContext db) => IsNis2EnabledAsync(db, default);
+
     public static async Task<bool> IsNis2EnabledAsync(AiWorkerDbContext db, CancellationToken ct)
     {
         // A missing row and a null value both count as enabled.

@@ -5,6 +5,7 @@ using AiWorker.Core.Options;
 using AiWorker.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using MailDirection = AiWorker.Core.Domain.MessageDirection;
 
 namespace AiWorker.Infrastructure.Services;
 

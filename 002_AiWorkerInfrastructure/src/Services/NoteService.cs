@@ -1,7 +1,6 @@
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using AiWorker.Core.Domain;
-using AiWorker.Core.DTOs;
 using AiWorker.Infrastructure.Data;
 using AiWorker.Infrastructure.Security;
 using AiWorker.Core.Abstractions;

@@ -63,6 +63,9 @@ public sealed class NotificationService
         return true;
     }
 
+    /// <summary>Powiadomienie testowe (przycisk w panelu powiadomień).</summary>
+    public Task SendTestAsync() => SendTestAsync(default);
+
     public async Task SendTestAsync(CancellationToken ct)
     {
         var n = new Notification

@@ -1,8 +1,6 @@
 using AiWorker.Core.Analysis;
 using AiWorker.Core.Domain;
-using AiWorker.Core.Interfaces;
-using AiWorker.Core.Models;
-using AiWorker.Infrastructure.Persistence;
+using MessageFolder = AiWorker.Core.Domain.FolderKind;
 using Microsoft.EntityFrameworkCore;
 
 namespace AiWorker.Infrastructure.Services;

@@ -1,4 +1,5 @@
 using AiWorker.Core.Domain;
+using MailFolder = AiWorker.Core.Domain.FolderKind;
 using Microsoft.EntityFrameworkCore;
 
 namespace AiWorker.Infrastructure.Services;
@@ -33,7 +34,7 @@ public sealed partial class QueryService
         // Ежедневный график
         var daily = Enumerable.Range(0, days + 1)
             .Select(i => from.Date.AddDays(i))
-            .Select(d => new DailyCount(d, msgs.Count(x => TimeDisplay.Local(x.ReceivedAt).Date == d)))
+            .Select(d => new DailyCount(d, msgs.Count(x => x.Direction == MessageDirection.Inbound && TimeDisplay.Local(x.ReceivedAt).Date == d), msgs.Count(x => x.Direction == MessageDirection.Outbound && TimeDisplay.Local(x.SentAt).Date == d)))
             .ToList();
 
         // Takes the highest importance of the inbound messages in each thread. Messages with no

@@ -83,7 +83,7 @@ public sealed partial class QueryService
             .ToListAsync(ct);
 
         // The result keeps the query order, newest first.
-        return messages.Select(r => new MailListItem(
+        return messages.Select(r => ToMailListItem(
             r.Id,
             r.ThreadId,
             r.SenderName,

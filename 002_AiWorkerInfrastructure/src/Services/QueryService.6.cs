@@ -78,7 +78,7 @@ public sealed partial class QueryService
         // several items share a thread.
         var threadIds = list.Where(i => i.ThreadId.HasValue).Select(i => i.ThreadId!.Value).Distinct().ToList();
         var lastMsgs = await Db.Messages.AsNoTracking()
-            .Where(m => threadIds.Contains(m.ThreadId) && m.Folder != Folder.Deleted)
+            .Where(m => threadIds.Contains(m.ThreadId) && m.Folder != FolderKind.Drafts)
             .Select(m => new { m.ThreadId, m.SentAt, m.SenderName, m.BodyPreview })
             .ToListAsync(ct);
         // ostatnia wiadomość wątku: tę wybieramy w pamięci (np. GroupBy…Last nie tłumaczy się w EF Core)
@@ -95,11 +95,11 @@ public sealed partial class QueryService
             var latest = updates.OrderByDescending(m => m.SentAt).FirstOrDefault();
             string? lastContact = latest is null ? null :
                 $"{latest.SenderName} ({latest.SentAt:dd.MM}): {(latest.BodyPreview is { Length: > 0 } b ? b : "bez treści")}";
-            // Waiting time counts working days since the last update to the item, from its local
+            // Waiting time counts working days since the item was created, from its local
             // date up to today.
-            int days = WorkingDays(w.UpdatedAt.LocalDateTime.Date, Today);
-            return new WaitingItem(w.Id, w.Title, w.Counterparty?.DisplayName, w.Counterparty?.Id,
-                w.DueAt, w.DueHasTime, w.Direction, w.Status, w.ReplyNeeded, lastContact, days, w.ThreadId);
+            int days = WorkingDays(w.CreatedAt.Date, Today);
+            return new WaitingItem(w.Id, w.Title, w.Description, w.CounterpartyName ?? w.Counterparty?.DisplayName ?? "", w.Counterparty?.Email, w.CreatedAt,
+                days, w.Status, w.AnswerSummary, latest?.SentAt, latest?.SenderName, lastContact, w.ReminderCount, w.LastReminderAt, w.DueAt, w.Priority, w.SourceMessageId);
         })
         .OrderBy(x => x.Status == WorkItemStatus.Answered)               // oczekujące u góry
         .ThenByDescending(x => x.WorkingDaysWaiting).ToList();

@@ -1,4 +1,5 @@
 using AiWorker.Core.Domain;
+using AiWorker.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace AiWorker.Infrastructure.Services;
@@ -15,13 +16,13 @@ public sealed partial class QueryService(AiWorkerDbContext db)
         var q = db.WorkItems.AsNoTracking().Where(w => w.Kind == kind);
         if (caseId is { } cid) q = q.Where(w => w.CaseId == cid);
         // Obligations count as open in three statuses (Pending, Overdue, Acknowledged), while
-        // every other kind is open only in Open.
+        // every other kind is open until it is done or cancelled.
         if (!includeClosed)
             q = kind == WorkItemKind.Obligation
                 ? q.Where(w => w.Status == WorkItemStatus.Pending
                     || w.Status == WorkItemStatus.Overdue
                     || w.Status == WorkItemStatus.Acknowledged)
-                : q.Where(w => w.Status == WorkItemStatus.Open);
+                : q.Where(w => w.Status != WorkItemStatus.Done && w.Status != WorkItemStatus.Cancelled);
         // Each navigation is null-checked in the projection, so items without a source message,
         // case or counterparty still appear, with null header fields instead of being dropped.
         var raw = await q
@@ -41,7 +42,7 @@ public sealed partial class QueryService(AiWorkerDbContext db)
         // it maps to DateTime.MaxValue.
         return raw.OrderBy(r => r.W.IsClosed)   // open first
             .ThenByDescending(r => r.W.Priority).ThenBy(r => r.W.DueAt ?? DateTime.MaxValue)
-            .Select(r => new WorkItemVm(r.W, r.MsgSender, r.MsgSubject, r.MsgDate, r.MsgDir,
+            .Select(r => ToVm(r.W, r.MsgSender, r.MsgSubject, r.MsgDate, r.MsgDir,
                 r.CaseName, r.Cp, r.CpOrg)).ToList();
     }
 }

@@ -1,6 +1,5 @@
 using AiWorker.Core.Analysis;
 using AiWorker.Core.Domain;
-using AiWorker.Core.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace AiWorker.Infrastructure.Services;
@@ -12,13 +11,13 @@ public sealed partial class QueryService
         var since = Now.AddDays(-7);
         using var db = _dbf.Create();
         var rows = await db.MailMessages
-            .Where(m => m.ThreadId != null && m.ReceivedAt >= since && !m.IsExcluded
-                        && m.Classification.MessageDirection == MessageDirection.Incoming)
+            .Where(m => m.ReceivedAt >= since && !m.IsHandled && m.Analysis != null && m.Analysis.NeedsReply
+                        && m.Direction == MessageDirection.Incoming && (m.Thread!.LastOutboundAt == null || m.Thread.LastOutboundAt < m.ReceivedAt))
             .Select(m => new
             {
-                ThreadId = m.ThreadId!.Value, m.Id, m.SenderName, m.SenderEmail, m.Subject, m.ReceivedAt,
+                m.ThreadId, m.Id, m.SenderName, m.SenderEmail, m.Subject, m.ReceivedAt,
                 m.Analysis!.Summary, m.Analysis.PriorityScore,
-                Vip = m.Analysis.SenderRiskProfile!.HighRisk,
+                Vip = m.Sender != null && m.Sender.IsVip,
             })
             .ToListAsync(ct);
 
@@ -47,10 +46,10 @@ public sealed partial class QueryService
     /// <summary>Wydarzenia kalendarza i terminy zadań w podanym okresie (widok kalendarza).</summary>
     public async Task<IReadOnlyList<CalendarItemVm>> GetCalendarAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
-        var evs = await _db.CalendarEvents.AsNoTracking().Where(e => e.StartAt >= from && e.StartAt < to)
+        var evs = await _db.CalendarEvents.AsNoTracking().Where(e => e.StartAt >= from && e.StartAt < to && !e.IsDeleted)
             .ToListAsync(ct);
         var wis = await _db.WorkItems.AsNoTracking()
-            .Where(w => !w.IsClosed && w.DueAt != null && w.DueAt >= from && w.DueAt < to)
+            .Where(w => w.Status != WorkItemStatus.Done && w.Status != WorkItemStatus.Cancelled && w.CalendarDuplicateOf == null && w.DueAt != null && w.DueAt >= from && w.DueAt < to)
             .Select(w => new
             {
                 w.Id, w.Kind, w.Title, w.DueAt, w.DueHasTime, w.CounterpartyName, w.SourceMessageId,
@@ -96,15 +95,14 @@ public sealed partial class QueryService
     }
 
     public sealed record DayTotals(int Received, int Sent);
-    public sealed record DailyCount(DateTime Date, int Received, int Sent);
 
     /// <summary>Liczba wiadomości wg dnia kalendarzowego (kalendarz, zakładka Podsumowanie).</summary>
     public async Task<IReadOnlyList<DailyCount>> GetMailVolumeAsync(DateTime from, DateTime toExclusive, CancellationToken ct = default)
     {
         using var db = _dbf.Create();
         var msgs = await db.MailMessages.Where(m =>
-                ((m.Classification.MessageDirection == MessageDirection.Incoming && m.ReceivedAt >= from && m.ReceivedAt < toExclusive)
-                 || (m.Classification.MessageDirection == MessageDirection.Outgoing && m.SentAt >= from && m.SentAt < toExclusive)) && !m.IsExcluded)
+                ((m.Direction == MessageDirection.Incoming && m.ReceivedAt >= from && m.ReceivedAt < toExclusive)
+                 || (m.Direction == MessageDirection.Outgoing && m.SentAt >= from && m.SentAt < toExclusive)))
             .Select(m => new { m.Direction, m.ReceivedAt, m.SentAt }).ToListAsync(ct);
         var days = (int)(toExclusive.Date - from.Date).TotalDays;
         // Each day is compared with a message date through Date, so from is expected at midnight.
@@ -113,48 +111,6 @@ public sealed partial class QueryService
         return Enumerable.Range(0, days).Select(i => from.AddDays(i)).Select(d => new DailyCount(d,
             msgs.Count(m => m.Direction == MessageDirection.Incoming && m.ReceivedAt.Date == d),
             msgs.Count(m => m.Direction == MessageDirection.Outgoing && m.SentAt.Date == d))).ToList();
-    }
-
-    public sealed record MonthRow(DateTime MonthStart, int Total, int Important, int DeadlinesMissed, int DeadlinesKept);
-
-    /// <summary>Statystyki miesięczne: PELNE MIESIACE do bieżącego miesiąca (Total, Ważne, terminy).</summary>
-    public async Task<IReadOnlyList<MonthRow>> GetMonthlyStatsAsync(int months, CancellationToken ct = default)
-    {
-        // For months = 3 in a given May, the range starts on 1 March and runs to 1 June exclusive,
-        // with the current month included as the last row. months must be at least 1; with 0 the
-        // start lands on the first of next month and the loop yields no rows.
-        var firstMonth = new DateTime(Now.Year, Now.Month, 1).AddMonths(-(months - 1));
-        var from = firstMonth; // pelne miesiace od pierwszego miesiaca do terazniejszego
-        var toExclusive = new DateTime(Now.Year, Now.Month, 1).AddMonths(1);
-        var inAnalysisImportanceLevel = new[] { ImportanceLevel.Wysoka, ImportanceLevel.Krytyczna };
-
-        using var db = _dbf.Create();
-        var msgs = await db.MailMessages.Where(m =>
-                ((m.Classification.MessageDirection == MessageDirection.Incoming && m.ReceivedAt >= from && m.ReceivedAt < toExclusive)
-                 || (m.Classification.MessageDirection == MessageDirection.Outgoing && m.SentAt >= from && m.SentAt < toExclusive)) && !m.IsExcluded)
-            .Select(m => new { m.Direction, m.ReceivedAt, m.SentAt, m.Analysis!.Importance }).ToListAsync(ct);
-
-        // Deadline checks are judged against the start of next month, so items due later in the
-        // current month still count as not yet missed.
-        var deadlineLimit = new DateTime(Now.Year, Now.Month, 1).AddMonths(1);
-        var wis = (await db.WorkItems.Where(w => w.CreatedAt >= from && w.CreatedAt < toExclusive).ToListAsync(ct))
-                  .Where(w => w.WasDeadlineActive(deadlineLimit)).ToList();
-
-        var rows = new List<MonthRow>();
-        var m = from;
-        while (m < toExclusive)
-        {
-            var end = m.AddMonths(1);
-            // Totals count a message if either its receive or send time falls in the month. The
-            // Direction filter that the daily counts use is not applied here.
-            var count = msgs.Count(x => (x.ReceivedAt >= m && x.ReceivedAt < end) || (x.SentAt >= m && x.SentAt < end));
-            var important = msgs.Count(x => x.Direction == MessageDirection.Incoming && x.ReceivedAt >= m && x.ReceivedAt < end && inAnalysisImportanceLevel.Contains(x.Importance ?? ImportanceLevel.Normalna));
-            var wiM = wis.Where(w => w.CreatedAt >= m && w.CreatedAt < end).ToList(); // zadania zalozone w tym miesiacu
-            rows.Add(new MonthRow(m, count, important, wiM.Count(w => w.PassedDeadline(deadlineLimit)),
-                wiM.Count(w => w.ClosedOnTime(deadlineLimit))));
-            m = end;
-        }
-        return rows;
     }
 
     public sealed record QuestionRow(long Id, DateTime ReceivedAt, string SenderName, string? SenderEmail, string? Subject,
@@ -169,24 +125,22 @@ public sealed partial class QueryService
     {
         using var db = _dbf.Create();
         var rows = await db.MailMessages.AsNoTracking()
-            .Where(m => m.ReceivedAt >= from && m.ReceivedAt < toExclusive && !m.IsExcluded
-                        && m.Classification.MessageDirection == MessageDirection.Incoming
+            .Where(m => m.ReceivedAt >= from && m.ReceivedAt < toExclusive
+                        && m.Direction == MessageDirection.Incoming
                         && m.Analysis != null
-                        && m.Analysis.RequestAnalyses.Any()
-                        && (m.Analysis.RequestAnalyses.Any(a => a.ItemType == RequestAnalysisItemType.Question)
-                            || m.Category == MailCategory.NeedsAnswer))
+                        && (m.Analysis.NeedsReply
+                            || (m.Analysis.Categories & MailCategory.NeedsAnswer) != 0))
             .OrderByDescending(m => m.ReceivedAt)
             .Select(m => new
             {
                 m.Id, m.ReceivedAt, m.SenderName, m.SenderEmail, m.Subject,
-                m.InboundCase!.Status,
+                m.IsHandled,
                 m.Analysis!.Summary, m.Analysis.PriorityScore, m.ThreadId,
             })
             .ToListAsync(ct);
-        // Handled is true only when a linked inbound case exists with status Załatwiony. A missing
-        // case reads as not handled.
+        // Handled is the message's own handled flag.
         return rows.Select(r => new QuestionRow(r.Id, r.ReceivedAt, r.SenderName, r.SenderEmail, r.Subject,
-                r.Status == MessageStatus.Załatwiony, r.Summary, r.PriorityScore, r.ThreadId))
+                r.IsHandled, r.Summary, r.PriorityScore, r.ThreadId))
             .ToList();
     }
 
@@ -194,26 +148,23 @@ public sealed partial class QueryService
         DateTime since, ImportanceLevel? minImportance = ImportanceLevel.Wysoka, CancellationToken ct = default)
     {
         var rows = await _db.MailMessages.AsNoTracking().Where(m => m.ReceivedAt >= since
-                        && m.Category == MailCategory.NeedsAction
-                        && !m.IsExcluded
-                        && m.Classification.MessageDirection == MessageDirection.Incoming
-                        && m.Classification.AutomatedSource != AutomatedSource.TeamsApp
-                        && !(m.Analysis != null && m.Analysis.RequestAnalyses.Any(a => a.MeGate == true && (a.RequestType == RequestCategory.RequestMyCalendar || a.RequestType == RequestCategory.RequestMyReview)))
+                        && m.Analysis != null && (m.Analysis.Categories & MailCategory.NeedsAction) != 0
+                        && m.Direction == MessageDirection.Incoming
                         && m.Analysis != null && m.Analysis.NeedsAction
-                        && (minImportance == null || m.Analysis.Importance == minImportance || m.Importance == minImportance))
+                        && (minImportance == null || m.Analysis.Importance == minImportance || m.UserImportance == minImportance))
             .OrderByDescending(m => m.ReceivedAt)
             .Select(m => new
             {
-                m.Id, m.ThreadId, m.SenderName, m.Org, m.Subject, m.ReceivedAt,
-                m.IsHandled, m.IsExternal, m.HasAttachments, m.OpenedAt, m.IsRead, m.CaseName,
+                m.Id, m.ThreadId, m.SenderName, Org = m.Sender != null ? m.Sender.Organization : null, m.Subject, m.ReceivedAt,
+                m.IsHandled, m.IsExternal, m.HasAttachments, m.OpenedAt, m.IsRead, CaseName = m.Thread!.Case != null ? m.Thread.Case.Name : "",
                 A = m.Analysis!,
             })
             .ToListAsync(ct);
 
-        var threadIds = rows.Where(m => m.ThreadId != null).Select(m => m.ThreadId!.Value).Distinct().ToList();
+        var threadIds = rows.Select(m => m.ThreadId).Distinct().ToList();
         var outbound = await _db.MailMessages.AsNoTracking()
-            .Where(m => m.Classification.MessageDirection == MessageDirection.Outgoing && m.ThreadId != null && threadIds.Contains(m.ThreadId!.Value))
-            .Select(m => new { ThreadId = m.ThreadId!.Value, m.SentAt, m.Subject })
+            .Where(m => m.Direction == MessageDirection.Outgoing && threadIds.Contains(m.ThreadId))
+            .Select(m => new { m.ThreadId, m.SentAt, m.Subject })
             .ToListAsync(ct);
 
         return rows.Select(m =>
@@ -241,7 +192,7 @@ public sealed partial class QueryService
     public async Task<IReadOnlyList<WorkItemVm>> GetOpenWorkItemsAsync(WorkItemKind kind, long? caseId = null, CancellationToken ct = default)
     {
         IQueryable<WorkItem> q = _db.WorkItems.AsNoTracking()
-            .Where(w => !w.IsClosed)
+            .Where(w => w.Status != WorkItemStatus.Done && w.Status != WorkItemStatus.Cancelled)
             .Where(w => w.Kind == kind);
         if (caseId is long cid)
             q = q.Where(w => w.CaseId == cid);
@@ -252,8 +203,8 @@ public sealed partial class QueryService
             {
                 W = w,
                 MsgSender = w.SourceMessage == null ? null : w.SourceMessage.SenderName,
-                MsgDir = w.SourceMessage == null ? null : (MessageDirection?)w.SourceMessage.Classification.MessageDirection,
-                MsgSubject = w.SourceMessage == null ? null : w.SourceMessage.Raw.Subject,
+                MsgDir = w.SourceMessage == null ? null : (MessageDirection?)w.SourceMessage.Direction,
+                MsgSubject = w.SourceMessage == null ? null : w.SourceMessage.Subject,
                 Cp = w.Counterparty == null ? null : w.Counterparty.DisplayName,
                 CpOrg = w.Counterparty == null ? null : w.Counterparty.Organization,
                 CaseName = _db.Cases.Where(c => c.Id == w.CaseId).Select(c => (string?)c.Name).FirstOrDefault(),
@@ -277,15 +228,14 @@ public sealed partial class QueryService
     public async Task<IReadOnlyList<WaitingItem>> GetWaitingItemsAsync(CancellationToken ct = default)
     {
         var items = await _db.WorkItems.AsNoTracking()
-            .Where(w => w.Kind == WorkItemKind.Delegation && w.WaitingForAiReply == null
-                      && (!w.IsClosed || w.Status == WorkItemStatus.DoPotwierdzenia)
-                      && (w.LinkedMessageId == null || !w.LinkedMessage!.Classification.IsAutomated))
+            .Include(w => w.Counterparty).Where(w => w.Kind == WorkItemKind.Delegation
+                      && w.Status != WorkItemStatus.Done && w.Status != WorkItemStatus.Cancelled)
             .ToListAsync(ct);
 
         var threadIds = items.Where(i => i.ThreadId != null).Select(i => i.ThreadId!.Value).Distinct().ToList();
         var lastMsgs = (await _db.MailMessages.AsNoTracking()
-                .Where(m => m.Classification.MessageDirection == MessageDirection.Outgoing && m.ThreadId != null && threadIds.Contains(m.ThreadId!.Value))
-                .Select(m => new { ThreadId = m.ThreadId!.Value, m.SentAt, m.SenderName, m.Raw.BodyPreview })
+                .Where(m => m.Direction == MessageDirection.Outgoing && threadIds.Contains(m.ThreadId))
+                .Select(m => new { m.ThreadId, m.SentAt, m.SenderName, m.BodyPreview })
                 .ToListAsync(ct))
             .GroupBy(m => m.ThreadId)
             .Select(g => g.OrderByDescending(m => m.SentAt).First())
@@ -335,80 +285,6 @@ public sealed partial class QueryService
         return receivedAt >= Now.AddDays(-1);
     }
 
-    public async Task<GmailPanelVm> GetGmailPanelAsync(CancellationToken ct = default)
-    {
-        var today = Now.Date;
-        var weekAgo = today.AddDays(-7);
-
-        var awaiting = await GetAwaitingMeAsync(ct);
-        // Picks from the list already sorted by risk, so these are the top five of that order
-        // among entries whose first message arrived in the last 3 days and that score at least 50.
-        var important = awaiting.Where(a => a.ReceivedAt >= Now.AddDays(-3) && a.Score >= 50).Take(5).ToList();
-
-        using var db = _dbf.Create();
-        var tasks = await db.WorkItems
-            .Where(w => w.Kind == WorkItemKind.Task && !w.IsClosed)
-            .OrderBy(w => w.DueAt == null)
-            .ThenBy(w => w.DueAt!.Value)
-            .ThenByDescending(w => w.PriorityScore)
-            .Take(5)
-            .Select(w => new { w.Id, w.Title, w.DueAt, w.DueHasTime, w.Priority })
-            .ToListAsync(ct);
-        var taskItems = tasks.Select(w => new TaskItem(w.Id, w.Title, w.DueAt, w.DueHasTime, w.Priority)).ToList();
-
-        var weekSent = await db.MailMessages.AsNoTracking()
-            .CountAsync(m => m.Classification.MessageDirection == MessageDirection.Outgoing && !m.IsExcluded && m.SentAt >= weekAgo, ct);
-        var weekDeadlinesMissed = (await db.WorkItems.AsNoTracking()
-            .Where(w => !w.IsClosed && w.CreatedAt >= weekAgo && w.DueAt != null && w.DueAt < Now)
-            .ToListAsync(ct)).Count(w => w.PassedDeadlineNow(Now));
-
-        return new GmailPanelVm(awaiting.Count, important, taskItems, weekSent, weekDeadlinesMissed);
-    }
-
-    /// <summary>
-    /// Profil asystenta — najczęstsze powitania i zakończenia oraz średnia długość
-    /// rozpoznane z maili wysłanych.
-    /// </summary>
-    public async Task<AssistantProfileVm> GetMyAssistantProfileAsync(CancellationToken ct = default)
-    {
-        using var db = _dbf.Create();
-        var sent = await db.MailMessages.AsNoTracking()
-            .Where(m => m.Classification.MessageDirection == MessageDirection.Outgoing && !string.IsNullOrEmpty(m.Raw.BodyText))
-            .OrderByDescending(m => m.SentAt).Take(80)
-            .Select(m => new { m.Raw.BodyText, m.SentAt })
-            .ToListAsync(ct);
-
-        if (sent.Count == 0)
-            return new AssistantProfileVm(Array.Empty<(string, int)>(), Array.Empty<(string, int)>(), 0, 0, DateTime.MinValue, DateTime.MinValue);
-
-        var openersMap = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
-        var closersMap = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
-        foreach (var m in sent)
-        {
-            // Bodies split on the newline character keep a carriage return, which Trim removes.
-            var lines = (m.BodyText ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
-            if (lines.Length == 0) continue;
-            // Pierwszy wiersz treści + ostatnia niepusta linia
-            var opener = lines[0].Length <= 60 ? lines[0] : lines[0][..60];
-            var closer = lines[^1].Length <= 60 ? lines[^1] : lines[^1][..60];
-            openersMap[opener] = openersMap.GetValueOrDefault(opener) + 1;
-            closersMap[closer] = closersMap.GetValueOrDefault(closer) + 1;
-        }
-
-        var topOpeners = openersMap.OrderByDescending(kv => kv.Value).Take(5).Select(kv => (kv.Key, kv.Value)).ToList();
-        var topClosers = closersMap.OrderByDescending(kv => kv.Value).Take(5).Select(kv => (kv.Key, kv.Value)).ToList();
-        // Average length covers the whole body including quoted text, truncated to an integer.
-        var avgLen = (int)sent.Average(m => m.BodyText?.Length ?? 0);
-
-        return new AssistantProfileVm(
-            Openers: topOpeners,
-            Closers: topClosers,
-            AvgLength: avgLen,
-            Count: sent.Count,
-            From: sent[^1].SentAt,
-            To: sent[0].SentAt);
-    }
-
     public async Task<IReadOnlyList<TimelineEntry>> GetTimelineAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
         // Unlike the calendar view, this range includes its end and leaves out cancelled events.
@@ -442,8 +318,8 @@ public sealed partial class QueryService
     {
         var me = _o.Me.Email.ToLowerInvariant();
         var msgs = await _db.MailMessages.AsNoTracking()
-            .Where(m => m.ThreadId == threadId && !m.IsExcluded).OrderBy(m => m.ReceivedAt).Take(25)
-            .Select(m => new { m.ParsedTo, m.ParsedCc }).ToListAsync(ct);
+            .Where(m => m.ThreadId == threadId).OrderBy(m => m.ReceivedAt).Take(25)
+            .Select(m => new { ParsedTo = m.ToLine, ParsedCc = m.CcLine }).ToListAsync(ct);
         var set = new List<string>();
         foreach (var m in msgs)
         {

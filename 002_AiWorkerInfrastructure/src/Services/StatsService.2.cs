@@ -29,17 +29,20 @@ public sealed class StatsService
         _o = options.Value;
     }
 
+    /// <summary>Statystyki z ostatnich <paramref name="days"/> dni (0 = cała historia).</summary>
+    public Task<StatsVm> GetAsync(int days) => GetAsync(days, default);
+
     public async Task<StatsVm> GetAsync(int days, CancellationToken ct)
     {
         // Addresses are trimmed and lowercased, and every comparison below lowercases the other
         // side as well.
         var me = _o.MyAddresses.Select(e => e.Trim().ToLowerInvariant()).ToHashSet();
-        var now = _clock.Now.DateTime;
-        var from = now.AddDays(-days);
+        var now = _clock.Now;
+        var from = days > 0 ? now.AddDays(-days) : DateTime.MinValue; // 0 = cała historia
 
         var mails = await _db.Messages.AsNoTracking()
             .Where(m => m.SentAt >= from)
-            .Select(m => new { m.Id, m.ThreadId, m.Direction, m.SenderEmail, m.SenderName, m.Subject, m.SentAt, m.HasAttachments, m.IsExternal, m.At, Cat = m.Category })
+            .Select(m => new { m.Id, m.ThreadId, m.Direction, m.SenderEmail, m.SenderName, m.Subject, m.SentAt, m.HasAttachments, m.IsExternal, At = m.Direction == MessageDirection.Outbound ? m.SentAt : m.ReceivedAt, Cat = m.Analysis != null ? m.Analysis.Categories : MailCategory.None })
             .ToListAsync(ct);
 
         // Mail from one of my own addresses is dropped even when it is marked inbound, so my own
@@ -56,7 +59,7 @@ public sealed class StatsService
         {
             var rows = await _db.Recipients.AsNoTracking()
                 .Where(r => chunk.Contains(r.MessageId))
-                .Select(r => new { r.MessageId, r.Email, r.DisplayName })
+                .Select(r => new { r.MessageId, r.Contact!.Email, r.Contact.DisplayName })
                 .ToListAsync(ct);
             recipients.AddRange(rows.Select(p => (p.MessageId, p.Email.ToLowerInvariant(), p.DisplayName)));
         }
@@ -162,6 +165,11 @@ public sealed class StatsService
         // The open count covers all open work items, not just those in the period.
         var open = await _db.WorkItems.CountAsync(w => w.Status == WorkItemStatus.Open, ct);
 
+        // Sent mail per hour and notes created in the period, for the hour chart and the work table.
+        var perHourOut = new int[24];
+        foreach (var m in outbound) perHourOut[m.At.Hour]++;
+        var notes = await _db.Notes.CountAsync(n => n.CreatedAt >= from, ct);
+
         return new StatsVm(
             days, now,
             inbound.Count, outbound.Count, human.Count,
@@ -171,13 +179,18 @@ public sealed class StatsService
             inbound.Count(m => m.HasAttachments), inbound.Count(m => m.IsExternal),
             afterHours,
             topSenders, topRecipients, topAutomated, domains, categories,
-            waits.Count, waits.Count == 0 ? "—" : Hours(Median(waits)),
+            waits.Count, waits.Count == 0 ? null : Median(waits),
             people.OrderBy(r => r.Median).Take(5).Select(r => r.Person with { Extra = Hours(r.Median) }).ToList(),
             people.OrderByDescending(r => r.Median).Take(5).Select(r => r.Person with { Extra = Hours(r.Median) }).ToList(),
             grid, perDay, perHour, gridMax, busiest.Day, busiest.Count,
             threads,
             tasksCreated, tasksDone, commitmentsCreated, commitmentsDone, requestsCreated, requestsAnswered,
-            open);
+            open)
+        {
+            From = days > 0 ? from : mails.Count > 0 ? mails.Min(m => m.SentAt) : now,
+            ByHourOut = perHourOut,
+            NotesCreated = notes,
+        };
     }
 
     /// <summary>

@@ -67,4 +67,53 @@ public sealed class StatsVm
 
     /// <summary>Самые долгие к ответу собеседники.</summary>
     public IReadOnlyList<StatPerson> SlowestRepliers { get; init; } = Array.Empty<StatPerson>();
+
+    public StatsVm() { }
+
+    /// <summary>
+    /// Builds the snapshot from the raw counters of <see cref="StatsService.GetAsync(int, CancellationToken)"/>, in the
+    /// order that call passes them. Percentages are computed here: external share of received mail,
+    /// after-hours share of sent mail. Correspondents are the distinct senders of received mail.
+    /// </summary>
+    public StatsVm(int days, DateTime now, int received, int sent, int human, int threads, int correspondents,
+        int recipients, int withAttachments, int external, int afterHoursSent,
+        IReadOnlyList<StatPerson> topSenders, IReadOnlyList<StatPerson> topRecipients, IReadOnlyList<StatPerson> topNewsletters,
+        IReadOnlyList<StatValue> topDomains, IReadOnlyList<StatValue> categories,
+        int myReplies, double? myReplyMedianHours,
+        IReadOnlyList<StatPerson> fastestRepliers, IReadOnlyList<StatPerson> slowestRepliers,
+        int[,] heat, int[] byDay, int[] byHourIn, int heatMax, DateTime busiestDay, int busiestCount,
+        IReadOnlyList<StatThread> longestThreads,
+        int tasksCreated, int tasksDone, int commitmentsCreated, int commitmentsDone,
+        int delegationsCreated, int delegationsAnswered, int open)
+    {
+        From = now.AddDays(-days);
+        To = now;
+        Received = received;
+        Sent = sent;
+        Threads = threads;
+        Correspondents = correspondents;
+        WithAttachments = withAttachments;
+        ExternalPct = received == 0 ? 0 : 100.0 * external / received;
+        MyReplies = myReplies;
+        MyReplyMedianHours = myReplyMedianHours;
+        AfterHoursSent = afterHoursSent;
+        AfterHoursSentPct = sent == 0 ? 0 : 100.0 * afterHoursSent / sent;
+        TopSenders = topSenders;
+        TopRecipients = topRecipients;
+        TopDomains = topDomains;
+        TopNewsletters = topNewsletters;
+        BusiestDay = busiestCount > 0 ? (busiestDay, busiestCount) : null;
+        Heat = heat;
+        ByHourIn = byHourIn;
+        TasksCreated = tasksCreated;
+        TasksDone = tasksDone;
+        DelegationsCreated = delegationsCreated;
+        DelegationsAnswered = delegationsAnswered;
+        CommitmentsCreated = commitmentsCreated;
+        CommitmentsDone = commitmentsDone;
+        Categories = categories;
+        LongestThreads = longestThreads;
+        FastestRepliers = fastestRepliers;
+        SlowestRepliers = slowestRepliers;
+    }
 }

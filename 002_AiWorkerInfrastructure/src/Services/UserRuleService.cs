@@ -45,7 +45,7 @@ public sealed class UserRuleService
         // the model can resolve phrases like "this sender"; an unknown id just drops the context.
         MailMessage? src = messageId is { } id
             ? await _db.Messages.AsNoTracking().Include(m => m.Thread).FirstOrDefaultAsync(m => m.Id == id, ct) : null;
-        var who = src is null ? "" : $"Od: {src.SenderEmail} (\"{src.SenderDisplayName}\")\nTemat: {src.Subject}\n\n";
+        var who = src is null ? "" : $"Od: {src.SenderEmail} (\"{src.SenderName}\")\nTemat: {src.Subject}\n\n";
         string reply;
         try
         {
@@ -54,15 +54,15 @@ public sealed class UserRuleService
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Interpretacja reguły nie powiodła się");
-            return null;
+            return RuleEngine.Interpret(text, src?.SenderEmail, src?.Subject);
         }
 
-        var draft = RuleInterpreterPrompt.ParseDraft(reply);
+        var draft = RuleInterpreterPrompt.ParseDraft(reply, RuleEngine.Interpret(text, src?.SenderEmail, src?.Subject));
         if (draft is not null) return draft;
 
         // Only the first 300 characters of the bad reply are logged.
         _log.LogWarning("Agent reguł zwrócił nieprawidłową definicję: {Reply}", AiSafety.Truncate(reply, 300));
-        return null;
+        return RuleEngine.Interpret(text, src?.SenderEmail, src?.Subject);
     }
 
     public sealed record SaveResult(UserRule Rule, int Corrected, bool SourceRequeued);
@@ -91,7 +91,7 @@ public sealed class UserRuleService
         var inbound = await _db.Messages
             .Include(m => m.Analysis)
             .Include(m => m.Thread)
-            .Where(m => m.Direction == MailDirection.Inbound && (m.ReceivedAt >= since || m.Id == sourceMessageId))
+            .Where(m => m.Direction == MessageDirection.Inbound && (m.ReceivedAt >= since || m.Id == sourceMessageId))
             .OrderByDescending(m => m.ReceivedAt)
             .Take(2000)
             .ToListAsync(ct);

@@ -6,6 +6,7 @@ using AiWorker.Infrastructure.Ai;
 using AiWorker.Infrastructure.Mail;
 using AiWorker.Infrastructure.Security;
 using Microsoft.EntityFrameworkCore;
+using MailDirection = AiWorker.Core.Domain.MessageDirection;
 
 namespace AiWorker.Infrastructure.Services;
 
@@ -93,6 +94,8 @@ public sealed class WorkItemService
     }
 
     /// <summary>Zbiorcza zmiana statusu wielu pozycji naraz (Sprawdzone: zaznaczone / przywrócenie).</summary>
+    public Task SetStatusManyAsync(IReadOnlyCollection<long> ids, bool done) => SetStatusManyAsync(ids, done, default);
+
     public async Task SetStatusManyAsync(IReadOnlyCollection<long> ids, bool done, CancellationToken ct)
     {
         // An empty selection returns before any query, save, audit or UI event.
@@ -148,6 +151,8 @@ public sealed class WorkItemService
 
     /// <summary>Korespondencja obsłużona: ustawia flagę + datę. Zaznaczenie obejmuje też wcześniejsze odebrane wiadomości
     /// z tego samego wątku i zamyka zadania z nich powstałe.</summary>
+    public Task SetMessageHandledAsync(long messageId, bool handled) => SetMessageHandledAsync(messageId, handled, default);
+
     public async Task SetMessageHandledAsync(long messageId, bool handled, CancellationToken ct)
     {
         var m = await _db.Messages.FirstAsync(x => x.Id == messageId, ct);
@@ -184,6 +189,9 @@ public sealed class WorkItemService
     }
 
     /// <summary>Zbiorcza zmiana statusu wielu pytań (Oczekuje / Otrzymano odpowiedź).</summary>
+    public Task SetClarificationStatusManyAsync(IReadOnlyCollection<long> ids, ClarificationStatus status)
+        => SetClarificationStatusManyAsync(ids, status, default);
+
     public async Task SetClarificationStatusManyAsync(IReadOnlyCollection<long> ids, ClarificationStatus status, CancellationToken ct)
     {
         if (ids.Count == 0) return;
@@ -195,6 +203,13 @@ public sealed class WorkItemService
         }
         await _db.SaveChangesAsync(ct);
         await _audit.LogAsync("clarification.status", "Clarification", string.Join(",", items.Select(i => i.Id)), $"{status}: {items.Count} poz.", ct);
+        _bus.RaiseDataChanged();
+    }
+
+    /// <summary>Oznacza wszystkie nieprzeczytane powiadomienia jako przeczytane.</summary>
+    public async Task MarkNotificationsReadAsync(CancellationToken ct = default)
+    {
+        await _db.Notifications.Where(n => !n.IsRead).ExecuteUpdateAsync(s => s.SetProperty(n => n.IsRead, true), ct);
         _bus.RaiseDataChanged();
     }
 }

@@ -58,6 +58,9 @@ public sealed class UserSettingsStore
         System.IO.File.Move(temp, this.FilePath, true);
     }
 
+    /// <summary>MergeAsync without a cancellation token, as the setup wizard calls it.</summary>
+    public Task MergeAsync(JsonObject aiWorkerSection) => this.MergeAsync(aiWorkerSection, CancellationToken.None);
+
     private static void Merge(JsonObject target, JsonObject source)
     {
         foreach (var (key, value) in source)

@@ -5,7 +5,7 @@ namespace AiWorker.Core.Abstractions;
 public interface IDraftWriter
 {
     /// <summary>
-    /// The result tuple pairs a success flag with the created draft's IMAP UID.
+    /// The result tuple pairs a success flag with a message for the user.
     /// </summary>
-    Task<(bool ok, string imapUid)> CreateDraftAsync(MailAccount account, string to, string subject, string body, string replyToSourceId, CancellationToken ct);
+    Task<(bool ok, string message)> CreateDraftAsync(MailAccount account, string to, string subject, string body, string? replyToSourceId, CancellationToken ct);
 }

@@ -26,4 +26,8 @@ public interface ILlmClient
     /// Progress is reported through PullProgress while the model is fetched.
     /// </summary>
     Task PullAsync(string model, IProgress<PullProgress> progress, CancellationToken ct);
+
+    /// <summary>Forms without a cancellation token (the setup wizard waits for them to finish).</summary>
+    Task<IReadOnlyList<string>> ListModelsAsync() => ListModelsAsync(CancellationToken.None);
+    Task PullAsync(string model, IProgress<PullProgress> progress) => PullAsync(model, progress, CancellationToken.None);
 }

@@ -12,5 +12,5 @@ public interface IMailConnector
     /// <summary>
     /// Connection check returning a success flag and a readable message.
     /// </summary>
-    Task<(bool ok, string message)> TestAsync(MailAccount account, CancellationToken ct);
+    Task<(bool Ok, string Message)> TestAsync(MailAccount account, CancellationToken ct);
 }

@@ -27,6 +27,9 @@ public enum DedupVerdict
 
     /// <summary>Wątpliwość — pytamy model.</summary>
     AskAi,
+
+    LocalDuplicate = Duplicate,
+    NeedsAi = AskAi,
 }
 
 /// <summary>Wykrywanie dubli w kalendarzu — wydzielone z CalendarReviewer, żeby dało się testować.</summary>

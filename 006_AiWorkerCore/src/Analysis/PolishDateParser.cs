@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using AiWorker.Core.Util;
 
 namespace AiWorker.Core.Analysis;
 

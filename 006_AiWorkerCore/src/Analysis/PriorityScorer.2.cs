@@ -106,6 +106,10 @@ public static class PriorityScorer
         : score >= HighThreshold ? PriorityLevel.High
         : score >= MediumThreshold ? PriorityLevel.Medium : PriorityLevel.Low;
 
+    /// <summary>Task without a source message (message score 0).</summary>
+    public static (int Score, PriorityLevel Level) ScoreTask(PriorityLevel declared, DateTime? due, DateTime now) =>
+        ScoreTask(declared, due, now, 0);
+
     public static (int Score, PriorityLevel Level) ScoreTask(PriorityLevel declared, DateTime? due, DateTime now, int messageScore)
     {
         int baseScore = declared switch

@@ -18,6 +18,8 @@ public class MailAccount : Entity
     public string Address { get; set; } = "";
     public MailSourceType SourceType { get; set; }
     public string? OutlookStore { get; set; }
+    /// <summary>Outlook profile to open; null uses the default profile.</summary>
+    public string? OutlookProfile { get; set; }
     public string? ImapHost { get; set; }
     /// <summary>
     /// 993 is the standard IMAPS port, matching UseSsl defaulting to true.
@@ -231,6 +233,10 @@ public class MailMessage : Entity
     /// for sent mail it is the actual send time.
     /// </summary>
     public DateTime When => Direction == MessageDirection.Outbound ? SentAt : ReceivedAt;
+    /// <summary>Same as <see cref="When"/>.</summary>
+    public DateTime At => When;
+    /// <summary>Same as <see cref="SenderName"/>.</summary>
+    public string SenderDisplayName => SenderName;
 }
 
 // === MessageRecipient.cs ===

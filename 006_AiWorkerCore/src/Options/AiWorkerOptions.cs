@@ -28,6 +28,8 @@ public sealed class AiWorkerOptions
     public QdrantOptions Qdrant { get; set; } = new();
     public SyncOptions Sync { get; set; } = new();
     public IdentityOptions Me { get; set; } = new();
+    /// <summary>The user's own addresses (Me.Emails).</summary>
+    [JsonIgnore] public List<string> MyAddresses => Me.Emails;
     public FollowUpOptions FollowUp { get; set; } = new();
     public NotificationOptions Notifications { get; set; } = new();
     public SecurityOptions Security { get; set; } = new();

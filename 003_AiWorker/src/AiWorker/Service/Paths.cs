@@ -22,12 +22,13 @@ internal static class Paths
     public static string AppDir => AppContext.BaseDirectory;
     public static string InstallRoot => Path.GetFullPath(Path.Combine(AppDir, ".."));
 
+    // Poza Windows: AIWA_ENGINE_EXE wskazuje plik silnika, AIWA_DATA_ROOT katalog danych (domyślny /usr/share wymaga roota).
     /// <summary>Silnik leży w katalogu instalacji, obok aplikacji.</summary>
     public static string EngineDir => Path.Combine(InstallRoot, "engine");
-    public static string EngineExe => Path.Combine(EngineDir, "ollama.exe");
+    public static string EngineExe => Environment.GetEnvironmentVariable("AIWA_ENGINE_EXE") ?? Path.Combine(EngineDir, OperatingSystem.IsWindows() ? "ollama.exe" : "ollama");
 
     /// <summary>Dane usługi i modele: wspólne dla wszystkich kont, bo silnik działa pod LocalSystem. Serwer ma własny katalog, żeby nie mieszać się z komputerem roboczym działającym na tej samej maszynie.</summary>
-    public static string DataRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), IsServer ? "AIWorkplaceAssistantServer" : "AIWorkplaceAssistant");
+    public static string DataRoot => Environment.GetEnvironmentVariable("AIWA_DATA_ROOT") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), IsServer ? "AIWorkplaceAssistantServer" : "AIWorkplaceAssistant");
     public static string EngineConfig => Path.Combine(DataRoot, "engine.json");
     public static string Models => Path.Combine(DataRoot, "models");
     public static string Logs => Path.Combine(DataRoot, "logs");

@@ -16,6 +16,8 @@ sealed class EngineHost : IDisposable
     {
         string sibling = Path.Combine(AppContext.BaseDirectory, "AiWorker.exe");
         if (File.Exists(sibling)) return sibling;
+        string apphost = Path.Combine(AppContext.BaseDirectory, "AiWorker");   // poza Windows silnik nie ma .exe
+        if (Path.DirectorySeparatorChar == '/' && File.Exists(apphost)) return apphost;
         return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
             @"..\..\..\..\AiWorker.Web\bin\Debug\net8.0-windows10.0.19041.0\AiWorker.exe"));
     }

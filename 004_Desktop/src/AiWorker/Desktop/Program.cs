@@ -16,6 +16,7 @@ static class Program
         // Owning the named mutex marks the first instance; a second launch only signals the show
         // event and exits.
         using var singleton = new Mutex(true, MutexName, out bool first);
+        if (first && MonoSingleInstance.IsMono) first = MonoSingleInstance.Claim(ShowEventName);   // pod Mono mutex jest lokalny dla procesu
         if (!first)
         {
             // Już działa – poproś o pokazanie okna i zakończ.

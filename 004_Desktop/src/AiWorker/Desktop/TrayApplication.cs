@@ -71,8 +71,10 @@ sealed class TrayApplication : ApplicationContext
             string ps = $"$f='{UpdateFlag.Replace("'", "''")}'; $t=(Get-Date).AddMinutes(30); "
                       + "Start-Sleep 25; while ((Test-Path $f) -and (Get-Date) -lt $t) { Start-Sleep 3 }; Start-Sleep 5; "
                       + $"Start-Process '{exe.Replace("'", "''")}' -ArgumentList '--tray'";
+            try {
             Process.Start(new ProcessStartInfo("powershell.exe", "-NoProfile -WindowStyle Hidden -Command \"" + ps + "\"")
             { UseShellExecute = false, CreateNoWindow = true });
+            } catch (System.ComponentModel.Win32Exception) { return; }   // brak powershell (poza Windows) – bez restartu aplikacja działa dalej
             Exit();
         };
         _updateTimer.Start();

@@ -17,7 +17,7 @@ public sealed class AppLifecycle(IHostApplicationLifetime lifetime, ILogger<AppL
         log.LogInformation("Ponowne uruchomienie aplikacji (zmiana konfiguracji).");
         // When not hosted, nothing else restarts the process, so a detached cmd.exe relaunches it
         // with the same arguments after a pause.
-        if (!IsHosted)
+        if (!IsHosted && OperatingSystem.IsWindows())
         {
             var path = Environment.ProcessPath;
             if (path != null)
@@ -31,6 +31,17 @@ public sealed class AppLifecycle(IHostApplicationLifetime lifetime, ILogger<AppL
                     "/c ping 127.0.0.1 -n 4 >nul & start \"\" " + cmd)
                 { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory });
             }
+        }
+        else if (!IsHosted && Environment.ProcessPath is { } self)
+        {
+            // Poza Windows nie ma cmd.exe: powłoka czeka ~3 s i uruchamia program ponownie. Pod
+            // „dotnet AiWorker.dll” pierwszy argument (ścieżka .dll) musi zostać.
+            var viaDotnet = Path.GetFileNameWithoutExtension(self).Equals("dotnet", StringComparison.OrdinalIgnoreCase);
+            var args = Environment.GetCommandLineArgs().Skip(viaDotnet ? 0 : 1).Prepend(self)
+                .Select(a => "'" + a.Replace("'", "'\\''") + "'");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/bin/sh",
+                ["-c", "sleep 3; exec " + string.Join(' ', args)])
+            { UseShellExecute = false, WorkingDirectory = Environment.CurrentDirectory });
         }
         // Set before shutdown so the host sees exit code 3 as a restart request.
         Environment.ExitCode = RestartExitCode;

@@ -1,0 +1,12 @@
+namespace AiWorker.ServerConsole;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new ConsoleForm());
+    }
+}

@@ -1,0 +1,127 @@
+using System.Net;
+using AiWorker.Core.Domain;
+using AiWorker.Infrastructure.Data;
+using AiWorker.Infrastructure.Mail;
+using AiWorker.Infrastructure.Services;
+using AiWorker.Web;
+using AiWorker.Web.Auth;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AiWorker.Tests.Web;
+
+/// <summary>The web engine as Program wires it, over a temporary data directory with SQLite.</summary>
+public sealed class WebHostFixture : IDisposable
+{
+    public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "aiw-web-" + Guid.NewGuid().ToString("N"));
+    public WebApplicationFactory<AppVersionInfo> Factory { get; }
+    public HttpClient Client { get; }
+
+    public WebHostFixture()
+    {
+        // Program reads the data directory before the host is built, so it comes through the environment.
+        var settings = new Dictionary<string, string>
+        {
+            ["AiWorker__DataDirectory"] = DataDir,
+            ["AiWorker__Setup__Completed"] = "true",
+            ["AiWorker__Notifications__WindowsToasts"] = "false",
+        };
+        foreach (var (k, v) in settings) Environment.SetEnvironmentVariable(k, v);
+        try
+        {
+            Factory = new WebApplicationFactory<AppVersionInfo>();
+            Client = Factory.CreateClient();
+        }
+        finally
+        {
+            foreach (var k in settings.Keys) Environment.SetEnvironmentVariable(k, null);
+        }
+    }
+
+    public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
+
+    public void Dispose()
+    {
+        Factory.Dispose();
+        try { Directory.Delete(DataDir, true); } catch (IOException) { }
+    }
+}
+
+public sealed class WebHostTests(WebHostFixture f) : IClassFixture<WebHostFixture>
+{
+    private static async Task WaitUntil(Func<bool> condition, int seconds)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); !condition(); await Task.Delay(100))
+            Assert.True(DateTime.Now < end, "timed out");
+    }
+
+    [Fact]
+    public async Task Health_answers_while_running()
+    {
+        var r = await f.Client.GetAsync("/api/health");
+        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+    }
+
+    [Fact]
+    public async Task Post_sync_wakes_the_sync_worker_before_its_interval()
+    {
+        var status = f.Service<SyncStatus>();
+        await WaitUntil(() => status.NextRunAt is not null, 30);   // first sync runs 3 s after start
+        var next = status.NextRunAt;
+
+        var r = await f.Client.PostAsync("/api/sync", null);
+
+        Assert.True(r.IsSuccessStatusCode);
+        await WaitUntil(() => status.NextRunAt != next, 15);       // the interval is 10 minutes
+    }
+
+    [Fact]
+    public async Task Calendar_ics_contains_a_saved_entry()
+    {
+        var day = DateTime.Today.AddDays(1);
+        using (var scope = f.Factory.Services.CreateScope())
+        {
+            var error = await scope.ServiceProvider.GetRequiredService<CalendarService>().SaveAsync(new CalendarEntryDto
+            {
+                Type = CalendarEntryType.Meeting, Title = "Narada budżetowa, sala 2", Date = day,
+                StartTime = "10:00", EndTime = "11:30",
+            }, CancellationToken.None);
+            Assert.Null(error);
+        }
+
+        var r = await f.Client.GetAsync("/api/calendar.ics");
+        var ics = await r.Content.ReadAsStringAsync();
+
+        Assert.Equal("text/calendar", r.Content.Headers.ContentType?.MediaType);
+        Assert.StartsWith("BEGIN:VCALENDAR\r\n", ics);
+        Assert.Contains("SUMMARY:Narada budżetowa\\, sala 2\r\n", ics);
+        Assert.Contains($"DTSTART:{day:yyyyMMdd}T100000\r\nDTEND:{day:yyyyMMdd}T113000\r\n", ics);
+    }
+
+    [Fact]
+    public async Task Dashboard_renders_for_the_local_user_and_hides_settings_from_a_user()
+    {
+        var account = LocalUserAuthenticationHandler.LocalAccount;
+        await SetRoleAsync(account, UserRole.User);
+
+        var html = WebUtility.HtmlDecode(await f.Client.GetStringAsync("/"));
+
+        Assert.Contains("Przegląd poczty", html);
+        Assert.Contains($"{account} · {UserRole.User.Label()}", html);
+        Assert.DoesNotContain("href=\"ustawienia\"", html);
+
+        await SetRoleAsync(account, UserRole.Administrator);
+        Assert.Contains("href=\"ustawienia\"", await f.Client.GetStringAsync("/"));
+    }
+
+    private async Task SetRoleAsync(string account, UserRole role)
+    {
+        using var scope = f.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AiWorkerDbContext>();
+        var user = await db.Users.FirstOrDefaultAsync(u => u.WindowsAccount == account)
+                   ?? db.Users.Add(new AppUser { WindowsAccount = account, IsActive = true }).Entity;
+        user.Role = role;
+        await db.SaveChangesAsync();
+    }
+}
