@@ -226,7 +226,7 @@ def chat_text(ctx):
             n, line = mark.group(1), line[mark.end():]
         elif not line.strip() or re.match(r"^\s*[A-ZĄĆĘŁŃÓŚŹŻ ]{3,}:\s*$", line):
             n = None
-        cands += [(s, n) for s in sentences(line)]
+        cands += [(s, n) for s in sentences(re.sub(r"^\s*[-*]\s+", "", line))]
     if label:
         q = stems(label.group(1))
         scored = sorted(((len(q & stems(s)), -i) for i, (s, _) in enumerate(cands)), reverse=True)

@@ -67,7 +67,7 @@ public sealed partial class QueryService
 
         // The same count fills both WaitingFor and Delegations.
         var committingItems = await db.WorkItems
-            .CountAsync(w => w.Kind == WorkItemKind.Commitment
+            .CountAsync(w => w.Kind == WorkItemKind.Delegation
                      && (w.Status == WorkItemStatus.Waiting || w.Status == WorkItemStatus.WaitingClient), ct);
 
         // Every query here is awaited in turn because one EF Core DbContext cannot run operations
@@ -98,8 +98,8 @@ public sealed partial class QueryService
             Daily = daily,
             ThreadsByImportance = (
                 imps.Count(i => i == ImportanceLevel.Critical),
-                imps.Count(i => i is ImportanceLevel.High or ImportanceLevel.Medium),
-                imps.Count(i => i is ImportanceLevel.Low or ImportanceLevel.FYI)
+                imps.Count(i => i == ImportanceLevel.Informational),
+                imps.Count(i => i <= ImportanceLevel.Low)
             ),
             Sources = (
                 activeThreads.Count(m => m.Direction == MessageDirection.Inbound),

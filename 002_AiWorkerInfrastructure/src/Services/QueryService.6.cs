@@ -16,7 +16,7 @@ public sealed partial class QueryService
 
         // obowiązki NIS2 z bliskim lub minionym terminem
         if (await Features.IsNis2EnabledAsync(Db, ct))
-        foreach (var inc in await Db.Incidents.AsNoTracking().Where(i => i.Status != IncidentStatus.FinalSent).ToListAsync(ct))
+        foreach (var inc in await Db.Incidents.AsNoTracking().Where(i => i.Status != IncidentStatus.FinalSent && i.Status != IncidentStatus.Closed).ToListAsync(ct))
         {
             // Each status shows only its next reporting deadline. Any status other than the first
             // two falls through to the final report.

@@ -104,7 +104,7 @@ public static partial class TextUtil
     {
         var s = Regex.Replace(html ?? "", @"<(script|style|head)\b.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
         s = Regex.Replace(s, @"<!--.*?-->", "", RegexOptions.Singleline);
-        s = Regex.Replace(s, @"<br\s*/?>|</(p|div|tr|li|h\d|table|blockquote)\s*>", "\n", RegexOptions.IgnoreCase);
+        s = Regex.Replace(s, @"<br\s*/?>|</(p|div|tr|ul|ol|h\d|table|blockquote)\s*>", "\n", RegexOptions.IgnoreCase);
         s = Regex.Replace(s, @"<li\b[^>]*>", "\n- ", RegexOptions.IgnoreCase);
         s = Regex.Replace(s, @"<[^>]*>", "");
         s = WebUtility.HtmlDecode(s).Replace('\u00A0', ' ');

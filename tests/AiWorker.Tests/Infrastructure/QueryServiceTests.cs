@@ -62,7 +62,7 @@ public sealed class QueryServiceTests : IAsyncLifetime
             new Notification { Title = "Termin jutro", Body = "Podpisać umowę", CreatedAt = Now, DedupKey = "t" });
 
         var dash = await Use((QueryService q) => q.GetDashboardAsync(7));
-        Assert.Equal((1, 1, 1, 1, 1), (dash.Messages, dash.OpenTasks, dash.HighTasks, dash.AwaitingMe, dash.Clarifications));
+        Assert.Equal((1, 1, 1, 1, 1, 1), (dash.Messages, dash.OpenTasks, dash.HighTasks, dash.AwaitingMe, dash.Clarifications, dash.WaitingFor));
         Assert.Equal((1, 0), dash.Daily.Where(d => d.Day == Now.Date).Select(d => (d.Inbound, d.Outbound)).Single());
         var tasks = await Use((QueryService q) => q.GetWorkItemsAsync(WorkItemKind.Task));
         Assert.Equal(("Podpisać umowę", m.Id), (tasks.Single().Title, tasks.Single().SourceMessageId));
