@@ -8,9 +8,12 @@ every answer is computed from the request (Python 3 standard library only, no ca
     each followed by its source marker [n] when it comes from a block that starts with "[n]";
   * for a JSON schema (Ollama "format", Anthropic output_config.format, or a schema quoted in a system
     prompt that asks for JSON) = an object that satisfies the schema, filled from the input: strings
-    from the input's sentences, enums = the first value whose name or described words occur in the
-    input (else the first value), numbers from the input, booleans true when the field's words occur,
-    arrays get one item when the input suggests one, required fields are always present;
+    from the input's sentences (e-mail, domain, quoted phrase, date, time picked out when the field's
+    name or description asks for one), enums = the value whose name or described words occur most in
+    the input (else the first value), integers = the first number of the sentence, other numbers =
+    the share of the input's words the sentence covers, booleans true when the field's words occur,
+    arrays get one item when a sentence shares words with the system prompt's paragraph about the
+    field, every property present;
   * embeddings = hashed bag of word stems (Polish diacritics folded), L2-normalised, DIM dimensions,
     so texts sharing words score higher under cosine.
 
@@ -22,16 +25,19 @@ Anthropic endpoint: POST /v1/messages (also ?beta=true), streamed as SSE (messag
 content_block_start, content_block_delta/text_delta, content_block_stop, message_delta, message_stop)
 or one message object; needs an x-api-key (or Bearer) header, model names must start with "claude-".
 
-Start:  python3 ollama_stub.py serve            (as the engine binary: "ollama serve")
-  OLLAMA_HOST      host:port to listen on (default 127.0.0.1:11434; port 0 = any free port)
-  OLLAMA_MODELS    data directory (default ~/.ollama/models)
-  OLLAMA_STUB_LOG_DIR  directory of access.log (default: the parent directory of OLLAMA_MODELS)
+Start:  python3 ollama_stub.py serve    (the file is executable, so it can stand in for the engine
+binary too: AIWA_ENGINE_EXE=<path>/ollama_stub.py for the 003 service, which runs "<exe> serve")
+  OLLAMA_HOST          host:port to listen on (default 127.0.0.1:11434; port 0 = any free port)
+  OLLAMA_MODELS        models directory (default ~/.ollama/models)
+  OLLAMA_STUB_LOG_DIR  directory of access.log (default: the parent directory of OLLAMA_MODELS, i.e.
+                       the data root; not its logs/ dir, where the service already writes this stdout)
 The first stdout line is "Listening on <host>:<port> (version <v>)".
 
 Access log: one line per request, to stdout and appended to <log dir>/access.log, in Ollama's
-(Gin's) format, the client IP being the 4th "|" field:
+(Gin's) format; split on "|": field 0 "[GIN] yyyy/MM/dd - HH:mm:ss" (local time), 1 status,
+2 latency, 3 client IP, 4 method and quoted path:
   [GIN] 2025/01/31 - 14:05:09 | 200 |    1.234567ms |       127.0.0.1 | POST     "/api/chat"
-Point the Anthropic SDK here with ANTHROPIC_BASE_URL=http://<host>:<port>.
+Point the Anthropic SDK here with ANTHROPIC_BASE_URL=http://<host>:<port> (SDK 12.60.0 reads it).
 """
 import hashlib
 import json
@@ -227,6 +233,11 @@ def chat_text(ctx):
         elif not line.strip() or re.match(r"^\s*[A-ZĄĆĘŁŃÓŚŹŻ ]{3,}:\s*$", line):
             n = None
         cands += [(s, n) for s in sentences(re.sub(r"^\s*[-*]\s+", "", line))]
+    # The same sentence twice (context list and source block) is kept once, with its source marker.
+    uniq = {}
+    for s, mark in cands:
+        uniq[s] = uniq.get(s) or mark
+    cands = list(uniq.items())
     if label:
         q = stems(label.group(1))
         scored = sorted(((len(q & stems(s)), -i) for i, (s, _) in enumerate(cands)), reverse=True)

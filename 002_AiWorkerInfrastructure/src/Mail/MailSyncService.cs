@@ -301,7 +301,7 @@ public sealed class MailSyncService
         {
             // ThreadId is projected as nullable, so no match yields null rather than 0.
             long? tid = await db.Messages.Where(m => m.InternetMessageId != null && refs.Contains(m.InternetMessageId))
-                                          .Select(m => m.ThreadId).FirstOrDefaultAsync(ct);
+                                          .Select(m => (long?)m.ThreadId).FirstOrDefaultAsync(ct);
             if (tid != null) return await db.Threads.FirstAsync(t => t.Id == tid, ct);
         }
         string subject = AiWorker.Core.Analysis.TextUtil.NormalizeSubject(raw.ConversationTopic ?? raw.Subject);

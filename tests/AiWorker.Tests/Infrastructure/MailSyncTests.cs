@@ -162,7 +162,9 @@ public class MailSyncTests
             Attachments = [new RawAttachment("a.txt", "text/plain", 3, "abc"u8.ToArray())],
         }], default);
 
-        Assert.Equal(1, await admin.DeleteAccountAsync(account.Id, default));
+        using var settings = sp.CreateScope();
+        Assert.Equal(1, await settings.ServiceProvider.GetRequiredService<AdminService>().DeleteAccountAsync(account.Id, default));
+        db = settings.ServiceProvider.GetRequiredService<AiWorkerDbContext>();
         Assert.False(await db.Messages.AnyAsync() || await db.Attachments.AnyAsync() || await db.Accounts.AnyAsync(a => a.Id == account.Id));
         Assert.True(await db.Accounts.AnyAsync());
     }
