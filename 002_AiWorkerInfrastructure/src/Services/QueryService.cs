@@ -148,7 +148,7 @@ public sealed partial class QueryService
         DateTime since, ImportanceLevel? minImportance = ImportanceLevel.Wysoka, CancellationToken ct = default)
     {
         var rows = await _db.MailMessages.AsNoTracking().Where(m => m.ReceivedAt >= since
-                        && m.Analysis != null && (m.Analysis.Categories & MailCategory.NeedsAction) != 0
+                        && (m.Analysis!.Categories & MailCategory.NeedsAction) != 0
                         && m.Direction == MessageDirection.Incoming
                         && m.Analysis != null && m.Analysis.NeedsAction
                         && (minImportance == null || m.Analysis.Importance == minImportance || m.UserImportance == minImportance))

@@ -93,9 +93,9 @@ public sealed class WorkItemService
         _bus.RaiseDataChanged();
     }
 
-    /// <summary>Zbiorcza zmiana statusu wielu pozycji naraz (Sprawdzone: zaznaczone / przywrócenie).</summary>
     public Task SetStatusManyAsync(IReadOnlyCollection<long> ids, bool done) => SetStatusManyAsync(ids, done, default);
 
+    /// <summary>Zbiorcza zmiana statusu wielu pozycji naraz (Sprawdzone: zaznaczone / przywrócenie).</summary>
     public async Task SetStatusManyAsync(IReadOnlyCollection<long> ids, bool done, CancellationToken ct)
     {
         // An empty selection returns before any query, save, audit or UI event.
@@ -149,10 +149,10 @@ public sealed class WorkItemService
         _bus.RaiseDataChanged();
     }
 
-    /// <summary>Korespondencja obsłużona: ustawia flagę + datę. Zaznaczenie obejmuje też wcześniejsze odebrane wiadomości
-    /// z tego samego wątku i zamyka zadania z nich powstałe.</summary>
     public Task SetMessageHandledAsync(long messageId, bool handled) => SetMessageHandledAsync(messageId, handled, default);
 
+    /// <summary>Korespondencja obsłużona: ustawia flagę + datę. Zaznaczenie obejmuje też wcześniejsze odebrane wiadomości
+    /// z tego samego wątku i zamyka zadania z nich powstałe.</summary>
     public async Task SetMessageHandledAsync(long messageId, bool handled, CancellationToken ct)
     {
         var m = await _db.Messages.FirstAsync(x => x.Id == messageId, ct);
@@ -188,10 +188,10 @@ public sealed class WorkItemService
         _bus.RaiseDataChanged();
     }
 
-    /// <summary>Zbiorcza zmiana statusu wielu pytań (Oczekuje / Otrzymano odpowiedź).</summary>
     public Task SetClarificationStatusManyAsync(IReadOnlyCollection<long> ids, ClarificationStatus status)
         => SetClarificationStatusManyAsync(ids, status, default);
 
+    /// <summary>Zbiorcza zmiana statusu wielu pytań (Oczekuje / Otrzymano odpowiedź).</summary>
     public async Task SetClarificationStatusManyAsync(IReadOnlyCollection<long> ids, ClarificationStatus status, CancellationToken ct)
     {
         if (ids.Count == 0) return;

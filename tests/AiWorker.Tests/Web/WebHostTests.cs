@@ -3,7 +3,7 @@ using AiWorker.Core.Domain;
 using AiWorker.Infrastructure.Data;
 using AiWorker.Infrastructure.Mail;
 using AiWorker.Infrastructure.Services;
-using AiWorker.Web;
+using AiWorker.Web.Workers;
 using AiWorker.Web.Auth;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -15,7 +15,7 @@ namespace AiWorker.Tests.Web;
 public sealed class WebHostFixture : IDisposable
 {
     public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "aiw-web-" + Guid.NewGuid().ToString("N"));
-    public WebApplicationFactory<AppVersionInfo> Factory { get; }
+    public WebApplicationFactory<SyncTrigger> Factory { get; }
     public HttpClient Client { get; }
 
     public WebHostFixture()
@@ -30,7 +30,7 @@ public sealed class WebHostFixture : IDisposable
         foreach (var (k, v) in settings) Environment.SetEnvironmentVariable(k, v);
         try
         {
-            Factory = new WebApplicationFactory<AppVersionInfo>();
+            Factory = new WebApplicationFactory<SyncTrigger>();
             Client = Factory.CreateClient();
         }
         finally
