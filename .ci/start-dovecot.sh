@@ -39,8 +39,9 @@ aiw_dovecot_start() {
       -keyout "$dir/key.pem" -out "$dir/cert.pem" >/dev/null 2>&1
     chmod 600 "$dir/key.pem"
   fi
-  # passwd-file: user:{scheme}password:uid:gid::home
-  echo "$AIWORKER_DOVECOT_USER:{PLAIN}$AIWORKER_DOVECOT_PASSWORD:::::" > "$dir/passwd"
+  # passwd-file: user:{scheme}password:uid:gid:gecos:home:shell:extra fields. nodelay: the tests log in
+  # with a wrong password on purpose, and the failure must not slow the later logins down.
+  echo "$AIWORKER_DOVECOT_USER:{PLAIN}$AIWORKER_DOVECOT_PASSWORD::::::nodelay=yes" > "$dir/passwd"
   chown -R mail:mail "$dir/mail"
 
   cat > "$dir/dovecot.conf" <<EOF
@@ -51,7 +52,11 @@ state_dir = $dir/state
 instance_name = aiworker-dovecot
 log_path = $dir/dovecot.log
 disable_plaintext_auth = no
-auth_mechanisms = plain login
+auth_mechanisms = plain
+# The tests log in with a wrong password on purpose: no failure delay and no growing auth penalty
+# for loopback clients (with nodelay in the passwd-file).
+auth_failure_delay = 0
+login_trusted_networks = 127.0.0.0/8
 ssl = yes
 ssl_cert = <$dir/cert.pem
 ssl_key = <$dir/key.pem

@@ -58,10 +58,12 @@ public sealed class RagIndexer(
 
         try
         {
+            var embed = chunks.Count > 0 && await llm.IsAvailableAsync(ct);
+            if (old.Count == 0 && !embed) return;
             var store = await stores.GetAsync(ct);
             // Wektory poprzedniej wersji wiadomości (re-analiza) – także wtedy, gdy nowych brak.
             if (old.Count > 0) await store.DeleteByMessageAsync(msg.Id, ct);
-            if (chunks.Count > 0 && await llm.IsAvailableAsync(ct)) await EmbedAsync(chunks, store, ct);
+            if (embed) await EmbedAsync(chunks, store, ct);
         }
         catch (HttpRequestException ex)
         {

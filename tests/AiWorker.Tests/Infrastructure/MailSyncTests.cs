@@ -183,7 +183,7 @@ public class MailSyncTests
             ["AiWorker:Database:Encrypt"] = "false",
             ["AiWorker:Qdrant:Enabled"] = "false",
         }).Build();
-        var sp = new ServiceCollection().AddLogging(b => Microsoft.Extensions.Logging.ConsoleLoggerExtensions.AddSimpleConsole(b, o => o.TimestampFormat = "HH:mm:ss.fff ")).AddAiWorkerInfrastructure(config).BuildServiceProvider();
+        var sp = new ServiceCollection().AddLogging().AddAiWorkerInfrastructure(config).BuildServiceProvider();
         await sp.GetRequiredService<DatabaseInitializer>().InitializeAsync(default);
         return sp;
     }
