@@ -32,14 +32,15 @@ public class MailSyncTests
         MailEncoding.EnsureRegistered();
         await ResetMailboxAsync();
         var inbound = Mime(Jan, Me, "Umowa - prośba o podpis", "iso-8859-2", "Dzień dobry, proszę o podpisanie umowy do piątku.", "umowa-1@firma.test");
-        ((Multipart)inbound.Body).Add(Attachment("faktura.pdf", "application/pdf", TestFiles.Pdf("Faktura 2024/17 do zaplaty")));
-        ((Multipart)inbound.Body).Add(Attachment("umowa.docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document", TestFiles.Docx("Umowa o dzieło nr 5")));
+        var parts = (Multipart)inbound.Body!;
+        parts.Add(Attachment("faktura.pdf", "application/pdf", TestFiles.Pdf("Faktura 2024/17 do zaplaty")));
+        parts.Add(Attachment("umowa.docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document", TestFiles.Docx("Umowa o dzieło nr 5")));
         var reply = Mime(Me, Jan, "Re: Umowa - prośba o podpis", "windows-1250", "Podpiszę w czwartek, pozdrawiam.", "umowa-2@urzad.test");
         reply.InReplyTo = "umowa-1@firma.test";
         await ImapAsync(async c =>
         {
             await c.Inbox.AppendAsync(inbound);
-            await c.GetFolder(SpecialFolder.Sent).AppendAsync(reply, MessageFlags.Seen);
+            await c.GetFolder(SpecialFolder.Sent)!.AppendAsync(reply, MessageFlags.Seen);
             return 0;
         });
 
@@ -92,7 +93,7 @@ public class MailSyncTests
         Assert.True(ok, message);
         var flags = await ImapAsync(async c =>
         {
-            var drafts = c.GetFolder(SpecialFolder.Drafts);
+            var drafts = c.GetFolder(SpecialFolder.Drafts)!;
             await drafts.OpenAsync(FolderAccess.ReadOnly);
             return (await drafts.FetchAsync(await drafts.SearchAsync(SearchQuery.SubjectContains("Re: Umowa")), MessageSummaryItems.Flags)).Single().Flags;
         });
@@ -218,7 +219,7 @@ public class MailSyncTests
     /// <summary>Empties the test mailbox's INBOX, Sent and Drafts.</summary>
     private static Task ResetMailboxAsync() => ImapAsync(async c =>
     {
-        foreach (var f in new[] { c.Inbox, c.GetFolder(SpecialFolder.Sent), c.GetFolder(SpecialFolder.Drafts) })
+        foreach (var f in new[] { c.Inbox, c.GetFolder(SpecialFolder.Sent)!, c.GetFolder(SpecialFolder.Drafts)! })
         {
             await f.OpenAsync(FolderAccess.ReadWrite);
             if (f.Count > 0) { await f.AddFlagsAsync(UniqueIdRange.All, MessageFlags.Deleted, true); await f.ExpungeAsync(); }

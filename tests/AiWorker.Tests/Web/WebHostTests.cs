@@ -115,6 +115,24 @@ public sealed class WebHostTests(WebHostFixture f) : IClassFixture<WebHostFixtur
         Assert.Contains("href=\"ustawienia\"", await f.Client.GetStringAsync("/"));
     }
 
+    [Fact]
+    public async Task Roles_come_from_administrators_setting_then_user_rows_and_new_accounts_are_users()
+    {
+        using var scope = f.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AiWorkerDbContext>();
+        var security = new AiWorker.Core.Options.SecurityOptions { Administrators = ["kowalski"] };
+        db.Users.Add(new AppUser { WindowsAccount = "URZAD\\kowalski", Role = UserRole.User, IsActive = true });
+        db.Users.Add(new AppUser { WindowsAccount = "URZAD\\audytor", Role = UserRole.Auditor, IsActive = false });
+        await db.SaveChangesAsync();
+
+        // Named by short name in Security:Administrators; the row's User role does not count.
+        Assert.Equal(UserRole.Administrator, await LocalUserAuthenticationHandler.RoleOfAsync(db, "URZAD\\kowalski", security, default));
+        Assert.Equal(UserRole.ReadOnly, await LocalUserAuthenticationHandler.RoleOfAsync(db, "URZAD\\audytor", security, default));
+        // An account seen for the first time gets a row; with other users present it is a User.
+        Assert.Equal(UserRole.User, await LocalUserAuthenticationHandler.RoleOfAsync(db, "URZAD\\nowak", security, default));
+        Assert.True(await db.Users.AnyAsync(u => u.WindowsAccount == "URZAD\\nowak" && u.Role == UserRole.User));
+    }
+
     private async Task SetRoleAsync(string account, UserRole role)
     {
         using var scope = f.Factory.Services.CreateScope();
@@ -123,5 +141,24 @@ public sealed class WebHostTests(WebHostFixture f) : IClassFixture<WebHostFixtur
                    ?? db.Users.Add(new AppUser { WindowsAccount = account, IsActive = true }).Entity;
         user.Role = role;
         await db.SaveChangesAsync();
+    }
+}
+
+public sealed class CalendarIcsTests
+{
+    [Fact]
+    public void All_day_entries_end_the_next_day_and_long_polish_lines_fold_at_75_octets()
+    {
+        var day = new DateTime(2026, 12, 14);
+        var title = "Przegląd klimatyzacji; dostęp na dach, " + new string('ż', 40);
+        var ics = AiWorker.Web.CalendarIcs.Build(
+            [new CalendarItemVm("ev7", day, null, true, title, EventKind.Meeting, false, true, true, null, null, null, null, "Outlook")],
+            new DateTime(2026, 12, 13, 8, 0, 0));
+
+        Assert.Contains("DTSTART;VALUE=DATE:20261214\r\nDTEND;VALUE=DATE:20261215\r\n", ics);
+        Assert.Contains("STATUS:CANCELLED", ics);
+        Assert.All(ics.Split("\r\n"), l => Assert.True(System.Text.Encoding.UTF8.GetByteCount(l) <= 75, l));
+        var unfolded = ics.Replace("\r\n ", "");
+        Assert.Contains("SUMMARY:Przegląd klimatyzacji\\; dostęp na dach\\, " + new string('ż', 40) + "\r\n", unfolded);
     }
 }

@@ -58,9 +58,15 @@ public partial class Settings : PageBase
 
     private static MailAccount NewImap() => new() { SourceType = MailSourceType.Imap, ImapPort = 993, UseSsl = true, CertificateMode = CertificateMode.Standard };
 
-    /// <summary>Silnik lokalny: pusty adres albo adres pętli zwrotnej – tylko wtedy można usuwać modele.</summary>
-    private bool IsLocal => string.IsNullOrWhiteSpace(_endpoint)
-        || (Uri.TryCreate(AiEngineService.Normalize(_endpoint), UriKind.Absolute, out var u) && (u.IsLoopback || u.Host == "localhost"));
+    /// <summary>Usuwać modele można tylko z silnika lokalnego (na nim działa DeleteLocalModelAsync).</summary>
+    private bool IsLocal
+    {
+        get
+        {
+            try { return string.IsNullOrWhiteSpace(_endpoint) || AiEngineService.Normalize(_endpoint) == AiEngineService.LocalEndpoint; }
+            catch (UriFormatException) { return false; }
+        }
+    }
 
     private string ProviderLabel => _provider switch
     {
