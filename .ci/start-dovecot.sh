@@ -4,7 +4,8 @@
 # Debian 12; may be sourced by .ci/run (it then exports the AIWORKER_DOVECOT_* variables) or run alone.
 #   plain IMAP + STARTTLS: 127.0.0.1:$AIWORKER_DOVECOT_PORT (10143)
 #   IMAPS:                 127.0.0.1:$AIWORKER_DOVECOT_SSL_PORT (10993)
-#   user / password:       $AIWORKER_DOVECOT_USER / $AIWORKER_DOVECOT_PASSWORD (passwd-file)
+#   user / password:       $AIWORKER_DOVECOT_USER / $AIWORKER_DOVECOT_PASSWORD (passwd-file);
+#                          $AIWORKER_DOVECOT_USER@<any tag> logs in with the same password to a mailbox of its own
 #   certificate:           self-signed, CN=localhost, SAN localhost + 127.0.0.1, made here
 #   mailboxes:             INBOX, Drafts, Sent, Archive, Trash (special-use, auto-created), maildir
 
@@ -23,7 +24,7 @@ aiw_dovecot_start() {
     return 0
   fi
 
-  if ! command -v dovecot >/dev/null 2>&1 || ! command -v openssl >/dev/null 2>&1; then
+  if [ ! -x /usr/sbin/dovecot ] || [ ! -x /usr/bin/openssl ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq dovecot-imapd openssl >/dev/null
     # Debian may start its own instance (all interfaces, 143/993) on install; only ours may run.
@@ -34,7 +35,7 @@ aiw_dovecot_start() {
 
   mkdir -p "$dir/mail" "$run"
   if [ ! -s "$dir/cert.pem" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/O=AiWorker test" \
+    /usr/bin/openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/O=AiWorker test" \
       -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
       -keyout "$dir/key.pem" -out "$dir/cert.pem" >/dev/null 2>&1
     chmod 600 "$dir/key.pem"
@@ -70,7 +71,9 @@ default_internal_user = dovecot
 default_login_user = dovenull
 passdb {
   driver = passwd-file
-  args = scheme=PLAIN $dir/passwd
+  # "user@anything" logs in with the user's password into its own, new mailbox (%u below), so
+  # every test gets an empty mailbox of its own.
+  args = scheme=PLAIN username_format=%n $dir/passwd
 }
 userdb {
   driver = static
@@ -113,7 +116,7 @@ service anvil {
 }
 EOF
   mkdir -p "$dir/state"
-  dovecot -c "$dir/dovecot.conf"
+  /usr/sbin/dovecot -c "$dir/dovecot.conf"
 
   local i
   for i in $(seq 1 50); do

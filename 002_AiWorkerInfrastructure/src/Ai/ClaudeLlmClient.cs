@@ -37,7 +37,7 @@ public sealed class ClaudeLlmClient : ILlmClient
     }
 
     /// <summary>Katalog danych maszynowych (ProgramData) z plikiem konfiguracji Claude.</summary>
-    public static string MachineDataRoot => Path.Combine(
+    public static string MachineDataRoot => Environment.GetEnvironmentVariable("AIWA_DATA_ROOT") ?? Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AIWorkplaceAssistant");
 
     /// <summary>Klucz Anthropic: najpierw zaszyfrowany klucz z ustawień (SecretProtector);

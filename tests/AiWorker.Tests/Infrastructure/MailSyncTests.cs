@@ -15,7 +15,10 @@ using MimeKit;
 
 namespace AiWorker.Tests.Infrastructure;
 
-/// <summary>Mail against the Dovecot that .ci/start-dovecot.sh runs on 127.0.0.1 (one mailbox, so one collection).</summary>
+/// <summary>
+/// Mail against the Dovecot that .ci/start-dovecot.sh runs on 127.0.0.1; each test logs in as "user@tag"
+/// into a new mailbox of its own. One collection: a sync run already going makes SyncAllAsync return 0.
+/// </summary>
 [Collection("dovecot")]
 public class MailSyncTests
 {
@@ -30,14 +33,14 @@ public class MailSyncTests
     public async Task Sync_stores_mail_with_attachment_text_and_thread_once()
     {
         MailEncoding.EnsureRegistered();
-        await ResetMailboxAsync();
+        var login = NewLogin();
         var inbound = Mime(Jan, Me, "Umowa - prośba o podpis", "iso-8859-2", "Dzień dobry, proszę o podpisanie umowy do piątku.", "umowa-1@firma.test");
         var parts = (Multipart)inbound.Body!;
         parts.Add(Attachment("faktura.pdf", "application/pdf", TestFiles.Pdf("Faktura 2024/17 do zaplaty")));
         parts.Add(Attachment("umowa.docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document", TestFiles.Docx("Umowa o dzieło nr 5")));
         var reply = Mime(Me, Jan, "Re: Umowa - prośba o podpis", "windows-1250", "Podpiszę w czwartek, pozdrawiam.", "umowa-2@urzad.test");
         reply.InReplyTo = "umowa-1@firma.test";
-        await ImapAsync(async c =>
+        await ImapAsync(login, async c =>
         {
             await c.Inbox.AppendAsync(inbound);
             await c.GetFolder(SpecialFolder.Sent)!.AppendAsync(reply, MessageFlags.Seen);
@@ -46,7 +49,7 @@ public class MailSyncTests
 
         await using var sp = await HostAsync();
         using var scope = sp.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<AdminService>().SaveAccountAsync(Account(CertificateMode.AcceptAny), Password);
+        await scope.ServiceProvider.GetRequiredService<AdminService>().SaveAccountAsync(Account(CertificateMode.AcceptAny, login), Password);
         Assert.Equal(2, await scope.ServiceProvider.GetRequiredService<MailSyncService>().SyncAllAsync(default));
 
         var db = scope.ServiceProvider.GetRequiredService<AiWorkerDbContext>();
@@ -75,9 +78,9 @@ public class MailSyncTests
     }
 
     [Fact]
-    public async Task Draft_is_appended_to_Drafts_and_not_sent()
+    public async Task Draft_is_appended_to_Drafts_with_the_draft_flag()
     {
-        await ResetMailboxAsync();
+        var login = NewLogin();
         await using var sp = await HostAsync();
         using var scope = sp.CreateScope();
         var admin = scope.ServiceProvider.GetRequiredService<AdminService>();
@@ -85,13 +88,13 @@ public class MailSyncTests
         var outlook = (await admin.AccountsAsync()).Single(a => a.SourceType == MailSourceType.Outlook);
         outlook.Enabled = false;
         await admin.SaveAccountAsync(outlook);
-        await admin.SaveAccountAsync(Account(CertificateMode.AcceptAny), Password);
+        await admin.SaveAccountAsync(Account(CertificateMode.AcceptAny, login), Password);
 
         var (ok, message) = await scope.ServiceProvider.GetRequiredService<DraftService>()
             .SaveDraftAsync(null, Jan, "Re: Umowa", "Dzień dobry, umowę podpiszę jutro.", null, null, default);
 
         Assert.True(ok, message);
-        var flags = await ImapAsync(async c =>
+        var flags = await ImapAsync(login, async c =>
         {
             var drafts = c.GetFolder(SpecialFolder.Drafts)!;
             await drafts.OpenAsync(FolderAccess.ReadOnly);
@@ -170,10 +173,12 @@ public class MailSyncTests
         Assert.True(await db.Accounts.AnyAsync());
     }
 
-    private static MailAccount Account(CertificateMode mode) => new()
+    private static string NewLogin() => User + "@" + Guid.NewGuid().ToString("N")[..12];
+
+    private static MailAccount Account(CertificateMode mode, string? login = null) => new()
     {
         Name = "Dovecot", Address = Me, SourceType = MailSourceType.Imap, ImapHost = Host, ImapPort = Port,
-        UseSsl = false, Username = User, CertificateMode = mode, Enabled = true,
+        UseSsl = false, Username = login ?? NewLogin(), CertificateMode = mode, Enabled = true,
     };
 
     private static async Task<ServiceProvider> HostAsync()
@@ -206,25 +211,13 @@ public class MailSyncTests
         FileName = name, Content = new MimeContent(new MemoryStream(data)), ContentTransferEncoding = ContentEncoding.Base64,
     };
 
-    private static async Task<T> ImapAsync<T>(Func<ImapClient, Task<T>> work)
+    private static async Task<T> ImapAsync<T>(string login, Func<ImapClient, Task<T>> work)
     {
         using var c = new ImapClient { ServerCertificateValidationCallback = (_, _, _, _) => true };
         await c.ConnectAsync(Host, Port, MailKit.Security.SecureSocketOptions.StartTls);
-        await c.AuthenticateAsync(User, Password);
+        await c.AuthenticateAsync(login, Password);
         var result = await work(c);
         await c.DisconnectAsync(true);
         return result;
     }
-
-    /// <summary>Empties the test mailbox's INBOX, Sent and Drafts.</summary>
-    private static Task ResetMailboxAsync() => ImapAsync(async c =>
-    {
-        foreach (var f in new[] { c.Inbox, c.GetFolder(SpecialFolder.Sent)!, c.GetFolder(SpecialFolder.Drafts)! })
-        {
-            await f.OpenAsync(FolderAccess.ReadWrite);
-            if (f.Count > 0) { await f.AddFlagsAsync(UniqueIdRange.All, MessageFlags.Deleted, true); await f.ExpungeAsync(); }
-            await f.CloseAsync();
-        }
-        return 0;
-    });
 }

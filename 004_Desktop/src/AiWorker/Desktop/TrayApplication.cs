@@ -47,8 +47,8 @@ sealed class TrayApplication : ApplicationContext
         WatchForUpdates();
     }
 
-    static string UpdatesDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                             "AIWorkplaceAssistant", "updates");
+    static string UpdatesDir => Path.Combine(Environment.GetEnvironmentVariable("AIWA_DATA_ROOT") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                                             "AIWorkplaceAssistant"), "updates");
     static string UpdateFlag => Path.Combine(UpdatesDir, "installing.flag");
 
     void WatchForUpdates()
