@@ -42,6 +42,8 @@ public static class DependencyInjection
             if (options.Database.Encrypt)
             {
                 connection += $";Password={DbKeyProvider.GetOrCreateKey(options.ResolvedDataDirectory)}";
+                // Encrypted pages and a shared cache in WAL mode read each other's pages with the wrong key ("file is not a database").
+                connection = connection.Replace("Cache=Shared;", "");
             }
             services.AddDbContext<AiWorkerDbContext>(
                 b => b.UseSqlite(connection),

@@ -42,12 +42,8 @@ public sealed partial class QueryService
         var imps = msgs.Where(m => m.Direction == MessageDirection.Inbound)
                        .GroupBy(m => m.ThreadId)
                        .Select(g => g.Max(x => x.Imp ?? ImportanceLevel.Unknown)).ToList();
-        // This holds external messages, not threads; ImportantOpen later makes them distinct by
-        // ThreadId.
+        // This holds external messages, not threads; only SecurityAlerts counts them.
         var activeThreads = msgs.Where(x => x.IsExternal).ToList();
-        // This feeds only the third value of Sources; the Unanswered field uses awaitingMe
-        // instead.
-        var unanswered = activeThreads.Count(x => !x.IsHandled && x.NeedsReply);
 
         // One query is loaded into memory so that HighTasks and OpenTasks both come from the same
         // set of rows.
@@ -79,7 +75,7 @@ public sealed partial class QueryService
             PeriodTo = now,
             Messages = msgs.Count,
             Threads = msgs.Select(x => x.ThreadId).Distinct().Count(),
-            ImportantOpen = activeThreads.Where(x => !x.IsHandled).Select(x => x.ThreadId).Distinct()
+            ImportantOpen = msgs.Where(x => x.Imp == ImportanceLevel.Important && !x.IsHandled).Select(x => x.ThreadId).Distinct()
                 .Count(),
             Unanswered = awaitingMe.Count,
             HighTasks = tasks.Count(t => t.Priority is PriorityLevel.High or PriorityLevel.Urgent),
@@ -102,9 +98,9 @@ public sealed partial class QueryService
                 imps.Count(i => i <= ImportanceLevel.Low)
             ),
             Sources = (
-                activeThreads.Count(m => m.Direction == MessageDirection.Inbound),
-                activeThreads.Count(m => m.Direction == MessageDirection.Outbound),
-                unanswered
+                msgs.Count(m => m.Direction == MessageDirection.Inbound && !m.IsExternal && (m.Cat & MailCategory.Automated) == 0),
+                msgs.Count(m => m.Direction == MessageDirection.Inbound && m.IsExternal && (m.Cat & MailCategory.Automated) == 0),
+                msgs.Count(m => m.Direction == MessageDirection.Inbound && (m.Cat & MailCategory.Automated) != 0)
             ),
             Urgent = await GetUrgentAsync(ct),
             PendingAnalysis = await db.Messages.CountAsync(m =>

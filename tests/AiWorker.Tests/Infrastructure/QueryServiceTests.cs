@@ -64,6 +64,7 @@ public sealed class QueryServiceTests : IAsyncLifetime
         var dash = await Use((QueryService q) => q.GetDashboardAsync(7));
         Assert.Equal((1, 1, 1, 1, 1, 1), (dash.Messages, dash.OpenTasks, dash.HighTasks, dash.AwaitingMe, dash.Clarifications, dash.WaitingFor));
         Assert.Equal((1, 0), dash.Daily.Where(d => d.Day == Now.Date).Select(d => (d.Inbound, d.Outbound)).Single());
+        Assert.Equal((1, (1, 0, 0)), (dash.ImportantOpen, dash.Sources)); // an important internal mail: internal / external / automated
         var tasks = await Use((QueryService q) => q.GetWorkItemsAsync(WorkItemKind.Task));
         Assert.Equal(("Podpisać umowę", m.Id), (tasks.Single().Title, tasks.Single().SourceMessageId));
         Assert.Equal("Jan Kowalski", (await Use((QueryService q) => q.GetWorkItemsAsync(WorkItemKind.Delegation, showClosed: false))).Single().Counterparty);
