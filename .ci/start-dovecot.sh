@@ -24,7 +24,7 @@ aiw_dovecot_start() {
     return 0
   fi
 
-  if [ ! -x /usr/sbin/dovecot ] || [ ! -x /usr/bin/openssl ]; then
+  if [ ! -x /usr/sbin/dovecot ] || [ ! -x /usr/lib/dovecot/imap ] || [ ! -x /usr/bin/openssl ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq dovecot-imapd openssl >/dev/null
     # Debian may start its own instance (all interfaces, 143/993) on install; only ours may run.

@@ -81,7 +81,7 @@ public sealed class RagSearchService
         if (filter?.CaseId is long cid) q = q.Where(c => c.CaseId == cid);
         // wszystkie terminy (AND) – precyzyjniejsze; jeżeli nic nie znajdzie, spadamy do pojedynczego terminu
         foreach (var term in terms)
-            q = q.Where(c => EF.Functions.Like(c.Text, $"%{term}%"));
+            q = q.Where(c => EF.Functions.Like(c.Text.ToLower(), $"%{term.ToLower()}%"));
 
         var chunks = await q.OrderByDescending(c => c.SourceDate).Take(limit).ToListAsync(ct);
         // The retry uses only the first term, so a one-term query gets no second attempt.
@@ -92,7 +92,7 @@ public sealed class RagSearchService
             // This is a fresh query, so the case filter has to be applied again here.
             if (filter?.CaseId is long fcid) fq = fq.Where(c => c.CaseId == fcid);
             chunks = await fq
-                .Where(c => EF.Functions.Like(c.Text, $"%{first}%"))
+                .Where(c => EF.Functions.Like(c.Text.ToLower(), $"%{first.ToLower()}%"))
                 .OrderByDescending(c => c.SourceDate).Take(limit).ToListAsync(ct);
         }
         var msgIds = chunks.Select(c => c.MessageId).Distinct().ToList();

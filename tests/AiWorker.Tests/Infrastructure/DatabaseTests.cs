@@ -24,6 +24,7 @@ public sealed class DatabaseTests : IDisposable
                 ["AiWorker:DataDirectory"] = dir,
                 ["AiWorker:Database:Provider"] = provider,
                 ["AiWorker:Database:PostgresConnectionString"] = pg,
+                ["AiWorker:Ollama:Endpoint"] = "http://127.0.0.1:9", // no engine: search goes by keywords
             }).Build()).BuildServiceProvider();
 
     private static async Task<T> InDb<T>(ServiceProvider sp, Func<AiWorkerDbContext, Task<T>> f)
@@ -73,6 +74,9 @@ public sealed class DatabaseTests : IDisposable
             await sp.GetRequiredService<DatabaseInitializer>().InitializeAsync(default);
             Assert.True(await InDb(sp, db => Task.FromResult(db.Database.IsNpgsql())));
             Assert.Equal(PriorityScorer.DefaultKeywords.Length, await InDb(sp, db => db.KeywordRules.CountAsync()));
+            await InDb(sp, db => { db.Chunks.Add(new DocumentChunk { Text = "Raport z audytu" }); return db.SaveChangesAsync(); });
+            using (var scope = sp.CreateScope()) // keywords match regardless of case on PostgreSQL too
+                Assert.Single(await scope.ServiceProvider.GetRequiredService<AiWorker.Infrastructure.Rag.RagSearchService>().SearchAsync("RAPORT", 5));
         }
         finally
         {
