@@ -51,9 +51,9 @@ public sealed class MailSyncService
         int total = 0;
         try
         {
-            // OutlookArchive accounts are never fetched here. Only enabled accounts of the other
-            // source types take part.
-            var accounts = await db.Accounts.Where(a => a.Enabled && a.SourceType != MailSourceType.OutlookArchive).ToListAsync(ct);
+            // OutlookArchive and the seeded demo accounts are never fetched here. Only enabled accounts
+            // of the other source types take part.
+            var accounts = await db.Accounts.Where(a => a.Enabled && a.SourceType != MailSourceType.OutlookArchive && a.SourceType != MailSourceType.Demo && a.SourceType != MailSourceType.Showcase).ToListAsync(ct);
 
             foreach (var account in accounts)
             {

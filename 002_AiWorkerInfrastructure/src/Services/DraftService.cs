@@ -119,7 +119,7 @@ public sealed class DraftService
         if (account is null) return (false, "Brak skonfigurowanego konta pocztowego.");
         // Demo accounts report success without writing anything, so ReminderCount is not
         // incremented and no audit entry is made.
-        if (account.SourceType == MailSourceType.Demo)
+        if (account.SourceType is MailSourceType.Demo or MailSourceType.Showcase)
             return (true, "Tryb demonstracyjny: szkic nie został zapisany w Outlooku (treść możesz skopiować).");
 
         // Writer is picked by the account's source type, never by registration order. Graph

@@ -71,6 +71,13 @@ public sealed class PagesATests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Demo_sync_fetches_nothing_and_reports_no_error()
+    {
+        Assert.Equal(0, await Use((MailSyncService s) => s.SyncAllAsync(default)));
+        Assert.Null(_sp.GetRequiredService<SyncStatus>().LastError);
+    }
+
+    [Fact]
     public async Task Mail_card_shows_its_thread_and_a_manual_priority_until_reset_to_the_ai()
     {
         var id = await Use((AiWorkerDbContext db) => db.Messages.Where(m => db.Messages.Count(x => x.ThreadId == m.ThreadId) > 1).Select(m => m.Id).FirstAsync());
