@@ -116,7 +116,8 @@ service anvil {
 }
 EOF
   mkdir -p "$dir/state"
-  /usr/sbin/dovecot -c "$dir/dovecot.conf"
+  # stdio to the log: an inherited stdout/stderr would hold a CI output pipe open after .ci/run ends.
+  /usr/sbin/dovecot -c "$dir/dovecot.conf" </dev/null >>"$dir/dovecot.log" 2>&1
 
   local i
   for i in $(seq 1 50); do
