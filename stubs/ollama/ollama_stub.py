@@ -381,6 +381,10 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(b"0\r\n\r\n")
         self.wfile.flush()
 
+    def parse_request(self):
+        self.t0 = time.time()   # from the request line on, not from the idle wait of a kept-alive connection
+        return super().parse_request()
+
     def handle_one_request(self):
         self.t0, self.status = time.time(), 0
         super().handle_one_request()
