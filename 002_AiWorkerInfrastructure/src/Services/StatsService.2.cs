@@ -133,7 +133,7 @@ public sealed class StatsService
 
         // Categories are tested as flags, so one message with several bits set is counted in each
         // of them.
-        var categories = Enum.GetValues<MailCategory>()
+        var categories = Labels.CategoryLabels.Select(x => x.Value)
             .Select(c => new StatValue(Labels.Label(c), inbound.Count(m => (m.Cat & c) != 0)))
             .Where(c => c.Count > 0).OrderByDescending(c => c.Count).ToList();
 

@@ -154,11 +154,14 @@ public sealed class QueryServiceTests : IAsyncLifetime
         sent.Recipients.Add(new MessageRecipient { Contact = Jan });
         var ext = Mail("Oferta", Now.AddDays(-41), Jan);
         ext.IsExternal = true;
+        ext.Analysis!.Categories = MailCategory.SecurityAlert | MailCategory.Newsletter;
         await Seed(sent, ext, Mail("Plan", Now.AddDays(-42), new Contact { Email = "ewa@urzad.test", DisplayName = "Ewa" }));
 
         var s = await Use((StatsService st) => st.GetAsync(0));
 
         Assert.Equal((2, 1, 50.0, 100.0, 1), (s.Received, s.Sent, s.ExternalPct, s.AfterHoursSentPct, s.ByHourOut[20]));
         Assert.Equal("jan@firma.test", s.TopRecipients.Single().Email);
+        // Each category once, under its own label, whatever other names the enum gives its value.
+        Assert.Equal(["Alert bezpieczeństwa", "Newsletter"], s.Categories.Select(c => c.Label).Order());
     }
 }
