@@ -42,6 +42,7 @@ builder.Services.AddAuthentication(LocalUserAuthenticationHandler.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, LocalUserAuthenticationHandler>(LocalUserAuthenticationHandler.SchemeName, null);
 builder.Services.AddAuthorization(o => o.FallbackPolicy = new AuthorizationPolicyBuilder().RequireAuthenticatedUser().Build());
 builder.Services.AddCascadingAuthenticationState();
+builder.Services.AddSingleton<IAuthorizationMiddlewareResultHandler, RoleDeniedPageHandler>();
 builder.Services.AddScoped<WebCurrentUser>();
 builder.Services.AddScoped<ICurrentUser>(sp => sp.GetRequiredService<WebCurrentUser>());
 

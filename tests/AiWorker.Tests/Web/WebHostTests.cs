@@ -110,6 +110,8 @@ public sealed class WebHostTests(WebHostFixture f) : IClassFixture<WebHostFixtur
         Assert.Contains("Przegląd poczty", html);
         Assert.Contains($"{account} · {UserRole.User.Label()}", html);
         Assert.DoesNotContain("href=\"ustawienia\"", html);
+        // Typed in directly, the page shows the router's card instead of its content.
+        Assert.Contains("Brak dostępu", await f.Client.GetStringAsync("/ustawienia"));
 
         await SetRoleAsync(account, UserRole.Administrator);
         Assert.Contains("href=\"ustawienia\"", await f.Client.GetStringAsync("/"));

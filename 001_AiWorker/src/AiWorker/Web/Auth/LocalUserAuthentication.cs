@@ -66,3 +66,18 @@ public sealed class LocalUserAuthenticationHandler(IOptionsMonitor<Authenticatio
         finally { UsersLock.Release(); }
     }
 }
+
+/// <summary>
+/// A page whose role does not fit is still rendered, so that AuthorizeRouteView in Routes.razor shows its
+/// „Brak dostępu” card on a direct load too, not a bare 403; anything else keeps the default handling.
+/// </summary>
+public sealed class RoleDeniedPageHandler : Microsoft.AspNetCore.Authorization.IAuthorizationMiddlewareResultHandler
+{
+    private readonly Microsoft.AspNetCore.Authorization.Policy.AuthorizationMiddlewareResultHandler _default = new();
+
+    public Task HandleAsync(RequestDelegate next, HttpContext context, Microsoft.AspNetCore.Authorization.AuthorizationPolicy policy,
+        Microsoft.AspNetCore.Authorization.Policy.PolicyAuthorizationResult result) =>
+        result.Forbidden && context.GetEndpoint()?.Metadata.GetMetadata<Microsoft.AspNetCore.Components.Endpoints.ComponentTypeMetadata>() != null
+            ? next(context)
+            : _default.HandleAsync(next, context, policy, result);
+}
