@@ -1,14 +1,11 @@
 using AiWorker.Core.Domain;
-using AiWorker.Infrastructure;
 using AiWorker.Infrastructure.Ai;
 using AiWorker.Infrastructure.Data;
 using AiWorker.Infrastructure.Mail;
 using AiWorker.Infrastructure.Rag;
 using AiWorker.Infrastructure.Security;
 using AiWorker.Infrastructure.Services;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AiWorker.Tests.Infrastructure;
@@ -17,20 +14,17 @@ namespace AiWorker.Tests.Infrastructure;
 /// The services behind the pages /maile, /mail/{id}, /czekam, /zadania, /zobowiazania, /doprecyzowania,
 /// /chat and /szukaj, over the demo mailbox analysed without an AI engine (as the demo runs by default).
 /// </summary>
-public sealed class PagesATests : IAsyncLifetime
+public sealed class PagesATests() : ServiceHost(new Dictionary<string, string?>
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("aiwa-pa-").FullName;
-    private ServiceProvider _sp = null!;
+    ["AiWorker:DemoMode"] = "true", ["AiWorker:Database:Encrypt"] = "false",
+    ["AiWorker:Ollama:Endpoint"] = "http://127.0.0.1:1", ["AiWorker:Qdrant:Enabled"] = "false",
+})
+{
+    protected override void Register(IServiceCollection services) => services.AddScoped<ICurrentUser, User>();
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        _sp = new ServiceCollection().AddLogging().AddAiWorkerInfrastructure(new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?>
-            {
-                ["AiWorker:DataDirectory"] = _dir, ["AiWorker:DemoMode"] = "true", ["AiWorker:Database:Encrypt"] = "false",
-                ["AiWorker:Ollama:Endpoint"] = "http://127.0.0.1:1", ["AiWorker:Qdrant:Enabled"] = "false",
-            }).Build()).AddScoped<ICurrentUser, User>().BuildServiceProvider();
-        await _sp.GetRequiredService<DatabaseInitializer>().InitializeAsync(default);
+        await base.InitializeAsync();
         // The seeded mail waits in the queue; analysed here as AnalysisWorker does.
         var queue = _sp.GetRequiredService<AnalysisQueue>();
         while (queue.Reader.TryRead(out var id))
@@ -39,22 +33,6 @@ public sealed class PagesATests : IAsyncLifetime
             queue.Completed(id);
         }
     }
-
-    public async Task DisposeAsync()
-    {
-        await _sp.DisposeAsync();
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, true);
-    }
-
-    /// <summary>One call on a service from a fresh scope, as PageBase.Use does.</summary>
-    private async Task<T> Use<TS, T>(Func<TS, Task<T>> f) where TS : notnull
-    {
-        using var scope = _sp.CreateScope();
-        return await f(scope.ServiceProvider.GetRequiredService<TS>());
-    }
-
-    private Task Use<TS>(Func<TS, Task> f) where TS : notnull => Use<TS, int>(async s => { await f(s); return 0; });
 
     [Fact]
     public async Task Mails_are_filtered_by_importance_and_a_handled_one_shows_only_with_the_toggle()

@@ -1,29 +1,21 @@
 using AiWorker.Core.Domain;
-using AiWorker.Infrastructure;
 using AiWorker.Infrastructure.Ai;
 using AiWorker.Infrastructure.Data;
 using AiWorker.Infrastructure.Services;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AiWorker.Tests.Infrastructure;
 
 /// <summary>The jobs of the pages /sprawy, /sprawy/{id}, /nis2, /raport, /ustawienia and /audyt, through the services they call.</summary>
-public sealed class PagesBTests : IAsyncLifetime
+// A closed loopback port as the AI engine: "with AI" must fall back to the plain data.
+public sealed class PagesBTests() : ServiceHost(new Dictionary<string, string?> { ["AiWorker:Ollama:Endpoint"] = "http://127.0.0.1:9" })
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("aiwa-pb-").FullName;
-    private ServiceProvider _sp = null!;
     private static readonly DateTime Now = DateTime.Now;
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        // A closed loopback port as the AI engine: "with AI" must fall back to the plain data.
-        _sp = new ServiceCollection().AddLogging().AddAiWorkerInfrastructure(new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["AiWorker:DataDirectory"] = _dir, ["AiWorker:Ollama:Endpoint"] = "http://127.0.0.1:9" }).Build())
-            .BuildServiceProvider();
-        await _sp.GetRequiredService<DatabaseInitializer>().InitializeAsync(default);
+        await base.InitializeAsync();
         await Use(async (AiWorkerDbContext db) =>
         {
             db.Add(new MailMessage
@@ -35,19 +27,6 @@ public sealed class PagesBTests : IAsyncLifetime
             db.Add(new WorkItem { Title = "Zamówić klimatyzator", Status = WorkItemStatus.Done, CreatedAt = Now.AddDays(-1), CompletedAt = Now.AddHours(-1) });
             return await db.SaveChangesAsync();
         });
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _sp.DisposeAsync();
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, true);
-    }
-
-    private async Task<T> Use<TS, T>(Func<TS, Task<T>> f) where TS : notnull
-    {
-        using var scope = _sp.CreateScope();
-        return await f(scope.ServiceProvider.GetRequiredService<TS>());
     }
 
     [Fact]

@@ -1,42 +1,16 @@
 using AiWorker.Core.Domain;
-using AiWorker.Infrastructure;
 using AiWorker.Infrastructure.Data;
 using AiWorker.Infrastructure.Services;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AiWorker.Tests.Infrastructure;
 
 /// <summary>Read models and the services behind the panels, over rows seeded into the encrypted SQLite database of a temp dir.</summary>
-public sealed class QueryServiceTests : IAsyncLifetime
+public sealed class QueryServiceTests : ServiceHost
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("aiwa-q-").FullName;
-    private ServiceProvider _sp = null!;
     private static readonly DateTime Now = DateTime.Now;
     private readonly Contact Jan = new() { Email = "jan@firma.test", DisplayName = "Jan Kowalski", Domain = "firma.test", IsVip = true };
-
-    public async Task InitializeAsync()
-    {
-        _sp = new ServiceCollection().AddLogging().AddAiWorkerInfrastructure(new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["AiWorker:DataDirectory"] = _dir }).Build()).BuildServiceProvider();
-        await _sp.GetRequiredService<DatabaseInitializer>().InitializeAsync(default);
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _sp.DisposeAsync();
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, true);
-    }
-
-    /// <summary>Runs one call on a service from a fresh scope, as a page or worker does.</summary>
-    private async Task<T> Use<TS, T>(Func<TS, Task<T>> f) where TS : notnull
-    {
-        using var scope = _sp.CreateScope();
-        return await f(scope.ServiceProvider.GetRequiredService<TS>());
-    }
 
     private Task<T> Db<T>(Func<AiWorkerDbContext, Task<T>> f) => Use(f);
 
