@@ -63,17 +63,9 @@ public sealed class OllamaClient : ILlmClient
     public async IAsyncEnumerable<string> StreamAsync(IReadOnlyList<LlmMessage> messages,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        using var req = Post("api/chat", ChatBody(messages, stream: true));
-        using var resp = await SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
-        await EnsureOkAsync(resp, ct);
-        await using var stream = await resp.Content.ReadAsStreamAsync(ct);
-        using var reader = new StreamReader(stream, Encoding.UTF8);
-        // Jedna linia = jeden obiekt JSON; ostatni ma "done": true.
-        while (await reader.ReadLineAsync(ct) is { } line)
+        // Ostatni obiekt ma "done": true.
+        await foreach (var obj in NdjsonAsync("api/chat", ChatBody(messages, stream: true), ct))
         {
-            if (line.Length == 0) continue;
-            var obj = JsonNode.Parse(line);
-            if (obj?["error"]?.GetValue<string>() is { } err) throw new HttpRequestException("Silnik AI: " + err);
             var piece = obj?["message"]?["content"]?.GetValue<string>();
             if (!string.IsNullOrEmpty(piece)) yield return piece;
             if (obj?["done"]?.GetValue<bool>() == true) yield break;
@@ -122,7 +114,20 @@ public sealed class OllamaClient : ILlmClient
     /// <summary>Pobiera model; postęp z kolejnych linii NDJSON (status, completed, total).</summary>
     public async Task PullAsync(string model, IProgress<PullProgress> progress, CancellationToken ct)
     {
-        using var req = Post("api/pull", new JsonObject { ["model"] = model, ["stream"] = true });
+        await foreach (var obj in NdjsonAsync("api/pull", new JsonObject { ["model"] = model, ["stream"] = true }, ct))
+        {
+            progress.Report(new PullProgress(obj?["status"]?.GetValue<string>() ?? "",
+                obj?["completed"]?.GetValue<long>() ?? 0,
+                obj?["total"]?.GetValue<long>() ?? 0));
+        }
+    }
+
+    // ------------------------------------------------------------------ pomocnicze
+
+    /// <summary>Strumień NDJSON: jedna linia = jeden obiekt JSON; pole "error" w strumieniu to błąd silnika.</summary>
+    private async IAsyncEnumerable<JsonNode?> NdjsonAsync(string path, JsonNode body, [EnumeratorCancellation] CancellationToken ct)
+    {
+        using var req = Post(path, body);
         // ResponseHeadersRead: Timeout klienta obejmuje tylko nagłówki, nie wielogigabajtowe pobieranie.
         using var resp = await SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
         await EnsureOkAsync(resp, ct);
@@ -133,13 +138,9 @@ public sealed class OllamaClient : ILlmClient
             if (line.Length == 0) continue;
             var obj = JsonNode.Parse(line);
             if (obj?["error"]?.GetValue<string>() is { } err) throw new HttpRequestException("Silnik AI: " + err);
-            progress.Report(new PullProgress(obj?["status"]?.GetValue<string>() ?? "",
-                obj?["completed"]?.GetValue<long>() ?? 0,
-                obj?["total"]?.GetValue<long>() ?? 0));
+            yield return obj;
         }
     }
-
-    // ------------------------------------------------------------------ pomocnicze
 
     private JsonObject ChatBody(IReadOnlyList<LlmMessage> messages, bool stream) => new()
     {
