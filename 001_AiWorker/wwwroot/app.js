@@ -26,14 +26,16 @@ window.aiw = {
     /**
      * Wraca od razu; czeka bez połączenia z serwerem, aż silnik po restarcie znów odpowie
      * na /api/health, i wtedy otwiera url. Gdy przerwy nie widać (szybki restart), po 20 s
-     * wystarczy sama odpowiedź.
+     * wystarczy sama odpowiedź. Cel czeka w sessionStorage: gdy Blazor po zerwaniu połączenia
+     * przeładuje stronę, czekanie trwa dalej (resumed – przeładowanie już było po restarcie).
      */
-    waitForRestart: function (url) {
-        var started = Date.now(), wasDown = false;
+    waitForRestart: function (url, resumed) {
+        var started = Date.now(), wasDown = !!resumed;
+        sessionStorage.setItem("aiw.restart", url || "/");
         function tick() {
             fetch("api/health", { cache: "no-store" })
                 .then(function (r) {
-                    if (r.ok && (wasDown || Date.now() - started > 20000)) { location.href = url || "/"; return; }
+                    if (r.ok && (wasDown || Date.now() - started > 20000)) { sessionStorage.removeItem("aiw.restart"); location.href = url || "/"; return; }
                     if (!r.ok) wasDown = true;
                     setTimeout(tick, 1000);
                 })
@@ -42,3 +44,5 @@ window.aiw = {
         setTimeout(tick, 1500);
     }
 };
+
+if (sessionStorage.getItem("aiw.restart")) window.aiw.waitForRestart(sessionStorage.getItem("aiw.restart"), true);

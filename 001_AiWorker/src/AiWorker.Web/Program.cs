@@ -1,5 +1,7 @@
+using AiWorker.Core.Ai;
 using AiWorker.Core.Options;
 using AiWorker.Infrastructure;
+using AiWorker.Infrastructure.Ai;
 using AiWorker.Infrastructure.Data;
 using AiWorker.Infrastructure.Security;
 using AiWorker.Infrastructure.Services;
@@ -11,6 +13,7 @@ using AiWorker.Web.Workers;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Configuration.Json;
+using Microsoft.Extensions.Configuration.Memory;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 
@@ -25,6 +28,13 @@ IConfigurationBuilder configuration = builder.Configuration;
 var afterJson = 0;
 for (var i = 0; i < configuration.Sources.Count; i++)
     if (configuration.Sources[i] is JsonConfigurationSource) afterJson = i + 1;
+// Claude wybrany przy instalacji (AIWA.Service claude-config): włączony claude.json w katalogu danych
+// maszyny jest domyślny dla AiWorker:Claude, a usersettings.json (Ustawienia) go nadpisuje.
+if (ClaudeConfigFile.Load(ClaudeLlmClient.MachineDataRoot) is { Enabled: true } machineClaude)
+    configuration.Sources.Insert(afterJson++, new MemoryConfigurationSource { InitialData = new Dictionary<string, string?>
+    {
+        [AiWorkerOptions.Section + ":Claude:Enabled"] = "true", [AiWorkerOptions.Section + ":Claude:Model"] = machineClaude.Model,
+    } });
 var userSettings = new JsonConfigurationSource { Path = UserSettingsStore.PathFor(dataDir), Optional = true };
 userSettings.ResolveFileProvider();
 configuration.Sources.Insert(afterJson, userSettings);

@@ -221,7 +221,8 @@ public sealed class AiEngineService(
         return await new ClaudeChat(key, model, null).TestAsync(ct);
     }
 
-    private void WritePreload(string? chatModel, string? removed)
+    /// <summary>Lista modeli do wstępnego pobrania przez usługę silnika (requests\models.json).</summary>
+    public void WritePreload(string? chatModel, string? removed)
     {
         try
         {

@@ -36,7 +36,8 @@ public sealed partial class CaseService
             .ToListAsync(ct);
         var byThread = messages.ToLookup(m => m.ThreadId);
         var assigned = 0;
-        foreach (var t in await db.Threads.ToListAsync(ct))
+        var threads = await db.Threads.ToListAsync(ct);
+        foreach (var t in threads)
         {
             if (t.CaseId is { } cid && archived.Contains(cid)) { assigned++; continue; }
             Case? match = null;
@@ -53,6 +54,12 @@ public sealed partial class CaseService
             // As in CaseLinker, activity time only moves forward.
             if (last > match.LastActivityAt) match.LastActivityAt = last;
         }
+        // Zadania i wydarzenia idą za swoim wątkiem, jak przy analizie (sprawa wątku).
+        var caseOf = threads.ToDictionary(t => t.Id, t => t.CaseId);
+        foreach (var w in await db.WorkItems.Where(w => w.ThreadId != null).ToListAsync(ct))
+            w.CaseId = caseOf[w.ThreadId!.Value];
+        foreach (var e in await db.Events.Where(e => e.SourceMessage != null).Include(e => e.SourceMessage).ToListAsync(ct))
+            e.CaseId = caseOf[e.SourceMessage!.ThreadId];
         await db.SaveChangesAsync(ct);
         bus.RaiseDataChanged();
         return (assigned, removed);

@@ -175,6 +175,10 @@ public sealed class WorkItemService
         _bus.RaiseDataChanged();
     }
 
+    /// <summary>Mail otwarty na swojej karcie: pierwsze otwarcie zapisuje OpenedAt, więc mail przestaje być nowy.</summary>
+    public Task SetMessageOpenedAsync(long messageId, CancellationToken ct)
+        => _db.Messages.Where(m => m.Id == messageId && m.OpenedAt == null).ExecuteUpdateAsync(s => s.SetProperty(m => m.OpenedAt, _clock.Now), ct);
+
     /// <summary>Ręczny status pytania (Oczekuje / Otrzymano odpowiedź).</summary>
     public async Task SetClarificationStatusAsync(long id, ClarificationStatus status, CancellationToken ct)
     {

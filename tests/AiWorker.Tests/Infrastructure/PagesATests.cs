@@ -75,6 +75,20 @@ public sealed class PagesATests() : ServiceHost(new Dictionary<string, string?>
     }
 
     [Fact]
+    public async Task A_mail_opened_on_its_card_is_no_longer_new()
+    {
+        var fresh = (await Use((QueryService q) => q.GetRecentInboundAsync(30, default))).First(m => m.IsNew);
+
+        await Use((WorkItemService s) => s.SetMessageOpenedAsync(fresh.Id, default));
+        var opened = (await Use((QueryService q) => q.GetMailAsync(fresh.Id)))!.Message.OpenedAt;
+        await Use((WorkItemService s) => s.SetMessageOpenedAsync(fresh.Id, default));
+
+        Assert.NotNull(opened);
+        Assert.Equal(opened, (await Use((QueryService q) => q.GetMailAsync(fresh.Id)))!.Message.OpenedAt);
+        Assert.False((await Use((QueryService q) => q.GetRecentInboundAsync(30, default))).Single(m => m.Id == fresh.Id).IsNew);
+    }
+
+    [Fact]
     public async Task Waiting_for_hides_an_answered_request_unless_asked()
     {
         var waiting = await Use((QueryService q) => q.GetWaitingForAsync(false));
@@ -97,6 +111,22 @@ public sealed class PagesATests() : ServiceHost(new Dictionary<string, string?>
 
         await Use((WorkItemService s) => s.SetStatusManyAsync([promise.Id], false));
         Assert.Equal(WorkItemStatus.Open, (await Use((QueryService q) => q.GetWorkItemsAsync(WorkItemKind.Promise, showClosed: false))).Single(w => w.Id == promise.Id).Status);
+    }
+
+    [Fact]
+    public async Task A_reopened_delegation_waits_again_unless_answered_and_a_new_one_starts_waiting()
+    {
+        var added = await Use((WorkItemService s) => s.CreateAsync(WorkItemKind.Delegation, "Oferta od Jana", null, false, PriorityLevel.Medium, "Jan", null, default));
+        Assert.Equal(WorkItemStatus.AwaitingReply, added.Status);
+
+        await Use((WorkItemService s) => s.SetStatusManyAsync([added.Id], true));
+        await Use((WorkItemService s) => s.SetStatusManyAsync([added.Id], false));
+        Assert.Equal(WorkItemStatus.AwaitingReply, (await Use((QueryService q) => q.GetWorkItemsAsync(WorkItemKind.Delegation, showClosed: false))).Single(w => w.Id == added.Id).Status);
+
+        await Use((AiWorkerDbContext db) => db.WorkItems.Where(w => w.Id == added.Id).ExecuteUpdateAsync(u => u.SetProperty(w => w.AnsweredAt, DateTime.Now)));
+        await Use((WorkItemService s) => s.SetStatusManyAsync([added.Id], true));
+        await Use((WorkItemService s) => s.SetStatusManyAsync([added.Id], false));
+        Assert.Equal(WorkItemStatus.Answered, (await Use((AiWorkerDbContext db) => db.WorkItems.SingleAsync(w => w.Id == added.Id))).Status);
     }
 
     [Fact]

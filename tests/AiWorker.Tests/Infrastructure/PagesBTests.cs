@@ -47,6 +47,22 @@ public sealed class PagesBTests() : ServiceHost(new Dictionary<string, string?> 
     }
 
     [Fact]
+    public async Task A_new_case_takes_its_threads_tasks_and_events_along()
+    {
+        await Use(async (AiWorkerDbContext db) =>
+        {
+            var m = await db.Messages.SingleAsync();
+            db.Add(new WorkItem { Title = "Zlecić przegląd", ThreadId = m.ThreadId, CreatedAt = Now });
+            db.Add(new CalendarEvent { Title = "Odbiór prac", StartAt = Now.AddDays(1), SourceMessageId = m.Id });
+            return await db.SaveChangesAsync();
+        });
+        await Use((CaseService s) => s.CreateAsync("Remont", "serwerowni", null, default));
+
+        var row = (await Use((QueryService q) => q.GetCasesAsync(false))).Single();
+        Assert.Equal((1, 1, 1, 1), (row.Threads, row.Meetings, row.OpenTasks, row.Tasks));
+    }
+
+    [Fact]
     public async Task Incident_goes_through_the_nis2_steps_and_closed_ones_sort_last()
     {
         await Use(async (IncidentService s) => { await s.CreateAsync("Stary", "", Now.AddDays(-9), false, default); await s.CreateAsync("Atak DDoS", "BIP", Now.AddHours(-3), true, default); return 0; });

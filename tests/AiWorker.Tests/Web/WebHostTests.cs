@@ -1,13 +1,17 @@
 using System.Net;
+using AiWorker.Core.Ai;
 using AiWorker.Core.Domain;
+using AiWorker.Core.Options;
 using AiWorker.Infrastructure.Data;
 using AiWorker.Infrastructure.Mail;
 using AiWorker.Infrastructure.Services;
+using AiWorker.Infrastructure.Setup;
 using AiWorker.Web.Workers;
 using AiWorker.Web.Auth;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace AiWorker.Tests.Web;
 
@@ -143,6 +147,24 @@ public sealed class WebHostTests(WebHostFixture f) : IClassFixture<WebHostFixtur
                    ?? db.Users.Add(new AppUser { WindowsAccount = account, IsActive = true }).Entity;
         user.Role = role;
         await db.SaveChangesAsync();
+    }
+}
+
+[Collection("AIWA_DATA_ROOT")]
+public sealed class MachineClaudeTests : DataRootTest
+{
+    [Fact]
+    public void Claude_chosen_at_installation_is_the_default_until_settings_choose_another()
+    {
+        ClaudeConfigFile.Save(Root, true, "claude-haiku-5-5", "sk-ant-z-uslugi");   // as "claude-config" does
+        var web = Path.Combine(Root, "web");
+        Env("AiWorker__DataDirectory", web);
+        Env("AiWorker__Database__Encrypt", "false");
+        ClaudeOptions Claude() { using var f = new WebApplicationFactory<SyncTrigger>(); return f.Services.GetRequiredService<IOptions<AiWorkerOptions>>().Value.Claude; }
+
+        Assert.Equal((true, "claude-haiku-5-5"), (Claude().Enabled, Claude().Model));
+        File.WriteAllText(UserSettingsStore.PathFor(web), """{"AiWorker":{"Claude":{"Enabled":false}}}""");   // "Zapisz i używaj silnika lokalnego"
+        Assert.False(Claude().Enabled);
     }
 }
 

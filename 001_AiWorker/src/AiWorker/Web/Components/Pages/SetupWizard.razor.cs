@@ -254,6 +254,8 @@ public partial class SetupWizard : ComponentBase, IDisposable
         // Settings are merged as a partial patch, and Setup.Completed is written here, so a
         // restart after this point opens straight on the finish view.
         await sp.GetRequiredService<UserSettingsStore>().MergeAsync(patch);
+        // „Pomiń AI” z silnikiem lokalnym: model pobierze później usługa silnika (lista wstępnego ładowania).
+        if (skipAi && sp.GetRequiredService<AiEngineService>() is { Provider: AiProvider.Local } engine) engine.WritePreload(_model, null);
 
         var admin = sp.GetRequiredService<AdminService>();
         var accounts = await admin.AccountsAsync();
