@@ -26,8 +26,9 @@ window.aiw = {
     /**
      * Wraca od razu; czeka bez połączenia z serwerem, aż silnik po restarcie znów odpowie
      * na /api/health, i wtedy otwiera url. Gdy przerwy nie widać (szybki restart), po 20 s
-     * wystarczy sama odpowiedź. Cel czeka w sessionStorage: gdy Blazor po zerwaniu połączenia
-     * przeładuje stronę, czekanie trwa dalej (resumed – przeładowanie już było po restarcie).
+     * wystarczy sama odpowiedź. Cel czeka w sessionStorage, aż strona docelowa się wczyta: gdy
+     * Blazor po zerwaniu połączenia przeładuje inną stronę, czekanie trwa dalej (resumed –
+     * przeładowanie było już po restarcie).
      */
     waitForRestart: function (url, resumed) {
         var started = Date.now(), wasDown = !!resumed;
@@ -35,7 +36,7 @@ window.aiw = {
         function tick() {
             fetch("api/health", { cache: "no-store" })
                 .then(function (r) {
-                    if (r.ok && (wasDown || Date.now() - started > 20000)) { sessionStorage.removeItem("aiw.restart"); location.href = url || "/"; return; }
+                    if (r.ok && (wasDown || Date.now() - started > 20000)) { location.href = url || "/"; return; }
                     if (!r.ok) wasDown = true;
                     setTimeout(tick, 1000);
                 })
@@ -45,4 +46,6 @@ window.aiw = {
     }
 };
 
-if (sessionStorage.getItem("aiw.restart")) window.aiw.waitForRestart(sessionStorage.getItem("aiw.restart"), true);
+var restartTarget = sessionStorage.getItem("aiw.restart");
+if (restartTarget === location.pathname) sessionStorage.removeItem("aiw.restart");
+else if (restartTarget) window.aiw.waitForRestart(restartTarget, true);
