@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
@@ -65,12 +66,17 @@ public sealed class ServiceTests : DataRootTest
     }
 
     [Fact]
-    public async Task UpdaterWorker_installs_a_newer_archive_with_the_flag_only_during_the_install()
+    public async Task UpdaterWorker_installs_a_newer_archive_once_after_the_flag_lead_moving_a_running_program_aside()
     {
-        var marker = $"aiwa-update-{Guid.NewGuid():N}.txt";
+        var dir = Path.Combine(Paths.InstallRoot, $"aiwa-update-{Guid.NewGuid():N}");
         var zip = new MemoryStream();
         using (var a = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            using (var w = new StreamWriter(a.CreateEntry(marker).Open())) w.Write("99.1");
+            foreach (var name in new[] { "marker.txt", "busy" })
+                using (var w = new StreamWriter(a.CreateEntry(Path.GetFileName(dir) + "/" + name).Open())) w.Write("99.1");
+        // Działający program w katalogu instalacji: Linux nie pozwala go nadpisać („Text file busy”).
+        Directory.CreateDirectory(dir);
+        File.Copy("/bin/sleep", Path.Combine(dir, "busy"));
+        using var running = Process.Start(Path.Combine(dir, "busy"), "60")!;
         var port = FreePort();
         using var feed = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
         feed.Start();
@@ -87,21 +93,35 @@ public sealed class ServiceTests : DataRootTest
         });
         File.WriteAllText(Paths.UpdateConfig, $$"""{"Feed":"http://127.0.0.1:{{port}}/updates/feed.json","Channel":"stable"}""");
         Directory.CreateDirectory(Paths.UpdateCache);
-        var flag = new List<string>();
-        using var watcher = new FileSystemWatcher(Paths.UpdateCache, "installing.flag") { EnableRaisingEvents = true };
-        watcher.Created += (_, _) => { lock (flag) flag.Add("created"); };
-        watcher.Deleted += (_, _) => { lock (flag) flag.Add("deleted"); };
+        var events = new List<(string, DateTime)>();
+        using var flag = new FileSystemWatcher(Paths.UpdateCache, "installing.flag") { EnableRaisingEvents = true };
+        using var unpacked = new FileSystemWatcher(dir, "marker.txt") { EnableRaisingEvents = true };
+        flag.Created += (_, _) => { lock (events) events.Add(("flag", DateTime.Now)); };
+        unpacked.Created += (_, _) => { lock (events) events.Add(("unpacked", DateTime.Now)); };
+        flag.Deleted += (_, _) => { lock (events) events.Add(("deleted", DateTime.Now)); };
+        UpdaterWorker.FlagLead = TimeSpan.FromSeconds(1);
+        try
+        {
+            await new UpdaterWorker(NullLogger<UpdaterWorker>.Instance).CheckAsync(default);
+            await Until(() => Task.FromResult(events.Count == 3));
+            string Result() => JsonNode.Parse(File.ReadAllText(Paths.UpdateConfig))!["LastAppCheckResult"]!.GetValue<string>();
+            Assert.Equal("Zainstalowano wersję 99.1.", Result());
 
-        await new UpdaterWorker(NullLogger<UpdaterWorker>.Instance).CheckAsync(default);
-        await Until(() => Task.FromResult(flag.Count == 2));
-
-        var installed = Path.Combine(Paths.InstallRoot, marker);
-        Assert.Equal("99.1", File.ReadAllText(installed));
-        File.Delete(installed);
-        Assert.Equal(["created", "deleted"], flag);
-        Assert.False(File.Exists(Paths.UpdateFlag));
-        Assert.True(File.Exists(Path.Combine(Paths.UpdateCache, "AIWA-99.1.zip")));
-        Assert.Equal("Zainstalowano wersję 99.1.", JsonNode.Parse(File.ReadAllText(Paths.UpdateConfig))!["LastAppCheckResult"]!.GetValue<string>());
+            Assert.Equal(["flag", "unpacked", "deleted"], events.Select(e => e.Item1));
+            Assert.True(events[1].Item2 - events[0].Item2 >= TimeSpan.FromSeconds(0.9));
+            Assert.Equal("99.1", File.ReadAllText(Path.Combine(dir, "marker.txt")));
+            Assert.Equal("99.1", File.ReadAllText(Path.Combine(dir, "busy")));
+            Assert.True(File.Exists(Path.Combine(dir, "busy.old")));
+            Assert.False(running.HasExited);
+            // Zainstalowana wersja jest odtąd bieżąca: drugie sprawdzenie niczego nie instaluje.
+            await new UpdaterWorker(NullLogger<UpdaterWorker>.Instance).CheckAsync(default);
+            Assert.Equal("Masz najnowszą wersję (99.1).", Result());
+        }
+        finally
+        {
+            running.Kill();
+            Directory.Delete(dir, true);
+        }
     }
 
     [Fact]

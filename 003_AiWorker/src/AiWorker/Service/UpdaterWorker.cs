@@ -10,13 +10,16 @@ namespace AiWorker.Service;
 /// (<c>requests\check-update.request</c>) sprawdza kanał z <c>update.json</c> (UpdateOptions: Feed, Channel).
 /// Kanał to JSON {"stable":{"version":"1.2.0","url":"AIWA-1.2.0.zip"}, ...}; url może być względny wobec Feed.
 /// Nowsza wersja trafia do katalogu updates i jest rozpakowywana do katalogu instalacji (jak tryb extract),
-/// a na czas instalacji leży tam installing.flag (pilnuje go aplikacja na pulpicie).
+/// a na czas instalacji leży tam installing.flag (pilnuje go aplikacja na pulpicie); plik w użyciu jest przenoszony
+/// na nazwa.old, a nowy działa od następnego startu. Zainstalowana wersja (InstalledVersion w update.json) jest odtąd bieżącą.
 /// Wynik ląduje w update.json (LastAppCheck, LastAppCheckResult) – tam czyta go strona „O programie”;
 /// błąd zaczyna się od „Nie udało”.
 /// </summary>
 internal sealed class UpdaterWorker(ILogger<UpdaterWorker> log) : BackgroundService
 {
     private static readonly TimeSpan Every = TimeSpan.FromHours(6);
+    /// <summary>Flaga leży tyle przed rozpakowaniem: aplikacja na pulpicie patrzy co 10 s i musi się zamknąć.</summary>
+    internal static TimeSpan FlagLead = TimeSpan.FromSeconds(20);
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
@@ -50,11 +53,13 @@ internal sealed class UpdaterWorker(ILogger<UpdaterWorker> log) : BackgroundServ
                 ?? throw new InvalidOperationException($"kanał „{o.Channel}” nie ma wydań.");
             var latest = Version.Parse(entry["version"]?.GetValue<string>() ?? "");
             var current = typeof(UpdaterWorker).Assembly.GetName().Version!;
+            if (Version.TryParse(state!["InstalledVersion"]?.GetValue<string>(), out var installed) && installed > current) current = installed;
             if (latest <= current)
-                result = $"Masz najnowszą wersję ({current.ToString(3)}).";
+                result = $"Masz najnowszą wersję ({current.ToString(current.Build < 0 ? 2 : 3)}).";
             else
             {
                 await InstallAsync(http, new Uri(new Uri(o.Feed), entry["url"]?.GetValue<string>() ?? ""), latest, ct);
+                state["InstalledVersion"] = latest.ToString();
                 result = $"Zainstalowano wersję {latest}.";
             }
         }
@@ -82,8 +87,22 @@ internal sealed class UpdaterWorker(ILogger<UpdaterWorker> log) : BackgroundServ
         File.WriteAllText(Paths.UpdateFlag, version.ToString());
         try
         {
-            Directory.CreateDirectory(Paths.InstallRoot);
-            ZipFile.ExtractToDirectory(zip, Paths.InstallRoot, true);
+            await Task.Delay(FlagLead, ct);
+            using var archive = ZipFile.OpenRead(zip);
+            foreach (var file in archive.Entries)
+            {
+                var target = Path.GetFullPath(Path.Combine(Paths.InstallRoot, file.FullName));
+                if (!target.StartsWith(Paths.InstallRoot + Path.DirectorySeparatorChar)) throw new IOException($"{file.FullName} leży poza katalogiem instalacji.");
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                if (file.Name.Length == 0) continue;
+                try { file.ExtractToFile(target, true); }
+                catch (IOException)
+                {
+                    // Działającego programu nie da się nadpisać, ale da się go przenieść (Windows i Linux).
+                    File.Move(target, target + ".old", true);
+                    file.ExtractToFile(target);
+                }
+            }
         }
         finally { File.Delete(Paths.UpdateFlag); }
     }
