@@ -1,8 +1,9 @@
 // Stand-in for the Microsoft.Web.WebView2 package (Edge WebView2 control), used here because the real package
 // needs WebView2Loader.dll and the Edge WebView2 runtime, which exist only on Windows: under Mono on Linux
 // CoreWebView2Environment.CreateAsync fails with DllNotFoundException and the window stays on its splash.
-// It has only the members MainWindow (004_Desktop) uses. As on a Windows machine without the runtime, creating
-// the environment reports WebView2RuntimeNotFoundException, so MainWindow takes its own browser fallback.
+// It has only the members MainWindow (004_Desktop) uses. It renders nothing: creating the environment and the
+// CoreWebView2 succeed, and each navigation of the control (Source), once NavigationStarting lets it through, is
+// handed to the system browser (xdg-open), so MainWindow runs its own path unchanged.
 // AiWorker.Desktop.csproj compiles this file in where $(OS) is not Windows_NT; on Windows the real package is used.
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -18,23 +19,27 @@ namespace Microsoft.Web.WebView2.Core
     {
         CoreWebView2Environment() { }
 
-        /// <summary>No WebView2 runtime can be found here, so creation fails as it does on Windows without one.</summary>
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
-            => Task.FromException<CoreWebView2Environment>(NotInstalled());
-
-        internal static WebView2RuntimeNotFoundException NotInstalled()
-            => new("Couldn't find a compatible WebView2 Runtime installation to host WebViews (" + Environment.OSVersion.Platform + ").");
+            => Task.FromResult(new CoreWebView2Environment());
     }
 
     public sealed class CoreWebView2
     {
-        CoreWebView2() { }
+        internal CoreWebView2() { }
         public CoreWebView2Settings Settings { get; } = new();
-#pragma warning disable CS0067 // never raised: no browser runs
+#pragma warning disable CS0067 // never raised: pages open in the system browser
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs>? PermissionRequested;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
-        public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
 #pragma warning restore CS0067
+        public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
+
+        /// <summary>Hands uri to xdg-open unless a NavigationStarting handler cancels it.</summary>
+        internal void Navigate(string uri)
+        {
+            var e = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
+            NavigationStarting?.Invoke(this, e);
+            if (!e.Cancel) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", uri) { UseShellExecute = false })?.Dispose();
+        }
     }
 
     public sealed class CoreWebView2Settings
@@ -71,13 +76,17 @@ namespace Microsoft.Web.WebView2.Core
 
 namespace Microsoft.Web.WebView2.WinForms
 {
-    /// <summary>An empty control in the window; it never gets a CoreWebView2 because no runtime exists.</summary>
+    /// <summary>An empty control in the window; setting Source opens the address in the system browser.</summary>
     public class WebView2 : Control
     {
-        public CoreWebView2 CoreWebView2 { get; private set; } = null!;   // never set: no runtime
-        public Uri? Source { get; set; }
+        Uri? _source;
+        public CoreWebView2 CoreWebView2 { get; private set; } = null!;   // set by EnsureCoreWebView2Async
+        public Uri? Source { get => _source; set { _source = value; if (value != null) CoreWebView2?.Navigate(value.AbsoluteUri); } }
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
-            => Task.FromException(CoreWebView2Environment.NotInstalled());
+        {
+            CoreWebView2 ??= new CoreWebView2();
+            return Task.CompletedTask;
+        }
     }
 }

@@ -10,18 +10,19 @@ static class DesktopTests
 {
     static readonly string Engine = Path.Combine(AppContext.BaseDirectory, "AiWorker");
     static readonly string Log = Engine + ".log";
+    static readonly string Opened = Path.Combine(AppContext.BaseDirectory, "xdg-open.log");
 
     [STAThread]
     static int Main()
     {
         int passed = 0, failed = 0;
         foreach (var test in new Action[] { ExitCode3RestartsAtOnceAndIsNoCrash, SixthCrashInTenMinutesRaisesError,
-                                            RunningEngineIsReused, TraySyncNowPostsApiSync })
+                                            RunningEngineIsReused, TraySyncNowPostsApiSync, TrayPagesOpenInTheBrowserOnceTheEngineAnswers })
         {
             try { test(); passed++; Console.WriteLine("PASS " + test.Method.Name); }
             catch (Exception e) { failed++; Console.WriteLine("FAIL " + test.Method.Name + ": " + e.Message); }
         }
-        File.Delete(Engine); File.Delete(Log);
+        File.Delete(Engine); File.Delete(Log); File.Delete(Opened);
         Console.WriteLine($"{passed} passed, {failed} failed");
         return failed == 0 ? 0 : 1;
     }
@@ -77,6 +78,32 @@ static class DesktopTests
         var icon = (NotifyIcon)typeof(TrayApplication).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray);
         icon.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == "Sprawdź pocztę teraz").PerformClick();
         Wait(() => { Application.DoEvents(); lock (requests) return requests.Contains("POST /api/sync"); }, 10);
+    }
+
+    static void TrayPagesOpenInTheBrowserOnceTheEngineAnswers()
+    {
+        var requests = new List<string>();
+        using var engine = Serve(requests);
+        // A fake xdg-open first on PATH records each address handed to the browser.
+        string bin = Path.Combine(AppContext.BaseDirectory, "browser");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{Opened}'\n");
+        Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open"))!.WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        File.WriteAllText(Opened, "");
+        using var showEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
+        using var host = new EngineHost();
+        using var tray = new TrayApplication(host, showEvent, startHidden: true);
+        var icon = (NotifyIcon)typeof(TrayApplication).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray);
+        foreach (var (item, opens) in new[] { ("Asystent AI (czat)", 2), ("O programie AI Workplace Assistant", 3) })
+        {
+            icon.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == item).PerformClick();
+            Wait(() => { Application.DoEvents(); return File.ReadAllLines(Opened).Length == opens; }, 10);
+        }
+        // The window opens the start page once /api/health answers, then each tray item its page.
+        Check(File.ReadAllLines(Opened).SequenceEqual(new[] { Program.Url, Program.Url + "chat", Program.Url + "o-programie" }),
+              "opened " + string.Join(", ", File.ReadAllLines(Opened)));
+        lock (requests) Check(requests.Contains("GET /api/health"), "no health check");
     }
 
     /// <summary>The engine as a script: logs each start with its environment, exits with code for the first exits starts, then runs.</summary>

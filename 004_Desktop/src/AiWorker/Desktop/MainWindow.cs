@@ -46,9 +46,7 @@ sealed class MainWindow : Form
         catch (WebView2RuntimeNotFoundException)
         {
             _splash.Text = "Brak składnika Microsoft Edge WebView2 – otwieram w przeglądarce.";
-            try {
             Process.Start(new ProcessStartInfo(Program.Url) { UseShellExecute = true });
-            } catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", Program.Url); }   // Mono 6.8 (Linux) nie przekazuje adresu do xdg-open sam
             return;
         }
         var core = _web.CoreWebView2;
