@@ -23,15 +23,19 @@ internal static partial class Server
     public static string DataRoot => Environment.GetEnvironmentVariable("AIWA_DATA_ROOT")
         ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AIWorkplaceAssistantServer");
 
-    /// <summary>Port, na którym stanowiska łączą się z serwerem: Listen z engine.json (domyślnie 11434).</summary>
+    /// <summary>
+    /// Port, na którym stanowiska łączą się z serwerem: z engine.json Listen (bramka Claude) przy ClaudeGateway,
+    /// inaczej OllamaListen (sam silnik); domyślnie 11434, jak w EngineSettings usługi.
+    /// </summary>
     public static int Port
     {
         get
         {
             try
             {
-                var listen = JsonNode.Parse(File.ReadAllText(Path.Combine(DataRoot, "engine.json")),
-                    new JsonNodeOptions { PropertyNameCaseInsensitive = true })?["Listen"]?.GetValue<string>() ?? "";
+                var engine = JsonNode.Parse(File.ReadAllText(Path.Combine(DataRoot, "engine.json")),
+                    new JsonNodeOptions { PropertyNameCaseInsensitive = true });
+                var listen = engine?[engine["ClaudeGateway"]?.GetValue<bool>() == true ? "Listen" : "OllamaListen"]?.GetValue<string>() ?? "";
                 return int.TryParse(listen.Substring(listen.LastIndexOf(':') + 1), out var port) ? port : 11434;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
@@ -41,11 +45,11 @@ internal static partial class Server
         }
     }
 
-    /// <summary>Ustawia adresy zdalne reguły (gdy reguły brak – zakłada ją). null = zapisano, inaczej tekst błędu.</summary>
+    /// <summary>Ustawia adresy zdalne i port reguły (gdy reguły brak – zakłada ją). null = zapisano, inaczej tekst błędu.</summary>
     public static string? SaveAllowed(IReadOnlyList<string> items)
     {
         var remote = string.Join(",", items);
-        var (code, output) = Netsh($"advfirewall firewall set rule name=\"{RuleName}\" dir=in new remoteip={remote}");
+        var (code, output) = Netsh($"advfirewall firewall set rule name=\"{RuleName}\" dir=in new protocol=TCP localport={Port} remoteip={remote}");
         if (code != 0)
             (code, output) = Netsh($"advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow protocol=TCP localport={Port} remoteip={remote}");
         return code == 0 ? null : "Nie udało się zapisać reguły zapory: " + output.Trim();

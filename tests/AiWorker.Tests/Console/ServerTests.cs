@@ -22,14 +22,25 @@ public sealed class ServerTests : DataRootTest
     }
 
     [Fact]
+    public void Port_is_the_gateway_s_Listen_with_the_gateway_on_and_the_engine_s_OllamaListen_otherwise()
+    {
+        Assert.Equal(11434, Server.Port);
+        File.WriteAllText(Path.Combine(Root, "engine.json"), """{"OllamaListen":"127.0.0.1:11494","Listen":"127.0.0.1:11484","ClaudeGateway":false}""");
+        Assert.Equal(11494, Server.Port);
+        File.WriteAllText(Path.Combine(Root, "engine.json"), """{"OllamaListen":"127.0.0.1:11494","Listen":"127.0.0.1:11484","ClaudeGateway":true}""");
+        Assert.Equal(11484, Server.Port);
+    }
+
+    [Fact]
     public void SaveAllowed_then_LoadAllowed_round_trips_through_netsh()
     {
         Env("PATH", Path.Combine(Repo, "stubs", "netsh") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Env("NETSH_STUB_STATE", Path.Combine(Root, "rules.json"));
         File.WriteAllText(Path.Combine(Root, "engine.json"), """{"Listen":"0.0.0.0:11500"}""");
 
-        // Pierwszy zapis zakłada regułę na porcie silnika, drugi zmienia jej adresy.
+        // Pierwszy zapis zakłada regułę na porcie silnika (bez bramki domyślny 11434), drugi zmienia jej adresy i port.
         Assert.Null(Server.SaveAllowed(["10.0.0.0/8"]));
+        File.WriteAllText(Path.Combine(Root, "engine.json"), """{"OllamaListen":"0.0.0.0:11500"}""");
         Assert.Null(Server.SaveAllowed(["192.168.1.25", "192.168.1.10-192.168.1.60", "LocalSubnet"]));
         Assert.Equal(["192.168.1.25", "192.168.1.10-192.168.1.60", "LocalSubnet"], Server.LoadAllowed());
         Assert.Contains("\"localport\": \"11500\"", File.ReadAllText(Path.Combine(Root, "rules.json")));
