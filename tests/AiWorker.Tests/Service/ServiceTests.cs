@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
 using AiWorker.Core.Ai;
+using AiWorker.ServerConsole;
 using AiWorker.Service;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -171,5 +172,28 @@ public sealed class ServiceTests : DataRootTest
         var log = File.ReadAllText(Path.Combine(Paths.Logs, EngineWorker.LogFile));
         Assert.Contains("POST     \"/v1/messages\"", log);
         Assert.Contains("| 404 |", log);
+    }
+
+    [Fact]
+    public async Task Gateway_logs_each_request_so_the_server_console_lists_the_workstation()
+    {
+        var (gateway, workstation) = (FreePort(), Server.ServerAddresses().First());
+        File.WriteAllText(Paths.EngineConfig, $$"""{"Listen":"0.0.0.0:{{gateway}}","OllamaListen":"127.0.0.1:{{FreePort()}}","ClaudeGateway":true}""");
+        var worker = new ClaudeGatewayWorker(NullLogger<ClaudeGatewayWorker>.Instance);
+        await worker.StartAsync(default);
+        using var http = new HttpClient { BaseAddress = new Uri($"http://{workstation}:{gateway}/") };
+        try
+        {
+            // Silnik nie działa, a Claude nie ma klucza: oba zapytania kończą się w samej bramce.
+            Assert.True(await Until(async () => { try { return (await http.GetAsync("api/tags")).IsSuccessStatusCode; } catch (HttpRequestException) { return false; } }));
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.PostAsJsonAsync("api/chat", new { model = "claude-sonnet-5-5" })).StatusCode);
+        }
+        finally
+        {
+            await worker.StopAsync(default);
+        }
+        var (ip, _, count) = Assert.Single(Server.RecentClients());
+        Assert.Equal((workstation, 2), (ip, count));
+        Assert.Contains("| 503 |", File.ReadAllText(Path.Combine(Paths.Logs, ClaudeGatewayWorker.LogFile)));
     }
 }

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -8,13 +10,17 @@ namespace RemoteAssistant.SelfHost;
 
 /// <summary>
 /// Serwis wystawiający bramkę na adresie EngineSettings.Listen: modele <c>claude*</c>
-/// → Anthropic API, reszta → proxy do lokalnego silnika (OllamaListen).
+/// → Anthropic API, reszta → proxy do lokalnego silnika (OllamaListen). Każde zapytanie zapisuje
+/// w logs\gateway.log wierszem Gin jak silnik, bo silnik widzi za bramką tylko 127.0.0.1.
 /// </summary>
 internal sealed class ClaudeGatewayWorker(ILogger<ClaudeGatewayWorker> log) : BackgroundService
 {
+    public const string LogFile = "gateway.log";
+
     private ILogger<ClaudeGatewayWorker> log = log;
 
     private static readonly HttpClient Upstream = new() { Timeout = Timeout.InfiniteTimeSpan };
+    private static readonly object LogLock = new();
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
@@ -25,6 +31,22 @@ internal sealed class ClaudeGatewayWorker(ILogger<ClaudeGatewayWorker> log) : Ba
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls("http://" + s.Listen.Replace("0.0.0.0", "*"));
         var app = builder.Build();
+        Directory.CreateDirectory(Paths.Logs);
+
+        // Dziennik dostępu (konsola serwera czyta z niego stanowiska): czas, status, czas trwania, adres klienta, metoda i ścieżka.
+        app.Use((ctx, next) =>
+        {
+            var start = Stopwatch.GetTimestamp();
+            ctx.Response.OnCompleted(() =>
+            {
+                var ip = ctx.Connection.RemoteIpAddress;
+                var line = string.Create(CultureInfo.InvariantCulture,
+                    $"[GIN] {DateTime.Now:yyyy/MM/dd - HH:mm:ss} | {ctx.Response.StatusCode,3} | {Stopwatch.GetElapsedTime(start).TotalMilliseconds,11:0.######}ms | {(ip is { IsIPv4MappedToIPv6: true } ? ip.MapToIPv4() : ip),15} | {ctx.Request.Method,-7}  \"{ctx.Request.Path}\"\n");
+                lock (LogLock) File.AppendAllText(Path.Combine(Paths.Logs, LogFile), line);
+                return Task.CompletedTask;
+            });
+            return next(ctx);
+        });
 
         // /api/tags: modele silnika lokalnego + modele Claude.
         app.MapGet("/api/tags", async (HttpContext ctx) =>
