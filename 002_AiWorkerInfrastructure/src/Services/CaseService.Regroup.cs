@@ -32,7 +32,7 @@ public sealed partial class CaseService
         var open = cases.Where(c => c.Status != CaseStatus.Archived).ToList();
         var archived = cases.Where(c => c.Status == CaseStatus.Archived).Select(c => c.Id).ToHashSet();
         var messages = await db.Messages.AsNoTracking()
-            .Select(m => new { m.ThreadId, m.Direction, m.SentAt, m.ReceivedAt, m.Subject, m.BodyText })
+            .Select(m => new { m.Id, m.ThreadId, m.Direction, m.SentAt, m.ReceivedAt, m.Subject, m.BodyText })
             .ToListAsync(ct);
         var byThread = messages.ToLookup(m => m.ThreadId);
         var assigned = 0;
@@ -56,10 +56,11 @@ public sealed partial class CaseService
         }
         // Zadania i wydarzenia idą za swoim wątkiem, jak przy analizie (sprawa wątku).
         var caseOf = threads.ToDictionary(t => t.Id, t => t.CaseId);
+        var threadOf = messages.ToDictionary(m => m.Id, m => m.ThreadId);
         foreach (var w in await db.WorkItems.Where(w => w.ThreadId != null).ToListAsync(ct))
             w.CaseId = caseOf[w.ThreadId!.Value];
-        foreach (var e in await db.Events.Where(e => e.SourceMessage != null).Include(e => e.SourceMessage).ToListAsync(ct))
-            e.CaseId = caseOf[e.SourceMessage!.ThreadId];
+        foreach (var e in await db.Events.Where(e => e.SourceMessageId != null).ToListAsync(ct))
+            e.CaseId = caseOf[threadOf[e.SourceMessageId!.Value]];
         await db.SaveChangesAsync(ct);
         bus.RaiseDataChanged();
         return (assigned, removed);
