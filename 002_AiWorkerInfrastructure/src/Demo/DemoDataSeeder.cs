@@ -175,10 +175,10 @@ public sealed class DemoDataSeeder
         // contacts are matched by email.
         static Core.Abstractions.MailAddress A(string email, string name) => new(email, name);
 
-        // The attachment size is given as content.Length, which counts characters. For text with
-        // Polish letters this can be smaller than the length of the UTF-8 byte array.
+        // The attachment size is the UTF-8 byte count, which for text with Polish letters is more
+        // than the character count.
         static Core.Abstractions.RawAttachment Csv(string name, string content) => new(
-            name, "text/csv", content.Length, System.Text.Encoding.UTF8.GetBytes(content));
+            name, "text/csv", System.Text.Encoding.UTF8.GetByteCount(content), System.Text.Encoding.UTF8.GetBytes(content));
 
         // Pojedyncza wiadomość demo — dopisywana do listy z kolejnym numerem.
         Core.Abstractions.RawMail Mail(Core.Abstractions.MailAddress from, Core.Abstractions.MailAddress[] to,

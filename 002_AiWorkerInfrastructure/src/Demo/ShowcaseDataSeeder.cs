@@ -135,9 +135,9 @@ public sealed class ShowcaseDataSeeder
         int n = 0;
 
         MailAddress A(string email, string name) => new(email, name);
-        // Size is the character count of content, not the UTF-8 byte count; with Polish letters
+        // Size is the UTF-8 byte count of content, not the character count; with Polish letters
         // the two differ.
-        RawAttachment Csv(string name, string content) => new(name, "text/csv", content.Length, System.Text.Encoding.UTF8.GetBytes(content));
+        RawAttachment Csv(string name, string content) => new(name, "text/csv", System.Text.Encoding.UTF8.GetByteCount(content), System.Text.Encoding.UTF8.GetBytes(content));
 
         var mineAddr = new MailAddress(me, "Katarzyna Zielińska");
         var pawel = A("p.majewski@" + Dom, "Paweł Majewski (Dyrektor Operacyjny)");
@@ -222,6 +222,9 @@ public sealed class ShowcaseDataSeeder
             // stored with a future date. Example: the 10th mail with a future date gets now minus
             // 50 minutes.
             if (when > DateTime.Now) when = DateTime.Now.AddMinutes(-60 + n); // mapuje daty przyszłe na przeszłe
+            // A reply moved so stays after the mail it answers, halfway between it and now.
+            var answered = list.Find(x => inReplyTo != null && x.InternetMessageId == inReplyTo);
+            if (answered != null && when <= answered.SentAt) when = answered.SentAt + (DateTime.Now - answered.SentAt) / 2;
             var m = new RawMail
             {
                 SourceId = $"showcase-{n}", InternetMessageId = $"<showcase-{n}@nordtech.example>", InReplyTo = inReplyTo,

@@ -180,7 +180,7 @@ public sealed class MailSyncService
     /// <summary>Zapisuje surowe wiadomości: deduplikacja, konwersacje, adresy, załączniki.</summary>
     public async Task<int> StoreAsync(MailAccount account, IReadOnlyList<RawMail> raws, CancellationToken ct)
     {
-        var me = new HashSet<string>(_o.Me.Emails.Select(e => e.ToLowerInvariant()));
+        var me = new HashSet<string>(_o.Me.Emails.Select(e => e.ToLowerInvariant()), StringComparer.OrdinalIgnoreCase);
         if (!string.IsNullOrEmpty(account.Address)) me.Add(account.Address.ToLowerInvariant());
         var internalDomains = _o.Me.InternalDomains.Select(d => d.ToLowerInvariant()).ToList();
         var accDomain = AiWorker.Core.Analysis.TextUtil.EmailDomain(account.Address);

@@ -59,6 +59,8 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
                 }
                 item = filtered.GetNext();
             }
+            // The item fetched after the limit or cancellation is released too.
+            Release(item);
             Release(filtered);
             Release(items);
             ahw.LogInformation("Outlook: {Path} – pobrano {Count} wiadomości", path, taken);

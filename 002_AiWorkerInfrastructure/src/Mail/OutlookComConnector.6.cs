@@ -71,9 +71,9 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
         catch (Exception ex) { return (false, "Brak zapisu: " + ex.Message); }
         finally
         {
-            // The release order runs from the item outward to the application, and entries that
-            // are still null are skipped.
-            foreach (var o in new object?[] { original, recips, item, defDrafts, ns, app })
+            // The release order runs from the item outward to the namespace, and entries that
+            // are still null are skipped; the cached application stays usable.
+            foreach (var o in new object?[] { original, recips, item, defDrafts, ns })
                 Release(o);
         }
     });

@@ -52,6 +52,10 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
                     IsTeams: teamsMatch.Success || (SafeGet<string>(() => cur.Location) ?? "").Contains("Teams", StringComparison.OrdinalIgnoreCase),
                     JoinUrl: teamsMatch.Success ? teamsMatch.Value : null));
             }
+            catch
+            {
+                // An item whose property cannot be read is skipped.
+            }
             finally
             {
                 // The item is released even when reading a property throws, so the loop still
@@ -65,6 +69,7 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
         Release(restricted);
         Release(items);
         Release(folder);
+        Release(ns);
         return result;
     }
 }

@@ -79,6 +79,9 @@ public sealed class RagSearchService
 
         IQueryable<DocumentChunk> q = _db.Chunks.AsNoTracking().AsQueryable();
         if (filter?.CaseId is long cid) q = q.Where(c => c.CaseId == cid);
+        if (filter?.ThreadId is long tid) q = q.Where(c => c.ThreadId == tid);
+        if (filter?.From is { } from) q = q.Where(c => c.SourceDate >= from);
+        if (filter?.To is { } to) q = q.Where(c => c.SourceDate <= to);
         // wszystkie terminy (AND) – precyzyjniejsze; jeżeli nic nie znajdzie, spadamy do pojedynczego terminu
         foreach (var term in terms)
             q = q.Where(c => EF.Functions.Like(c.Text.ToLower(), $"%{term.ToLower()}%"));
@@ -89,8 +92,11 @@ public sealed class RagSearchService
         {
             var first = terms[0];
             IQueryable<DocumentChunk> fq = _db.Chunks.AsNoTracking();
-            // This is a fresh query, so the case filter has to be applied again here.
+            // This is a fresh query, so the filters have to be applied again here.
             if (filter?.CaseId is long fcid) fq = fq.Where(c => c.CaseId == fcid);
+            if (filter?.ThreadId is long ftid) fq = fq.Where(c => c.ThreadId == ftid);
+            if (filter?.From is { } ffrom) fq = fq.Where(c => c.SourceDate >= ffrom);
+            if (filter?.To is { } fto) fq = fq.Where(c => c.SourceDate <= fto);
             chunks = await fq
                 .Where(c => EF.Functions.Like(c.Text.ToLower(), $"%{first.ToLower()}%"))
                 .OrderByDescending(c => c.SourceDate).Take(limit).ToListAsync(ct);

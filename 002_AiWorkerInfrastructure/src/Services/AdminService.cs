@@ -119,9 +119,9 @@ public sealed class AdminService(AiWorkerDbContext db, AuditService audit, IEnum
                      ?? OutlookAccounts.FirstOrDefault(x => string.IsNullOrWhiteSpace(x.Address) && !x.Enabled);
         var a = existing ?? db.Accounts.Add(new MailAccount { SourceType = MailSourceType.Outlook }).Entity;
 
-        // The count is taken before this account is enabled, so the first enabled Outlook account
-        // gets the plain name "Outlook" and later ones get the display name appended.
-        a.Name = OutlookAccounts.Count(x => x.Enabled) == 0 ? "Outlook" : "Outlook – " + info.DisplayName;
+        // The count leaves this account out, so the first enabled Outlook account gets the plain
+        // name "Outlook" and later ones get the display name appended.
+        a.Name = OutlookAccounts.Count(x => x.Enabled && x != a) == 0 ? "Outlook" : "Outlook – " + info.DisplayName;
         a.Address = smtp;
         a.OutlookStore = info.StoreName;
         a.Enabled = true;

@@ -228,8 +228,8 @@ public sealed class AiEngineService(
         {
             var dir = Path.Combine(ClaudeLlmClient.MachineDataRoot, "requests");
             // If the requests directory is missing, nothing is written, and the directory is never
-            // created. I/O and access errors are swallowed, so a preload update never fails the
-            // caller's operation.
+            // created. I/O, access and malformed-file errors are swallowed, so a preload update never
+            // fails the caller's operation.
             if (!Directory.Exists(dir))
             {
                 return;
@@ -241,7 +241,7 @@ public sealed class AiEngineService(
             // are skipped.
             List<string> wanted = File.Exists(file)
                 ? (JsonNode.Parse(File.ReadAllText(file))?["preload"]?.AsArray()
-                    .Select(n => n?.GetValue<string>() ?? "").Where(n => n.Length > 0).ToList() ?? [])
+                    .Select(n => n is JsonValue v && v.TryGetValue<string>(out var s) ? s : "").Where(n => n.Length > 0).ToList() ?? [])
                 : [options.Value.Ollama.ChatModel, "bge-m3"];
             // Saving a chat model replaces the whole list rather than merging it. The result is
             // always exactly the chosen chat model plus "bge-m3", with duplicates removed on
@@ -269,7 +269,7 @@ public sealed class AiEngineService(
             File.WriteAllText(file,
                 new JsonObject { ["preload"] = new JsonArray(wanted.Distinct().Select(m => (JsonNode?)m).ToArray()) }.ToJsonString());
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException) { }
     }
 }
 /// <summary>Rekord pojedynczego ukrytego duplikatu (rejestr audytowy).</summary>

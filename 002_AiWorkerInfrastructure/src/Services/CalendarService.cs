@@ -344,9 +344,9 @@ public sealed class CalendarService
         // Pozycje ukryte jako duplikaty (DuplicateOfKey != null) NIE są celowym ukryciem i tu się ich nie przywraca.
         var hidden = await _db.Events.Where(e => e.IsDeleted && e.DuplicateOfKey == null).ToListAsync(ct);
         foreach (var e in hidden) e.IsDeleted = false;
-        // Skips the database round-trip when nothing is hidden; this method logs no audit entry
-        // and raises no DataChanged.
-        if (hidden.Count > 0) await _db.SaveChangesAsync(ct);
+        // Skips the database round-trip and DataChanged when nothing is hidden; this method logs
+        // no audit entry.
+        if (hidden.Count > 0) { await _db.SaveChangesAsync(ct); _bus.RaiseDataChanged(); }
         return hidden.Count;
     }
 

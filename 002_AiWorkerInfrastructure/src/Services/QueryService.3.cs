@@ -89,7 +89,7 @@ public sealed partial class QueryService
             Delegations = committingItems,
             AwaitingMe = awaitingMe.Count,
             Clarifications = await db.Clarifications.CountAsync(c => c.Status == ClarificationStatus.Open, ct),
-            Commitments = await db.WorkItems.CountAsync(w => w.Kind == WorkItemKind.Decision
+            Commitments = await db.WorkItems.CountAsync(w => w.Kind == WorkItemKind.Commitment
                                                           && w.Status == WorkItemStatus.Open, ct),
             Daily = daily,
             ThreadsByImportance = (

@@ -151,7 +151,7 @@ public sealed partial class QueryService
                         && (m.Analysis!.Categories & MailCategory.NeedsAction) != 0
                         && m.Direction == MessageDirection.Incoming
                         && m.Analysis != null && m.Analysis.NeedsAction
-                        && (minImportance == null || m.Analysis.Importance == minImportance || m.UserImportance == minImportance))
+                        && (minImportance == null || m.Analysis.Importance >= minImportance || m.UserImportance >= minImportance))
             .OrderByDescending(m => m.ReceivedAt)
             .Select(m => new
             {
@@ -279,9 +279,9 @@ public sealed partial class QueryService
     public bool IsNewMail(DateTime receivedAt, DateTime? openedAt, bool isRead)
     {
         if (openedAt != null) return false;
-        // Read mail counts as new for up to 3 days, unread mail only for 1. Anything opened in the
+        // Unread mail counts as new for up to 3 days, read mail only for 1. Anything opened in the
         // system is never new.
-        if (isRead && receivedAt < Now.AddDays(-1)) return receivedAt >= Now.AddDays(-3);
+        if (!isRead && receivedAt < Now.AddDays(-1)) return receivedAt >= Now.AddDays(-3);
         return receivedAt >= Now.AddDays(-1);
     }
 
@@ -291,7 +291,7 @@ public sealed partial class QueryService
         // Each list is capped at 200 before merging.
         var evs = await _db.CalendarEvents.AsNoTracking().Where(e => e.StartAt >= from && e.StartAt <= to && !e.IsCancelled)
             .OrderBy(e => e.StartAt).Take(200).ToListAsync(ct);
-        // Items without a due date are placed by their creation time.
+        // Items are placed by their due date; those without one by their creation time.
         var wis = await _db.WorkItems.AsNoTracking().Where(w => (w.DueAt ?? w.CreatedAt) >= from && (w.DueAt ?? w.CreatedAt) <= to)
             .OrderByDescending(w => w.CreatedAt).Take(200).ToListAsync(ct);
 
@@ -301,7 +301,7 @@ public sealed partial class QueryService
             "/kalendarz", "tl-event", e.SourceMessageId)));
         list.AddRange(wis.Select(w =>
         {
-            var when = w.SourceMessage?.When ?? w.CreatedAt;
+            var when = w.DueAt ?? w.SourceMessage?.When ?? w.CreatedAt;
             var kind = w.Kind == WorkItemKind.Delegation ? "delegation" : w.Kind == WorkItemKind.Commitment ? "commitment" : "task";
             var title = $"{Labels.Label(w.Kind)}: {w.Title}";
             var detail = Labels.Label(w.Status) + (w.DueAt is { } d ? " · termin " + Labels.ShortDue(d, w.DueHasTime) : "") + (w.CounterpartyName == null ? "" : $" · {w.CounterpartyName}");

@@ -65,9 +65,9 @@ public sealed class SenderTrustService
         contact.TrustSetAt = clock.Now;
 
         // Only messages that already have an analysis are regraded, and only these count toward
-        // the returned total.
+        // the returned total; mail not linked to the contact is matched by its address.
         var messages = await db.Messages.Include(m => m.Analysis)
-            .Where(m => m.SenderContactId == contact.Id && m.Analysis != null)
+            .Where(m => (m.SenderContactId == contact.Id || m.SenderEmail == contact.Email) && m.Analysis != null)
             .ToListAsync(ct);
 
         foreach (var analysis in messages.Select(m => m.Analysis!))

@@ -154,7 +154,7 @@ public sealed class UserRuleService
         await _audit.LogAsync("rule.create", "UserRule", rule.Id,
             $"„{rule.Text}” → {rule.Summary}; zastosowano do {targets.Count} wiadomości", ct);
         _bus.RaiseDataChanged();
-        return new SaveResult(rule, targets.Count, requeued);
+        return new SaveResult(rule, corrected, requeued);
     }
 
     /// <summary>Apply the rule's deterministic actions to an already analysed message. Returns true when something changed.</summary>

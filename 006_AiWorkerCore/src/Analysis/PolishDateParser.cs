@@ -18,10 +18,10 @@ public static partial class PolishDateParser
     [GeneratedRegex(@"\b(dzi[sś]|dzisiaj|jutr\w*|pojutrz\w*)\b", RegexOptions.IgnoreCase)]
     private static partial Regex RelativeDay();
 
-    [GeneratedRegex(@"\b(?:(najbli[zż]sz\w*|przysz[lł]\w*|kolejn\w*)\s+)?(poniedzia[lł]\w*|wtor\w*|[sś]rod\w*|czwart\w*|pi[aą]t\w*|sobot\w*|niedziel\w*)\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b(?:(najbli[zż]sz\w*|przysz[lł]\w*|kolejn\w*)\s+)?(poniedzia[lł]\w*|wtor\w*|[sś]rod(?:[aąeęyo]|zie|ach|ami|om)|czwart\w*|pi[aą]t\w*|sobot\w*|niedziel\w*)\b", RegexOptions.IgnoreCase)]
     private static partial Regex WeekdayRx();
 
-    [GeneratedRegex(@"\b(do\s+)?ko[nń]c\w*\s+(tygodnia|miesi[aą]ca|roku)\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b(do\s+)?ko[nń](?:ie)?c\w*\s+(tygodnia|miesi[aą]ca|roku)\b", RegexOptions.IgnoreCase)]
     private static partial Regex EndOf();
 
     [GeneratedRegex(@"\bw\s+(przysz[lł]ym|kolejnym|nast[eę]pnym)\s+tygodniu\b", RegexOptions.IgnoreCase)]
@@ -33,7 +33,7 @@ public static partial class PolishDateParser
     [GeneratedRegex(@"(?:\b(?:o|godz\.?|godzin\w*|od)\s*(\d{1,2})(?:[:.](\d{2}))?\b)|(?<![\d.])(\d{1,2}):(\d{2})(?![\d])", RegexOptions.IgnoreCase)]
     private static partial Regex TimeRx();
 
-    [GeneratedRegex(@"(do|przed|najp[oó][zź]niej|termin\w*|nie p[oó][zź]niej ni[zż]|deadline|until|by)\s*(dnia|dn\.|:)?\s*$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b(do|przed|najp[oó][zź]niej|termin\w*|nie p[oó][zź]niej ni[zż]|deadline|until|by)\s*(dnia|dn\.|:)?\s*$", RegexOptions.IgnoreCase)]
     private static partial Regex DeadlinePrefix();
 
     private static readonly (string Stem, DayOfWeek Day)[] Weekdays =

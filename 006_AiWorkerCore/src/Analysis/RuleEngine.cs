@@ -112,9 +112,9 @@ public static partial class RuleEngine
 
         // A text containing both importance words and low-importance words keeps only MarkLow.
         if (actions.HasFlag(RuleAction.MarkLow) && actions.HasFlag(RuleAction.MarkImportant)) actions &= ~RuleAction.MarkImportant;
-        // "nie zwracaj uwagi" together with an external keyword drops IgnoreExternal. It is kept
-        // only if the text also contains "nieistotn" or "ignoruj takie".
-        if (actions.HasFlag(RuleAction.IgnoreExternal) && ContainsAny(new[] { "nie zwracaj uwagi" })
+        // "nie zwracaj uwagi na takie" (mark such mail low) together with an external keyword drops
+        // IgnoreExternal. It is kept only if the text also contains "nieistotn" or "ignoruj takie".
+        if (actions.HasFlag(RuleAction.IgnoreExternal) && ContainsAny(new[] { "nie zwracaj uwagi na takie" })
             && !ContainsAny(new[] { "nieistotn", "ignoruj takie" }))
             actions &= ~RuleAction.IgnoreExternal;
 

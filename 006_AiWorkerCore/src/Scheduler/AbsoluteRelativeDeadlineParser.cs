@@ -46,8 +46,8 @@ public static partial class AbsoluteRelativeDeadlineParser
         }
 
         // The weekday pattern is tried before the "next week" phrase. A text with both, such as "w
-        // przyszłym tygodniu w piątek", therefore resolves to the named day rather than to plus
-        // seven days.
+        // przyszłym tygodniu w piątek", therefore resolves to the named day of next week rather
+        // than to plus seven days.
         var nextWeekday = WeekdayPhraseRegex().Match(stepText);
         if (nextWeekday.Success &&
             TryResolveWeekday(NormalizePolish(nextWeekday.Groups[2].Value), out var requestedWeekday))
@@ -58,6 +58,13 @@ public static partial class AbsoluteRelativeDeadlineParser
             if (nextWeekday.Groups[1].Success && integerDelta == 0)
             {
                 integerDelta = 7;
+            }
+            // With "w przyszłym tygodniu" a day still ahead in this week (weeks start on Monday)
+            // moves into next week.
+            if (integerDelta < 7 && NextWeekPhraseRegex().IsMatch(stepText)
+                && ((int)requestedWeekday + 6) % 7 >= ((int)localNow.DayOfWeek + 6) % 7)
+            {
+                integerDelta += 7;
             }
             return new(
                 RoundDate(localNow.AddDays(integerDelta), defaultTime),
@@ -117,12 +124,12 @@ public static partial class AbsoluteRelativeDeadlineParser
             .Replace('ż', 'z');
     }
 
-    [GeneratedRegex(@"\b(?:(najbli[zż]sz\w*|przysz[lł]\w*|kolejn\w*)\s+)?(poniedzia[lł]\w*|wtor\w*|[sś]rod\w*|czwart\w*|pi[aą]t\w*|sobot\w*|niedziel\w*)\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b(?:(najbli[zż]sz\w*|przysz[lł]\w*|kolejn\w*)\s+)?(poniedzia[lł]\w*|wtor\w*|[sś]rod(?:[aąeęyo]|zie|ach|ami|om)|czwart\w*|pi[aą]t\w*|sobot\w*|niedziel\w*)\b", RegexOptions.IgnoreCase)]
     private static partial Regex WeekdayPhraseRegex();
 
     [GeneratedRegex(@"\bw\s+(przysz[lł]ym|kolejnym|nast[eę]pnym)\s+tygodniu\b", RegexOptions.IgnoreCase)]
     private static partial Regex NextWeekPhraseRegex();
 
-    [GeneratedRegex(@"\b(do\s+)?ko[nń]c\w*\s+(tygodnia|miesi[aą]ca|roku)\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b(do\s+)?ko[nń](?:ie)?c\w*\s+(tygodnia|miesi[aą]ca|roku)\b", RegexOptions.IgnoreCase)]
     private static partial Regex PeriodEndRegex();
 }

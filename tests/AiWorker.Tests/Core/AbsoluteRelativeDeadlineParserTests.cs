@@ -26,9 +26,11 @@ public class AbsoluteRelativeDeadlineParserTests
     [Fact]
     public void Named_day_wins_over_next_week_phrase_and_unknown_text_gives_null()
     {
-        Assert.Equal(new DateOnly(2026, 6, 5), AbsoluteRelativeDeadlineParser.TryMatch("w przyszłym tygodniu w piątek", Nine, Wednesday)!.Date);
+        Assert.Equal(new DateOnly(2026, 6, 12), AbsoluteRelativeDeadlineParser.TryMatch("w przyszłym tygodniu w piątek", Nine, Wednesday)!.Date);
+        Assert.Equal(new DateOnly(2026, 6, 8), AbsoluteRelativeDeadlineParser.TryMatch("w przyszłym tygodniu w poniedziałek", Nine, Wednesday)!.Date);
         Assert.Equal(new DateOnly(2026, 6, 10), AbsoluteRelativeDeadlineParser.TryMatch("w kolejnym tygodniu", Nine, Wednesday)!.Date);
         Assert.Null(AbsoluteRelativeDeadlineParser.TryMatch("kiedyś", Nine, Wednesday));
+        Assert.Null(AbsoluteRelativeDeadlineParser.TryMatch("przygotuj środowisko testowe", Nine, Wednesday));
         Assert.Null(AbsoluteRelativeDeadlineParser.TryMatch(" ", Nine, Wednesday));
     }
 }

@@ -11,6 +11,7 @@ public class RuleEngineTests
         var d = RuleEngine.Interpret("Maile z domeny Urzad.GOV.pl to nie spam", null, null);
         Assert.Equal((RuleScope.Domain, "urzad.gov.pl", RuleAction.NotPhishing), (d.Scope, d.ScopeValue, d.Actions));
         Assert.Equal("Maile z domeny urzad.gov.pl: to nie phishing ani spam.", d.Summary);
+        Assert.Equal(RuleAction.IgnoreExternal, RuleEngine.Interpret("Nie zwracaj uwagi, że mail jest z zewnątrz", "a@b.pl", null).Actions);
     }
 
     [Fact]

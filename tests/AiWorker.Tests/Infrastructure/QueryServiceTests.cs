@@ -29,6 +29,7 @@ public sealed class QueryServiceTests : ServiceHost
     public async Task Dashboard_and_work_item_lists_round_trip()
     {
         var m = Mail("Umowa", Now.AddSeconds(-1), Jan);
+        (m.Analysis!.NeedsAction, m.Analysis.Categories) = (true, MailCategory.NeedsAction);
         var task = new WorkItem { Title = "Podpisać umowę", Kind = WorkItemKind.Task, Priority = PriorityLevel.High, SourceMessage = m, DueAt = Now.AddDays(2), CreatedAt = Now };
         var deleg = new WorkItem { Title = "Oferta UPS", Kind = WorkItemKind.Delegation, Status = WorkItemStatus.AwaitingReply, Counterparty = Jan, CreatedAt = Now };
         await Seed(m, task, deleg, new WorkItem { Title = "Stare", Status = WorkItemStatus.Done, CreatedAt = Now },
@@ -39,6 +40,8 @@ public sealed class QueryServiceTests : ServiceHost
         Assert.Equal((1, 1, 1, 1, 1, 1), (dash.Messages, dash.OpenTasks, dash.HighTasks, dash.AwaitingMe, dash.Clarifications, dash.WaitingFor));
         Assert.Equal((1, 0), dash.Daily.Where(d => d.Day == Now.Date).Select(d => (d.Inbound, d.Outbound)).Single());
         Assert.Equal((1, (1, 0, 0)), (dash.ImportantOpen, dash.Sources)); // an important internal mail: internal / external / automated
+        Assert.Equal(m.Id, (await Use((QueryService q) => q.GetRequireReactionMailsAsync(Now.AddDays(-1), ImportanceLevel.Informational))).Single().Id);
+        Assert.Equal(task.DueAt!.Value.AddSeconds(2), (await Use((QueryService q) => q.GetTimelineAsync(Now.AddDays(1), Now.AddDays(3)))).Single().When);
         var tasks = await Use((QueryService q) => q.GetWorkItemsAsync(WorkItemKind.Task));
         Assert.Equal(("Podpisać umowę", m.Id), (tasks.Single().Title, tasks.Single().SourceMessageId));
         Assert.Equal("Jan Kowalski", (await Use((QueryService q) => q.GetWorkItemsAsync(WorkItemKind.Delegation, showClosed: false))).Single().Counterparty);
@@ -93,13 +96,15 @@ public sealed class QueryServiceTests : ServiceHost
     public async Task Blocking_a_sender_marks_their_mail_as_spam_and_closes_their_open_items()
     {
         var m = Mail("Pilna płatność", Now.AddHours(-1), Jan);
-        await Seed(m, new WorkItem { Title = "Zapłacić", SourceMessage = m, CreatedAt = Now });
+        var unlinked = Mail("Przypomnienie o płatności", Now.AddHours(-2), Jan);
+        unlinked.Sender = null; // only its address ties it to Jan
+        await Seed(m, unlinked, new WorkItem { Title = "Zapłacić", SourceMessage = m, CreatedAt = Now });
 
-        var r = await Use((SenderTrustService s) => s.SetForMessageAsync(m.Id, -1, default));
+        var r = await Use((SenderTrustService s) => s.SetForMessageAsync(unlinked.Id, -1, default));
 
-        Assert.Equal(("jan@firma.test", 1), (r.Email, r.Messages));
-        var a = await Db(db => db.Analyses.SingleAsync());
-        Assert.Equal((MailCategory.Spam, ImportanceLevel.Reject, PriorityLevel.None, false), (a.PrimaryCategory, a.Importance, a.Priority, a.NeedsReply));
+        Assert.Equal(("jan@firma.test", 2), (r.Email, r.Messages));
+        foreach (var a in await Db(db => db.Analyses.ToListAsync()))
+            Assert.Equal((MailCategory.Spam, ImportanceLevel.Reject, PriorityLevel.None, false), (a.PrimaryCategory, a.Importance, a.Priority, a.NeedsReply));
         Assert.Equal(WorkItemStatus.Done, await Db(db => db.WorkItems.Select(w => w.Status).SingleAsync()));
         Assert.Equal(-1, await Db(db => db.Contacts.Select(c => c.TrustLevel).SingleAsync()));
     }

@@ -10,7 +10,7 @@ public sealed class SyncTrigger
 
     public void Fire()
     {
-        if (_signal.CurrentCount == 0) _signal.Release();
+        lock (_signal) if (_signal.CurrentCount == 0) _signal.Release();
     }
 
     public Task WaitAsync(TimeSpan timeout, CancellationToken ct) => _signal.WaitAsync(timeout, ct);

@@ -252,6 +252,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         try
         {
             using var scope = Scopes.CreateScope();
+            scope.ServiceProvider.GetRequiredService<WebCurrentUser>().Principal = CurrentUser.Principal;
             _nis2 = await Features.IsNis2EnabledAsync(scope.ServiceProvider.GetRequiredService<AiWorkerDbContext>());
             // Passes 7 to GetDashboardAsync.
             _c = await scope.ServiceProvider.GetRequiredService<QueryService>().GetDashboardAsync(7);
