@@ -211,10 +211,10 @@ internal sealed class ConsoleForm : Form
         {
             // Only rows with a last-analysis date get a mark, so the "(jeszcze brak)" placeholder
             // and clients with a default timestamp keep the column empty. An exact,
-            // case-insensitive match shows "tak"; every other dated row gets the subnet/range
-            // label.
+            // case-insensitive match shows "tak"; a row covered by a subnet, range or LocalSubnet
+            // entry gets the subnet/range label, and every other dated row "nie".
             if (it.SubItems.Count > 3 && it.SubItems[1].Text.Length > 0)
-                it.SubItems[3].Text = current.Contains(it.Text, StringComparer.OrdinalIgnoreCase) ? "tak" : "przez podsieć/zakres";
+                it.SubItems[3].Text = current.Contains(it.Text, StringComparer.OrdinalIgnoreCase) ? "tak" : current.Any(a => Server.Covers(a, it.Text)) ? "przez podsieć/zakres" : "nie";
         }
     }
 }

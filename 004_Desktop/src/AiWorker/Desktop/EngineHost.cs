@@ -36,11 +36,13 @@ sealed class EngineHost : IDisposable
         // The engine's own tray is suppressed while this app hosts it.
         psi.Environment["AIWA_HOSTED"] = "1";              // schowaj tacę silnika
         psi.Environment["ASPNETCORE_ENVIRONMENT"] = "Production"; // bez pomarańczowego okna stron błędów
+        _process?.Dispose();
         _process = Process.Start(psi);
         if (_process == null) return;
         _process.EnableRaisingEvents = true;
         // The handler runs on a thread-pool thread, so the sleeps in OnExited never block the UI.
-        _process.Exited += (_, _) => OnExited(_process!.ExitCode);
+        // It reads the exit code of its own process (the sender), and not once Dispose has begun.
+        _process.Exited += (s, _) => { if (!_stopping) OnExited(((Process)s!).ExitCode); };
     }
 
     void OnExited(int code)
@@ -81,7 +83,8 @@ sealed class EngineHost : IDisposable
 
     public void Dispose()
     {
-        // Set first so the Exited event caused by Kill is not taken for a crash and restarted.
+        // Set first so the Exited event caused by Kill is not taken for a crash and restarted, and
+        // does not read the exit code of the process disposed below.
         _stopping = true;
         try
         {
@@ -93,5 +96,6 @@ sealed class EngineHost : IDisposable
             }
         }
         catch { }
+        _process?.Dispose();
     }
 }

@@ -79,7 +79,9 @@ sealed class MainWindow : Form
             }
         };
         // Czekaj na silnik
-        for (int i = 0; i < 120 && !EngineHost.IsServerUp(); i++)
+        // The first probe runs on the UI thread, so a running engine's start page opens before a tray
+        // choice navigates; later probes run on the thread pool and do not freeze the window and tray.
+        for (int i = 0; i < 120 && !(i == 0 ? EngineHost.IsServerUp() : await Task.Run(EngineHost.IsServerUp)); i++)
             await Task.Delay(1000);
         _web.Source = new Uri(Program.Url);
         _splash.Visible = false;
