@@ -214,7 +214,7 @@ internal sealed class ConsoleForm : Form
             // case-insensitive match shows "tak"; a row covered by a subnet, range or LocalSubnet
             // entry gets the subnet/range label, and every other dated row "nie".
             if (it.SubItems.Count > 3 && it.SubItems[1].Text.Length > 0)
-                it.SubItems[3].Text = current.Contains(it.Text, StringComparer.OrdinalIgnoreCase) ? "tak" : current.Any(a => Server.Covers(a, it.Text)) ? "przez podsieć/zakres" : "nie";
+                it.SubItems[3].Text = current.Contains(it.Text, StringComparer.OrdinalIgnoreCase) ? "tak" : current.Any(a => AllowList.Covers(a, it.Text)) ? "przez podsieć/zakres" : "nie";
         }
     }
 }

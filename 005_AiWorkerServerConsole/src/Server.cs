@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using AiWorker.Core.Network;
 
 namespace AiWorker.ServerConsole;
 
@@ -68,22 +67,6 @@ internal static partial class Server
             .Select(a => a.EndsWith("/32", StringComparison.Ordinal) ? a.Substring(0, a.Length - 3) : a)
             .ToList();
     }
-
-    /// <summary>Czy wpis listy – podsieć CIDR, zakres „od-do” albo LocalSubnet (podsieci kart tego serwera) – obejmuje adres IPv4 ip.</summary>
-    public static bool Covers(string entry, string ip)
-    {
-        var e = AllowList.Normalize(entry).Value;
-        if (!IPAddress.TryParse(ip, out var address) || address.AddressFamily != AddressFamily.InterNetwork) return false;
-        if (e == "LocalSubnet")
-            return NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
-                .Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork && ((Bits(a.Address) ^ Bits(address)) & Bits(a.IPv4Mask)) == 0);
-        int slash = e.IndexOf('/'), dash = e.IndexOf('-');
-        if (slash >= 0)
-            return ((Bits(IPAddress.Parse(e.Substring(0, slash))) ^ Bits(address)) & (uint)(ulong.MaxValue << (32 - int.Parse(e.Substring(slash + 1))))) == 0;
-        return dash >= 0 && Bits(IPAddress.Parse(e.Substring(0, dash))) <= Bits(address) && Bits(address) <= Bits(IPAddress.Parse(e.Substring(dash + 1)));
-    }
-
-    private static uint Bits(IPAddress a) => (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(a.GetAddressBytes(), 0));
 
     /// <summary>Wersja i modele silnika (api/version, api/tags); null, gdy silnik nie odpowiada.</summary>
     public static async Task<(string? Version, IReadOnlyCollection<string> Models)> EngineAsync()

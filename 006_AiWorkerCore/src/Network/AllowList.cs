@@ -1,3 +1,6 @@
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+
 namespace AiWorker.Core.Network;
 
 /// <summary>
@@ -33,8 +36,7 @@ public static class AllowList
             if (prefix < 0 || prefix > 32)
                 return Result.Invalid("Długość prefiksu podsieci musi być liczbą od 0 do 32 (np. 192.168.1.0/24).");
             // Zapora zapisuje podsieć od adresu sieci, więc bity hosta są zerowane.
-            var mask = prefix == 0 ? 0u : uint.MaxValue << (32 - prefix);
-            return Result.Valid(Format(network & mask) + "/" + prefix);
+            return Result.Valid(Format(network & Mask(prefix)) + "/" + prefix);
         }
 
         var dash = s.IndexOf('-');
@@ -67,6 +69,24 @@ public static class AllowList
         }
         return true;
     }
+
+    /// <summary>Czy wpis listy – podsieć CIDR, zakres „od-do” albo LocalSubnet (podsieci kart tego serwera) – obejmuje adres IPv4 ip.</summary>
+    public static bool Covers(string entry, string ip)
+    {
+        var e = Normalize(entry).Value;
+        if (!TryParse(ip, out var address)) return false;
+        if (e == "LocalSubnet")
+            return NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
+                .Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork && TryParse(a.Address.ToString(), out var local)
+                          && TryParse(a.IPv4Mask.ToString(), out var mask) && ((local ^ address) & mask) == 0);
+        int slash = e.IndexOf('/'), dash = e.IndexOf('-');
+        if (slash >= 0)
+            return TryParse(e.Substring(0, slash), out var network) && (address & Mask(int.Parse(e.Substring(slash + 1)))) == network;
+        return dash >= 0 && TryParse(e.Substring(0, dash), out var from) && TryParse(e.Substring(dash + 1), out var to)
+               && from <= address && address <= to;
+    }
+
+    private static uint Mask(int prefix) => prefix == 0 ? 0u : uint.MaxValue << (32 - prefix);
 
     private static bool IsDigit(char c) => c >= '0' && c <= '9';
 

@@ -19,9 +19,6 @@ public sealed class ServerTests : DataRootTest
         ]);
         Assert.Equal([("192.168.1.25", new DateTime(2025, 1, 31, 15, 0, 0), 2), ("192.168.1.40", new DateTime(2025, 1, 31, 14, 7, 0), 1)],
             Server.RecentClients().ToList());
-        // The list's "przez podsieć/zakres" mark: only an address inside a subnet or range entry is covered.
-        Assert.True(Server.Covers("192.168.1.0/24", "192.168.1.40") && Server.Covers("10.0.0.10-10.0.0.20", "10.0.0.15"));
-        Assert.False(Server.Covers("192.168.1.0/24", "172.16.5.9") || Server.Covers("10.0.0.10-10.0.0.20", "172.16.5.9"));
     }
 
     [Fact]

@@ -16,6 +16,14 @@ public sealed class AllowListTests
         Assert.Equal(token, r.Value);
     }
 
+    [Fact]
+    public void Only_an_address_inside_a_subnet_or_range_entry_is_covered()
+    {
+        // The server console's "przez podsieć/zakres" mark for a recently seen client.
+        Assert.True(AllowList.Covers("192.168.1.0/24", "192.168.1.40") && AllowList.Covers("10.0.0.10-10.0.0.20", "10.0.0.15"));
+        Assert.False(AllowList.Covers("192.168.1.0/24", "172.16.5.9") || AllowList.Covers("10.0.0.10-10.0.0.20", "172.16.5.9"));
+    }
+
     [Theory]
     [InlineData("  ", "Wpisz adres")]
     [InlineData("(jeszcze brak)", "nie jest adresem IPv4")]
