@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using AiWorker.Core.Abstractions;
-using AiWorker.Core.Domain;
 using AiWorker.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -28,16 +27,6 @@ public sealed class DatabaseVectorStore : IVectorStore
 
     public Task DeleteByMessageAsync(long messageId, CancellationToken ct) => Task.CompletedTask;
 
-    /// <summary>Chunks of the filter's case and thread, dated within its bounds (both inclusive).</summary>
-    internal static IQueryable<DocumentChunk> Filter(IQueryable<DocumentChunk> q, VectorFilter? filter)
-    {
-        if (filter?.CaseId is { } cid) q = q.Where(c => c.CaseId == cid);
-        if (filter?.ThreadId is { } tid) q = q.Where(c => c.ThreadId == tid);
-        if (filter?.From is { } from) q = q.Where(c => c.SourceDate >= from);
-        if (filter?.To is { } to) q = q.Where(c => c.SourceDate <= to);
-        return q;
-    }
-
     /// <summary>
     /// Returns at most limit hits, best cosine first; rows whose stored length differs from the
     /// query vector are skipped, so an empty list is possible.
@@ -49,7 +38,11 @@ public sealed class DatabaseVectorStore : IVectorStore
         using var scope = _scopes.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AiWorkerDbContext>();
 
-        var q = Filter(db.Chunks.AsNoTracking().Where(c => c.Embedding != null), filter);
+        var q = db.Chunks.AsNoTracking().Where(c => c.Embedding != null);
+        if (filter?.CaseId is { } cid) q = q.Where(c => c.CaseId == cid);
+        if (filter?.ThreadId is { } tid) q = q.Where(c => c.ThreadId == tid);
+        if (filter?.From is { } from) q = q.Where(c => c.SourceDate >= from);
+        if (filter?.To is { } to) q = q.Where(c => c.SourceDate <= to);
 
         var norm = Norm(vector);
         // min-heap o rozmiarze limit

@@ -77,9 +77,11 @@ public sealed class RagSearchService
         // cd" searches for "ab cd".
         if (terms.Count == 0) terms.Add(query.Trim());
 
-        // Both queries below start from the filtered chunks, as the vector search does.
-        var scoped = DatabaseVectorStore.Filter(_db.Chunks.AsNoTracking(), filter);
-        var q = scoped;
+        IQueryable<DocumentChunk> q = _db.Chunks.AsNoTracking().AsQueryable();
+        if (filter?.CaseId is long cid) q = q.Where(c => c.CaseId == cid);
+        if (filter?.ThreadId is long tid) q = q.Where(c => c.ThreadId == tid);
+        if (filter?.From is { } from) q = q.Where(c => c.SourceDate >= from);
+        if (filter?.To is { } to) q = q.Where(c => c.SourceDate <= to);
         // wszystkie terminy (AND) – precyzyjniejsze; jeżeli nic nie znajdzie, spadamy do pojedynczego terminu
         foreach (var term in terms)
             q = q.Where(c => EF.Functions.Like(c.Text.ToLower(), $"%{term.ToLower()}%"));
@@ -89,7 +91,13 @@ public sealed class RagSearchService
         if (chunks.Count == 0 && terms.Count > 1)
         {
             var first = terms[0];
-            chunks = await scoped
+            IQueryable<DocumentChunk> fq = _db.Chunks.AsNoTracking();
+            // This is a fresh query, so the filters have to be applied again here.
+            if (filter?.CaseId is long fcid) fq = fq.Where(c => c.CaseId == fcid);
+            if (filter?.ThreadId is long ftid) fq = fq.Where(c => c.ThreadId == ftid);
+            if (filter?.From is { } ffrom) fq = fq.Where(c => c.SourceDate >= ffrom);
+            if (filter?.To is { } fto) fq = fq.Where(c => c.SourceDate <= fto);
+            chunks = await fq
                 .Where(c => EF.Functions.Like(c.Text.ToLower(), $"%{first.ToLower()}%"))
                 .OrderByDescending(c => c.SourceDate).Take(limit).ToListAsync(ct);
         }
