@@ -66,6 +66,8 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
             cur = restricted.GetNext();
         }
 
+        // The item fetched after the limit or cancellation is released too.
+        Release(cur);
         Release(restricted);
         Release(items);
         Release(folder);

@@ -46,6 +46,7 @@ public sealed class QueryServiceTests : ServiceHost
         Assert.Equal(("Podpisać umowę", m.Id), (tasks.Single().Title, tasks.Single().SourceMessageId));
         Assert.Equal("Jan Kowalski", (await Use((QueryService q) => q.GetWorkItemsAsync(WorkItemKind.Delegation, showClosed: false))).Single().Counterparty);
         Assert.Equal(1, await Use((QueryService q) => q.CountClosedAsync(WorkItemKind.Task)));
+        Assert.Equal(("Jan Kowalski", "jan@firma.test"), (await Use((QueryService q) => q.GetWaitingItemsAsync())).Select(w => (w.Counterparty, w.CounterpartyEmail)).Single());
 
         await Use(async (WorkItemService s) => { await s.SetStatusManyAsync([deleg.Id], true); return 0; });
         Assert.Empty(await Use((QueryService q) => q.GetWorkItemsAsync(WorkItemKind.Delegation, showClosed: false)));
