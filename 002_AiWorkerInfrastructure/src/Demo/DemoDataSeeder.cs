@@ -177,8 +177,11 @@ public sealed class DemoDataSeeder
 
         // The attachment size is the UTF-8 byte count, which for text with Polish letters is more
         // than the character count.
-        static Core.Abstractions.RawAttachment Csv(string name, string content) => new(
-            name, "text/csv", System.Text.Encoding.UTF8.GetByteCount(content), System.Text.Encoding.UTF8.GetBytes(content));
+        static Core.Abstractions.RawAttachment Csv(string name, string content)
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(content);
+            return new(name, "text/csv", bytes.Length, bytes);
+        }
 
         // Pojedyncza wiadomość demo — dopisywana do listy z kolejnym numerem.
         Core.Abstractions.RawMail Mail(Core.Abstractions.MailAddress from, Core.Abstractions.MailAddress[] to,

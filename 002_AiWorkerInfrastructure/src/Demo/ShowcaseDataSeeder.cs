@@ -137,7 +137,11 @@ public sealed class ShowcaseDataSeeder
         MailAddress A(string email, string name) => new(email, name);
         // Size is the UTF-8 byte count of content, not the character count; with Polish letters
         // the two differ.
-        RawAttachment Csv(string name, string content) => new(name, "text/csv", System.Text.Encoding.UTF8.GetByteCount(content), System.Text.Encoding.UTF8.GetBytes(content));
+        RawAttachment Csv(string name, string content)
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(content);
+            return new(name, "text/csv", bytes.Length, bytes);
+        }
 
         var mineAddr = new MailAddress(me, "Katarzyna Zielińska");
         var pawel = A("p.majewski@" + Dom, "Paweł Majewski (Dyrektor Operacyjny)");
