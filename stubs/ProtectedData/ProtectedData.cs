@@ -1,5 +1,5 @@
 // Stand-in for Windows DPAPI (System.Security.Cryptography.ProtectedData), used here because the real package
-// throws PlatformNotSupportedException on Linux. Referenced by 006_AiWorkerCore instead of that package when the
+// throws PlatformNotSupportedException on Linux. Referenced by AiWorker.Core instead of that package when the
 // build OS is not Windows, so SecretProtector, DbKeyProvider and ClaudeConfigFile run unchanged.
 //
 // Same API as DPAPI; the data is really encrypted: AES-256-GCM under a random 32-byte key kept in a key file,

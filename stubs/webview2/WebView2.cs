@@ -1,7 +1,7 @@
 // Stand-in for the Microsoft.Web.WebView2 package (Edge WebView2 control), used here because the real package
 // needs WebView2Loader.dll and the Edge WebView2 runtime, which exist only on Windows: under Mono on Linux
 // CoreWebView2Environment.CreateAsync fails with DllNotFoundException and the window stays on its splash.
-// It has only the members MainWindow (004_Desktop) uses. It renders nothing: creating the environment and the
+// It has only the members MainWindow (AiWorker.Desktop) uses. It renders nothing: creating the environment and the
 // CoreWebView2 succeed, and each navigation of the control (Source), once NavigationStarting lets it through, is
 // handed to the system browser (xdg-open), so MainWindow runs its own path unchanged.
 // AiWorker.Desktop.csproj compiles this file in where $(OS) is not Windows_NT; on Windows the real package is used.

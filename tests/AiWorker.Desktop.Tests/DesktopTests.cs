@@ -1,4 +1,4 @@
-// Desktop (004) tests, run under Mono + Xvfb: `xvfb-run -a mono AiWorker.Desktop.Tests.exe`. The engine is a
+// Desktop (AiWorker.Desktop) tests, run under Mono + Xvfb: `xvfb-run -a mono AiWorker.Desktop.Tests.exe`. The engine is a
 // fake "AiWorker" script beside this exe (where EngineHost looks) and 127.0.0.1:5080 must be free.
 using System.Diagnostics;
 using System.Globalization;

@@ -19,7 +19,7 @@ sealed class EngineHost : IDisposable
         string apphost = Path.Combine(AppContext.BaseDirectory, "AiWorker");   // poza Windows silnik nie ma .exe
         if (Path.DirectorySeparatorChar == '/' && File.Exists(apphost)) return apphost;
         return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-            "../../../../001_AiWorker/bin/Debug/net10.0-windows10.0.19041.0/AiWorker" + (Path.DirectorySeparatorChar == '/' ? "" : ".exe")));
+            "../../../../AiWorker.Web/bin/Debug/net10.0-windows10.0.19041.0/AiWorker" + (Path.DirectorySeparatorChar == '/' ? "" : ".exe")));
     }
 
     public void Start()
