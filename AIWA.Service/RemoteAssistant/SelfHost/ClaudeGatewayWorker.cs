@@ -17,8 +17,6 @@ internal sealed class ClaudeGatewayWorker(ILogger<ClaudeGatewayWorker> log) : Ba
 {
     public const string LogFile = "gateway.log";
 
-    private ILogger<ClaudeGatewayWorker> log = log;
-
     private static readonly HttpClient Upstream = new() { Timeout = Timeout.InfiniteTimeSpan };
     private static readonly object LogLock = new();
 
