@@ -20,18 +20,18 @@ static async Task<int> RunModeAsync(string[] args)
     // Konfiguracja asystenta Claude zapisywana jako SYSTEM: klucz pochodzi z pliku tymczasowego (usuwanego po odczycie) albo z dotychczasowej konfiguracji; "off" usuwa plik konfiguracji.
     if (mode == "claude-config" && args.Length >= 4)
     {
-        var keyFile = File.Exists(args[1]) ? File.ReadAllText(args[1]).Trim() : "";
+        var keyFromFile = File.Exists(args[1]) ? File.ReadAllText(args[1]).Trim() : "";
         try { if (File.Exists(args[1])) File.Delete(args[1]); } catch (IOException) { }
         if (args.Length < 5 || args[4] != "off")
         {
-            string? key = keyFile.Length > 0 ? keyFile : AiWorker.Core.Ai.ClaudeConfigFile.Load(args[2])?.ApiKey;
+            string? key = keyFromFile.Length > 0 ? keyFromFile : AiWorker.Core.Ai.ClaudeConfigFile.Load(args[2])?.ApiKey;
             if (string.IsNullOrEmpty(key)) return 3;
             AiWorker.Core.Ai.ClaudeConfigFile.Save(args[2], true, args[3], key);
         }
         else
         {
-            var page = AiWorker.Core.Ai.ClaudeConfigFile.PathIn(args[2]);
-            if (File.Exists(page)) File.Delete(page);
+            var configPath = AiWorker.Core.Ai.ClaudeConfigFile.PathIn(args[2]);
+            if (File.Exists(configPath)) File.Delete(configPath);
         }
         return 0;
     }
