@@ -20,7 +20,7 @@ internal sealed class EngineWorker(ILogger<EngineWorker> log) : BackgroundServic
     {
         foreach (var dir in new[] { Paths.DataRoot, Paths.Models, Paths.Logs })
             Directory.CreateDirectory(dir);
-        CreateRequests();
+        CreateRequestsDirectory();
 
         var preload = PreloadLoopAsync(ct);
         while (!ct.IsCancellationRequested)
@@ -33,7 +33,7 @@ internal sealed class EngineWorker(ILogger<EngineWorker> log) : BackgroundServic
     }
 
     /// <summary>Katalog zleceń. Aplikacja działa w profilu użytkownika, a usługa pod LocalSystem: zlecenia muszą być zapisywalne dla Users.</summary>
-    internal static void CreateRequests()
+    internal static void CreateRequestsDirectory()
     {
         var requests = Directory.CreateDirectory(Paths.Requests);
         if (!OperatingSystem.IsWindows()) return;

@@ -23,7 +23,7 @@ internal sealed class UpdaterWorker(ILogger<UpdaterWorker> log) : BackgroundServ
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
-        EngineWorker.CreateRequests();
+        EngineWorker.CreateRequestsDirectory();
         var next = DateTime.UtcNow.AddMinutes(1);
         while (!ct.IsCancellationRequested)
         {
