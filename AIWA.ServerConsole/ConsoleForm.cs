@@ -4,7 +4,7 @@ using AiWorker.Core.Network;
 namespace AiWorker.ServerConsole;
 
 /// <summary>
-/// Konsola serwera AI (B2): zarządza listą komputerów, które mogą przesyłać maile do analizy.
+/// Konsola serwera AI: zarządza listą komputerów, które mogą przesyłać maile do analizy.
 /// Niewielkie okno bez pasków narzędzi – dla administratora informatycznego od serwerów.
 /// Nie pokazuje żadnych prywatnych danych z analiz – tylko adresy IP i liczniki.
 /// </summary>
