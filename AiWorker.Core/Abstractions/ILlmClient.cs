@@ -1,13 +1,33 @@
 namespace AiWorker.Core.Abstractions;
 
-/// <summary>LLM に渡す 1 件のメッセージ（ロールと本文）。</summary>
-public sealed record LlmMessage(string Role, string Content);
-
-/// <summary>モデル取得（pull）の進捗。</summary>
-public sealed record PullProgress(string Status, long Completed, long Total)
+public interface ILlmClient
 {
+    string ChatModel { get; }
     /// <summary>
-    /// Total of zero or less gives 0, not a division; 1 of 3 gives 33.3.
+    /// Vectors from this model must match the dimension passed to
+    /// IVectorStore.EnsureCollectionAsync.
     /// </summary>
-    public double Percent => Total > 0 ? Math.Round(Completed * 100.0 / Total, 1) : 0;
+    string EmbeddingModel { get; }
+
+    Task<bool> IsAvailableAsync(CancellationToken ct);
+    /// <summary>구조화 JSON 응답(format 스키마)을 기대하는 호출.</summary>
+    Task<string> CompleteJsonAsync(string system, string user, string jsonSchema, CancellationToken ct);
+    Task<string> CompleteAsync(IReadOnlyList<LlmMessage> messages, CancellationToken ct);
+    /// <summary>
+    /// Streaming form of CompleteAsync; cancelling ct ends the enumeration.
+    /// </summary>
+    IAsyncEnumerable<string> StreamAsync(IReadOnlyList<LlmMessage> messages, CancellationToken ct);
+    Task<float[]> EmbedAsync(string text, CancellationToken ct);
+    Task<IReadOnlyList<float[]>> EmbedBatchAsync(IReadOnlyList<string> texts, CancellationToken ct);
+    Task<IReadOnlyList<string>> ListModelsAsync(CancellationToken ct);
+    /// <summary>로컬 모델별 다이제스트.</summary>
+    Task<IReadOnlyDictionary<string, string>> GetModelDigestsAsync(CancellationToken ct);
+    /// <summary>
+    /// Progress is reported through PullProgress while the model is fetched.
+    /// </summary>
+    Task PullAsync(string model, IProgress<PullProgress> progress, CancellationToken ct);
+
+    /// <summary>Forms without a cancellation token (the setup wizard waits for them to finish).</summary>
+    Task<IReadOnlyList<string>> ListModelsAsync() => ListModelsAsync(CancellationToken.None);
+    Task PullAsync(string model, IProgress<PullProgress> progress) => PullAsync(model, progress, CancellationToken.None);
 }
