@@ -55,7 +55,7 @@ public sealed class AnalysisInput
 /// <summary>Jedno ogniwo wątku — potrzebne do wykrycia, co jeszcze nie doszło.</summary>
 public sealed record ThreadEntry(DateTime Date, string From, bool FromMe, string Text);
 
-/// <summary>Wynik analizy modelu (§7).</summary>
+/// <summary>Wynik analizy modelu.</summary>
 public sealed class AnalysisResult
 {
     /// <summary>Nazwa sprawy, do której model przypisał wiadomość.</summary>
@@ -93,7 +93,7 @@ public sealed class AnalysisResult
     public string ResolvesRequest { get; set; } = "none";
     public SecurityDto Security { get; set; } = new();
 
-    /// <summary>Format odpowiedzi rozpoznawalny po stronie aplikacji (§7.5.1).</summary>
+    /// <summary>Format odpowiedzi rozpoznawalny po stronie aplikacji.</summary>
     public static readonly JsonSerializerOptions Json = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
@@ -142,7 +142,7 @@ public sealed class AnalysisResult
             result |= MapCategory(name);
 
         // Odpowiedź i akcja wiszą nad wiadomością ZAWSZE, nie tylko gdy inna kategoria nazwała
-        // je pierwsza (§40).
+        // je pierwsza.
         if (NeedsReply) result |= MailCategory.RequiresReply;
         if (NeedsAction) result |= MailCategory.RequiresAction;
 
@@ -175,7 +175,7 @@ public sealed class AnalysisResult
         _                                             => MailCategory.None
     };
 
-    /// <summary>Istotność z tekstu podanego przez model (§5.1.2).</summary>
+    /// <summary>Istotność z tekstu podanego przez model.</summary>
     public ImportanceLevel ToImportance() => TextUtil.Fold(Importance) switch
     {
         var f when f.StartsWith("waz")                => ImportanceLevel.Important,

@@ -1,7 +1,5 @@
 namespace AiWorker.Core.Domain;
 
-// === Attachment.cs ===
-
 /// <summary>Załącznik wiadomości; tekst wyciągnięty z pliku zasila analizę i wyszukiwanie.</summary>
 public class Attachment : Entity
 {
@@ -15,8 +13,6 @@ public class Attachment : Entity
     /// <summary>Outcome of text extraction, e.g. "too-large".</summary>
     public string ExtractionStatus { get; set; } = "";
 }
-
-// === Notification.cs ===
 
 /// <summary>Powiadomienie w aplikacji (dzwonek) i ewentualnie w Windows.</summary>
 public class Notification : Entity
@@ -33,8 +29,6 @@ public class Notification : Entity
     public bool ToastDelivered { get; set; }
     public bool IsRead { get; set; }
 }
-
-// === ChatSession.cs ===
 
 /// <summary>Rozmowa z asystentem (czat) jednego użytkownika.</summary>
 public class ChatSession : Entity
@@ -56,16 +50,12 @@ public class ChatMessage : Entity
     public DateTime CreatedAt { get; set; }
 }
 
-// === AppUser.cs ===
-
 public class AppUser : Entity
 {
     public string WindowsAccount { get; set; } = "";
     public UserRole Role { get; set; }
     public bool IsActive { get; set; } = true;
 }
-
-// === AuditLog.cs ===
 
 /// <summary>Dziennik audytu – tylko do dopisywania (tabela audit_log).</summary>
 public class AuditLog : Entity
@@ -80,8 +70,6 @@ public class AuditLog : Entity
     public string? Details { get; set; }
 }
 
-// === KeywordRule.cs ===
-
 /// <summary>Słowo kluczowe z wagą punktową do oceny priorytetu.</summary>
 public class KeywordRule : Entity
 {
@@ -91,8 +79,6 @@ public class KeywordRule : Entity
     public bool Enabled { get; set; } = true;
     public string? Description { get; set; }
 }
-
-// === AppSetting.cs ===
 
 /// <summary>Ustawienie aplikacji zapisane w bazie (klucz → wartość).</summary>
 public class AppSetting

@@ -10,8 +10,6 @@ public abstract class Entity
     public long Id { get; set; }
 }
 
-// === MailAccount.cs ===
-
 public class MailAccount : Entity
 {
     public string Name { get; set; } = "";
@@ -70,8 +68,6 @@ public class MailAccount : Entity
     public List<MailMessage> Messages { get; set; } = [];
 }
 
-// === Contact.cs ===
-
 /// <summary>
 /// A person or company. Built automatically from mail history, refined by the
 /// AI, and used directly when scoring new message priority.
@@ -114,8 +110,6 @@ public class Contact : Entity
     public string ShortName => string.IsNullOrWhiteSpace(DisplayName) ? Email : DisplayName;
 }
 
-// === MailThread.cs ===
-
 /// <summary>
 /// A conversation. Each provider threads messages differently: IMAP uses
 /// Message-Id/References, Outlook uses its own conversation ID, the
@@ -150,8 +144,6 @@ public class MailThread : Entity
 
     public List<MailMessage> Messages { get; set; } = [];
 }
-
-// === MailMessage.cs ===
 
 public class MailMessage : Entity
 {
@@ -239,8 +231,6 @@ public class MailMessage : Entity
     public string SenderDisplayName => SenderName;
 }
 
-// === MessageRecipient.cs ===
-
 public class MessageRecipient : Entity
 {
     public long MessageId { get; set; }
@@ -253,8 +243,6 @@ public class MessageRecipient : Entity
     /// </summary>
     public RecipientKind Kind { get; set; }
 }
-
-// === MessageAnalysis.cs ===
 
 /// <summary>
 /// Results of the structured model output plus the final local score.
@@ -306,8 +294,6 @@ public class MessageAnalysis : Entity
     public DateTime CreatedAt { get; set; }
 }
 
-// === Case.cs ===
-
 /// <summary>
 /// Case/work folder: mail, tasks, calendar and source files grouped together by
 /// project, customer, device or project string.
@@ -348,8 +334,6 @@ public class Case : Entity
     public List<WorkItem> WorkItems { get; set; } = [];
     public List<CalendarEvent> Events { get; set; } = [];
 }
-
-// === WorkItem.cs ===
 
 public class WorkItem : Entity
 {
@@ -415,8 +399,6 @@ public class WorkItem : Entity
     public bool IsClosed => Status is WorkItemStatus.Done or WorkItemStatus.Dismissed;
 }
 
-// === Clarification.cs ===
-
 /// <summary>
 /// A missing detail required before a task can be created: billing information,
 /// service description, deadline, site reference... A later message carrying the
@@ -439,8 +421,6 @@ public class Clarification : Entity
     public DateTime CreatedAt { get; set; }
     public DateTime? ResolvedAt { get; set; }
 }
-
-// === CalendarEvent.cs ===
 
 public class CalendarEvent : Entity
 {
@@ -480,8 +460,6 @@ public class CalendarEvent : Entity
     public DateTime UpdatedAt { get; set; }
 }
 
-// === DocumentChunk.cs ===
-
 public class DocumentChunk : Entity
 {
     public ChunkSourceType SourceType { get; set; }
@@ -509,8 +487,6 @@ public class DocumentChunk : Entity
     public string? EmbeddingModel { get; set; }
     public DateTime? IndexedAt { get; set; }
 }
-
-// === SyncState.cs ===
 
 /// <summary>Per-mailbox tracking for incremental sync.</summary>
 public class SyncState : Entity
