@@ -1,6 +1,6 @@
 namespace AiWorker.Core.Abstractions;
 
-/// <summary>시간 추상화 — 테스트 가능성을 위해 DateTime.Now를 직접 쓰지 않는다.</summary>
+/// <summary>Time source, so code does not read DateTime.Now directly and stays testable.</summary>
 public interface IClock
 {
     /// <summary>

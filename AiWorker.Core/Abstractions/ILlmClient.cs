@@ -10,7 +10,7 @@ public interface ILlmClient
     string EmbeddingModel { get; }
 
     Task<bool> IsAvailableAsync(CancellationToken ct);
-    /// <summary>구조화 JSON 응답(format 스키마)을 기대하는 호출.</summary>
+    /// <summary>A call that expects a structured JSON reply (the format schema).</summary>
     Task<string> CompleteJsonAsync(string system, string user, string jsonSchema, CancellationToken ct);
     Task<string> CompleteAsync(IReadOnlyList<LlmMessage> messages, CancellationToken ct);
     /// <summary>
@@ -20,7 +20,7 @@ public interface ILlmClient
     Task<float[]> EmbedAsync(string text, CancellationToken ct);
     Task<IReadOnlyList<float[]>> EmbedBatchAsync(IReadOnlyList<string> texts, CancellationToken ct);
     Task<IReadOnlyList<string>> ListModelsAsync(CancellationToken ct);
-    /// <summary>로컬 모델별 다이제스트.</summary>
+    /// <summary>Digest of each local model.</summary>
     Task<IReadOnlyDictionary<string, string>> GetModelDigestsAsync(CancellationToken ct);
     /// <summary>
     /// Progress is reported through PullProgress while the model is fetched.

@@ -1,7 +1,7 @@
 namespace AiWorker.Core.Abstractions;
 
 /// <summary>
-/// 벡터 스토어 포트.
+/// Vector store port.
 /// </summary>
 public interface IVectorStore
 {

@@ -1,9 +1,9 @@
 namespace AiWorker.Core.Abstractions;
 
-/// <summary>LLM に渡す 1 件のメッセージ（ロールと本文）。</summary>
+/// <summary>One message passed to the LLM (role and text).</summary>
 public sealed record LlmMessage(string Role, string Content);
 
-/// <summary>モデル取得（pull）の進捗。</summary>
+/// <summary>Progress of a model download (pull).</summary>
 public sealed record PullProgress(string Status, long Completed, long Total)
 {
     /// <summary>

@@ -1,8 +1,8 @@
 namespace AiWorker.Core.Abstractions;
 
 /// <summary>
-/// 外部カレンダーソースから取得した生の予定データ。
-/// COM 版は Outlook 固有情報（EntryID / OrganizerAddress）を落とす。
+/// Raw appointment data read from an external calendar source.
+/// The COM version drops Outlook-specific details (EntryID / OrganizerAddress).
 /// </summary>
 public sealed record RawCalendarItem(
     string ExternalId,

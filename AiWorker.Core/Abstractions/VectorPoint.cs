@@ -1,18 +1,18 @@
 namespace AiWorker.Core.Abstractions;
 
 /// <summary>
-/// 意味検索ベクトルストアの 1 点。
+/// One point in the semantic search vector store.
 /// </summary>
-/// <param name="Id">点の識別子。</param>
-/// <param name="Vector">次元 = <see cref="IVectorStore.Dimension"/>。</param>
-/// <param name="Payload">点に付随する属性。</param>
+/// <param name="Id">Identifier of the point.</param>
+/// <param name="Vector">Its length is the dimension passed to <see cref="IVectorStore.EnsureCollectionAsync"/>.</param>
+/// <param name="Payload">Attributes attached to the point.</param>
 public sealed record VectorPoint(Guid Id, float[] Vector, IReadOnlyDictionary<string, object?> Payload);
 
-/// <summary>検索ヒット。<paramref name="Score"/> は大きいほど類似（Cosine: 正規化済みなら 1 に近いほど同一）。</summary>
+/// <summary>Search hit. A higher <paramref name="Score"/> is more similar (cosine: for normalised vectors, near 1 means the same).</summary>
 public sealed record VectorHit(Guid Id, double Score, long ChunkId);
 
 /// <summary>
-/// 意味検索のフィルタ。CaseId / ThreadId / 期間で絞り込む。
+/// Semantic search filter: narrows by CaseId, ThreadId and date range.
 /// </summary>
 public sealed record VectorFilter(
     long? CaseId = null,

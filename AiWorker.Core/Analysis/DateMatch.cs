@@ -4,7 +4,7 @@ namespace AiWorker.Core.Analysis;
 public sealed record DateMatch(
     DateTime Date,
     bool HasTime,
-    string Text,            // The matched text (e.g. "в петък до 17:00")
+    string Text,            // The matched text (e.g. "w piątek do 17:00")
     bool IsDeadline,        // True if context suggests a deadline/due date
     bool IsVague,           // True if the date is approximate (e.g. "end of month")
     int Index               // Character position in the source text
