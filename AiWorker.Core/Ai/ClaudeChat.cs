@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 using Anthropic;
 using ApiException = Anthropic.Exceptions.AnthropicApiException;
 using IoException = Anthropic.Exceptions.AnthropicIOException;
-using ApiStatus = Anthropic.Exceptions.AnthropicBadRequestException;
+using BadRequestException = Anthropic.Exceptions.AnthropicBadRequestException;
 using BetaMessage = Anthropic.Models.Beta.Messages.BetaMessage;
 using BetaMessageParam = Anthropic.Models.Beta.Messages.BetaMessageParam;
 using BetaOutputConfig = Anthropic.Models.Beta.Messages.BetaOutputConfig;
@@ -16,7 +16,7 @@ using Effort = Anthropic.Models.Beta.Messages.Effort;
 using Fallback = Anthropic.Models.Beta.Messages.BetaFallbacksParam;
 using FallbackModel = Anthropic.Models.Beta.Messages.Default;
 using MessageParamBeta = Anthropic.Models.Beta.Messages.MessageCreateParams;
-using MessageStream = Anthropic.Models.Beta.Messages.BetaRawMessageStreamEvent;
+using StreamEvent = Anthropic.Models.Beta.Messages.BetaRawMessageStreamEvent;
 using Role = Anthropic.Models.Beta.Messages.Role;
 using StopReason = Anthropic.Models.Beta.Messages.BetaStopReason;
 using ContentBlockDelta = Anthropic.Models.Beta.Messages.BetaRawContentBlockDeltaEvent;
@@ -108,7 +108,7 @@ public sealed class ClaudeChat
             {
                 return await SendAsync(system, messages, StructuredFormat(jsonSchema), ct);
             }
-            catch (ApiStatus ex)
+            catch (BadRequestException ex)
             {
                 // tylko 400 = model/SDK nie przyjęły schematu. Każdy inny błąd (401, 429,
                 // awaria połączenia) to OSTATECZNY wynik – jawny komunikat, a nie ukryty
@@ -151,7 +151,7 @@ public sealed class ClaudeChat
         await using var events = stream.GetAsyncEnumerator(ct);
         while (true)
         {
-            MessageStream evt;
+            StreamEvent evt;
             try
             {
                 // MoveNextAsync is wrapped separately because SDK errors surface while reading the
@@ -270,7 +270,7 @@ public sealed class ClaudeChat
     /// </summary>
     public static BetaJsonOutputFormat StructuredFormat(string jsonSchema)
     {
-        // Invalid JSON throws here, outside the ApiStatus catch in CompleteAsync. A root that is
+        // Invalid JSON throws here, outside the BadRequestException catch in CompleteAsync. A root that is
         // not an object throws at AsObject.
         var root = JsonNode.Parse(jsonSchema)!;
         NormalizeSchema(root);

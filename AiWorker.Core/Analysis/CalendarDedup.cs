@@ -196,21 +196,21 @@ public static class CalendarDedup
         var timed = !a.AllDay && !b.AllDay;
         // When either entry is all-day, the difference is 0, so the time window never rules it
         // out.
-        var min = timed ? Math.Abs((a.Start - b.Start).TotalMinutes) : 0d;
+        var minutesApart = timed ? Math.Abs((a.Start - b.Start).TotalMinutes) : 0d;
 
         // True when at least one entry has an AI rank (1 or 2). Such times are less reliable, so
         // the window widens.
-        var trustedSrc = Math.Min(a.SourceRank, b.SourceRank) <= RankAiConfirmed;
+        var aiSource = Math.Min(a.SourceRank, b.SourceRank) <= RankAiConfirmed;
 
         if (a.IsOutlook && b.IsOutlook)
         {
             // dwa wpisy z Outlooka to ten sam wpis tylko przy tej samej godzinie i prawie identycznym tytule
-            return timed && min == 0 && sim >= 0.9 ? DedupVerdict.Duplicate : DedupVerdict.Different;
+            return timed && minutesApart == 0 && sim >= 0.9 ? DedupVerdict.Duplicate : DedupVerdict.Different;
         }
 
         // godzina: 4 h, gdy jeden z wpisów pochodzi z AI, w pozostałych 1 h
-        var window = trustedSrc ? 240 : 60;
-        if (min > window)
+        var window = aiSource ? 240 : 60;
+        if (minutesApart > window)
         {
             return DedupVerdict.Different;
         }

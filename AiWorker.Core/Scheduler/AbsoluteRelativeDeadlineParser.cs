@@ -52,22 +52,22 @@ public static partial class AbsoluteRelativeDeadlineParser
         if (nextWeekday.Success &&
             TryResolveWeekday(NormalizePolish(nextWeekday.Groups[2].Value), out var requestedWeekday))
         {
-            var integerDelta = ((int)requestedWeekday - (int)localNow.DayOfWeek + 7) % 7;
+            var daysAhead = ((int)requestedWeekday - (int)localNow.DayOfWeek + 7) % 7;
             // A bare weekday equal to today means today. Any qualifier, including "najbliższy",
             // moves the date a full week ahead instead.
-            if (nextWeekday.Groups[1].Success && integerDelta == 0)
+            if (nextWeekday.Groups[1].Success && daysAhead == 0)
             {
-                integerDelta = 7;
+                daysAhead = 7;
             }
             // With "w przyszłym tygodniu" a day still ahead in this week (weeks start on Monday)
             // moves into next week.
-            if (integerDelta < 7 && NextWeekPhraseRegex().IsMatch(stepText)
+            if (daysAhead < 7 && NextWeekPhraseRegex().IsMatch(stepText)
                 && ((int)requestedWeekday + 6) % 7 >= ((int)localNow.DayOfWeek + 6) % 7)
             {
-                integerDelta += 7;
+                daysAhead += 7;
             }
             return new(
-                RoundDate(localNow.AddDays(integerDelta), defaultTime),
+                DateAt(localNow.AddDays(daysAhead), defaultTime),
                 true,
                 defaultTime);
         }
@@ -82,7 +82,7 @@ public static partial class AbsoluteRelativeDeadlineParser
         return marker switch
         {
             "przyszlym" or "kolejnym" or "nastepnym" => new(
-                RoundDate(localNow.AddDays(7), defaultTime),
+                DateAt(localNow.AddDays(7), defaultTime),
                 true,
                 defaultTime),
             _ => null,
@@ -108,8 +108,8 @@ public static partial class AbsoluteRelativeDeadlineParser
     /// A TimeOnly is under 24 hours, so adding it to midnight never changes the day. The result is
     /// simply the date of the value.
     /// </summary>
-    private static DateOnly RoundDate(DateTime value, TimeOnly roundedTime) =>
-        DateOnly.FromDateTime(value.Date.Add(roundedTime.ToTimeSpan()));
+    private static DateOnly DateAt(DateTime value, TimeOnly time) =>
+        DateOnly.FromDateTime(value.Date.Add(time.ToTimeSpan()));
 
     private static string NormalizePolish(string value)
     {
