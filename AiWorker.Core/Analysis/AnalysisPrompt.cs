@@ -62,8 +62,7 @@ public sealed class AnalysisResult
     public string? CaseName { get; set; }
 
     /// <summary>
-    /// Czym od poprzednich wiadomości tej sprawy różni się ta — które pytanie doszło, który
-    /// termin się zbliża, co się zmieniło.
+    /// Znak sprawy EZD, jeśli występuje w wiadomości (np. WO.V.272.4.46.2026).
     /// </summary>
     public string? CaseSignature { get; set; }
 
