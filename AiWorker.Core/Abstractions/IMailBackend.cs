@@ -38,7 +38,7 @@ public interface IMailBackend
         CancellationToken cancellationToken
     );
 
-    /// <summary>Fetches a single message by its NetworkUID from the specified remote folder.</summary>
+    /// <summary>Fetches a single message by its backend id (e.g. IMAP UID) from the specified remote folder.</summary>
     Task<MailMessageRaw?> FetchMessageAsync(
         string remoteFolderName,
         MessageId externalId,

@@ -69,7 +69,7 @@ public sealed class ClaudeChat
 
     /// <summary>
     /// Strukturalne wyjście natywnym schematem odrzucone? Po pierwszym odrzuceniu na
-    /// czas procesu wychodzimy od razu z promptem ÷ ExtractJson (oszczędność jednego
+    /// czas procesu wychodzimy od razu z promptem + ExtractJson (oszczędność jednego
     /// strzału do API na każde żądanie). Pole statyczne: jeden dostawca na proces.
     /// </summary>
     private static bool _structuredRejected;
