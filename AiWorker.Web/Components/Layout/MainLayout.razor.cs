@@ -40,7 +40,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     /// <summary>
     /// Starts empty so the first render shows no counters until LoadCountsAsync fills it.
     /// </summary>
-    private DashboardVm _c = new();
+    private DashboardVm _counts = new();
     /// <summary>
     /// Defaults to shown; only LoadCountsAsync can hide the security group.
     /// </summary>
@@ -65,16 +65,16 @@ public class MainLayout : LayoutComponentBase, IDisposable
         __builder.AddMarkupContent(9, "<div class=\"group\">Poczta</div>");
         // The "hot" class is added only when the count is above zero; zero still renders a plain
         // counter.
-        NavItem(__builder, 10, "maile", "✉\uFE0F Ważne maile", _c.ImportantOpen, "count " + (_c.ImportantOpen > 0 ? "hot" : ""));
-        NavItem(__builder, 11, "czekaja", "⏳ Kto czeka na mnie", _c.AwaitingMe, "count " + (_c.AwaitingMe > 0 ? "hot" : ""));
-        NavItem(__builder, 12, "doprecyzowania", "❓ Do doprecyzowania", _c.Clarifications);
+        NavItem(__builder, 10, "maile", "✉\uFE0F Ważne maile", _counts.ImportantOpen, "count " + (_counts.ImportantOpen > 0 ? "hot" : ""));
+        NavItem(__builder, 11, "czekaja", "⏳ Kto czeka na mnie", _counts.AwaitingMe, "count " + (_counts.AwaitingMe > 0 ? "hot" : ""));
+        NavItem(__builder, 12, "doprecyzowania", "❓ Do doprecyzowania", _counts.Clarifications);
 
         __builder.AddMarkupContent(13, "<div class=\"group\">Praca</div>");
-        NavItem(__builder, 14, "zadania", "✅ Zadania", _c.OpenTasks);
-        NavItem(__builder, 15, "zobowiazania", "🤝 Moje zobowiązania", _c.Commitments);
-        NavItem(__builder, 16, "zlecone", "📤 Zlecone przeze mnie", _c.Delegations);
-        NavItem(__builder, 17, "czekam", "🕒 Na co czekam", _c.WaitingFor);
-        NavItem(__builder, 18, "sprawy", "🗂\uFE0F Sprawy", _c.OpenCases);
+        NavItem(__builder, 14, "zadania", "✅ Zadania", _counts.OpenTasks);
+        NavItem(__builder, 15, "zobowiazania", "🤝 Moje zobowiązania", _counts.Commitments);
+        NavItem(__builder, 16, "zlecone", "📤 Zlecone przeze mnie", _counts.Delegations);
+        NavItem(__builder, 17, "czekam", "🕒 Na co czekam", _counts.WaitingFor);
+        NavItem(__builder, 18, "sprawy", "🗂\uFE0F Sprawy", _counts.OpenCases);
         NavItem(__builder, 19, "kalendarz", "📅 Kalendarz");
         NavItem(__builder, 20, "notatki", "🗒\uFE0F Notatki");
 
@@ -124,12 +124,12 @@ public class MainLayout : LayoutComponentBase, IDisposable
             __builder.AddContent(47, Sync.LastRunAt?.ToString("dd.MM HH:mm") ?? "—");
             __builder.CloseElement();
         }
-        if (_c.PendingAnalysis > 0)
+        if (_counts.PendingAnalysis > 0)
         {
             __builder.OpenElement(48, "span");
             __builder.AddAttribute(49, "class", "badge info");
             __builder.AddContent(50, "analiza AI: ");
-            __builder.AddContent(51, _c.PendingAnalysis);
+            __builder.AddContent(51, _counts.PendingAnalysis);
             __builder.AddContent(52, " w kolejce");
             __builder.CloseElement();
         }
@@ -255,7 +255,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
             scope.ServiceProvider.GetRequiredService<WebCurrentUser>().Principal = CurrentUser.Principal;
             _nis2 = await Features.IsNis2EnabledAsync(scope.ServiceProvider.GetRequiredService<AiWorkerDbContext>());
             // Passes 7 to GetDashboardAsync.
-            _c = await scope.ServiceProvider.GetRequiredService<QueryService>().GetDashboardAsync(7);
+            _counts = await scope.ServiceProvider.GetRequiredService<QueryService>().GetDashboardAsync(7);
         }
         catch { }
     }
