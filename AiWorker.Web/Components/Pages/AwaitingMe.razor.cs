@@ -12,9 +12,9 @@ namespace AiWorker.Web.Components.Pages;
 public class AwaitingMe : PageBase
 {
     private IReadOnlyList<AwaitingMeItem> _items = Array.Empty<AwaitingMeItem>();
-    private bool _draft; private bool _gen;
+    private bool _draft; private bool _generating;
     private string _to = "", _subject = "", _body = "";
-    private long? _mid;
+    private long? _messageId;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -153,8 +153,8 @@ public class AwaitingMe : PageBase
         builder.AddComponentParameter(79, "To", _to);
         builder.AddComponentParameter(80, "Subject", _subject);
         builder.AddComponentParameter(81, "Body", _body);
-        builder.AddComponentParameter(82, "MessageId", _mid);
-        builder.AddComponentParameter(83, "Generating", _gen);
+        builder.AddComponentParameter(82, "MessageId", _messageId);
+        builder.AddComponentParameter(83, "Generating", _generating);
         builder.AddComponentParameter(84, "Visible", _draft);
         // Two-way binding: the dialog closing itself writes back false, so the next render does
         // not reopen it.
@@ -174,15 +174,15 @@ public class AwaitingMe : PageBase
         // The RE: prefix is added to the normalized subject, the same form the table shows, not to
         // the raw subject.
         _subject = "RE: " + TextUtil.NormalizeSubject(a.Subject);
-        _mid = a.MessageId;
+        _messageId = a.MessageId;
         // The body is cleared and the dialog is rendered open with the generating flag before the
         // AI call. This way the previous draft never shows under the new recipient and the user
         // sees progress during the wait.
-        _body = ""; _gen = true; _draft = true; StateHasChanged();
+        _body = ""; _generating = true; _draft = true; StateHasChanged();
         // The draft is fetched by message id. The dialog receives the new body on the render that
         // follows this handler.
         _body = await Use((DraftService d) => d.GenerateReplyAsync(a.MessageId));
-        _gen = false;
+        _generating = false;
     }
 
     /// <summary>Oznacza wiadomość jako załatwioną bez odpowiedzi — znika z listy.</summary>

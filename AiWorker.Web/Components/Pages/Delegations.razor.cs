@@ -19,10 +19,10 @@ public class Delegations : PageBase
     private bool _draft;
     private int _closedCount;
     /// <summary>
-    /// Reminder draft state handed to the dialog; _wid links a saved draft back to its work item
+    /// Reminder draft state handed to the dialog; _workItemId links a saved draft back to its work item
     /// and stays null until a reminder is prepared.
     /// </summary>
-    private string _to = "", _subject = "", _body = ""; private long? _wid;
+    private string _to = "", _subject = "", _body = ""; private long? _workItemId;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -84,7 +84,7 @@ public class Delegations : PageBase
         builder.AddComponentParameter(33, "To", _to);
         builder.AddComponentParameter(34, "Subject", _subject);
         builder.AddComponentParameter(35, "Body", _body);
-        builder.AddComponentParameter(36, "WorkItemId", _wid);
+        builder.AddComponentParameter(36, "WorkItemId", _workItemId);
         builder.AddComponentParameter(37, "OnSaved", EventCallback.Factory.Create(this, ReloadAsync));
         builder.AddComponentParameter(38, "Visible", _draft);
         builder.AddComponentParameter(39, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => { _draft = value; }));
@@ -114,6 +114,6 @@ public class Delegations : PageBase
         var (to, subject, body, _) = await Use<DraftService, (string, string, string, string)>(d => d.BuildReminderAsync(w.Id));
         // The dialog opens only after all fields are set, so it never shows a previous item's
         // text.
-        _to = to; _subject = subject; _body = body; _wid = w.Id; _draft = true;
+        _to = to; _subject = subject; _body = body; _workItemId = w.Id; _draft = true;
     }
 }
