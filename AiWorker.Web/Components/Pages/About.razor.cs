@@ -172,8 +172,8 @@ public class About : PageBase
         var before = AppVersionInfo.Updates.LastAppCheck;
         // A non-null return is an error text meaning the request could not be made. In that case
         // the method stops at once without polling.
-        var req = AppVersionInfo.RequestUpdateCheck();
-        if (req is not null) { _updateErr = true; _updateMsg = req; _checking = false; return; }
+        var error = AppVersionInfo.RequestUpdateCheck();
+        if (error is not null) { _updateErr = true; _updateMsg = error; _checking = false; return; }
         _updateMsg = "Łączę z serwerem aktualizacji…";
         // Renders now so the disabled button and the "connecting" text appear before the first
         // 2-second wait.

@@ -53,9 +53,9 @@ public partial class Dashboard : PageBase
     private static MarkupString SvgText(double x, double y, string anchor, string text, string? style = null)
     {
         // Only the text is HTML-encoded; style goes in verbatim, so pass fixed CSS only.
-        var cls = style == null ? "" : $" style=\"{style}\"";
+        var styleAttr = style == null ? "" : $" style=\"{style}\"";
         return new MarkupString(
-            $"<text x=\"{x.ToString("0.#", Inv)}\" y=\"{y.ToString("0.#", Inv)}\" text-anchor=\"{anchor}\"{cls}>" +
+            $"<text x=\"{x.ToString("0.#", Inv)}\" y=\"{y.ToString("0.#", Inv)}\" text-anchor=\"{anchor}\"{styleAttr}>" +
             $"{System.Net.WebUtility.HtmlEncode(text)}</text>");
     }
 

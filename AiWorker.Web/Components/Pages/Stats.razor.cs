@@ -14,7 +14,7 @@ public partial class Stats : PageBase
     static readonly (int Days, string Label)[] Periods =
         [(7, "7 dni"), (30, "30 dni"), (90, "3 miesiące"), (365, "rok"), (0, "całość")];
 
-    static readonly string[] Days = { "pon", "wt", "śr", "czw", "pt", "sob", "nd" };
+    static readonly string[] DayNames = { "pon", "wt", "śr", "czw", "pt", "sob", "nd" };
     static readonly System.Globalization.CultureInfo Pl =
         System.Globalization.CultureInfo.GetCultureInfo("pl-PL");
 
