@@ -46,7 +46,7 @@ public class PersonBars : ComponentBase
             {
                 __builder.OpenElement(9, "span");
                 __builder.AddAttribute(10, "class", "muted small");
-                __builder.AddContent(11, (object?)p.Count);
+                __builder.AddContent(11, p.Count);
                 __builder.AddContent(12, " odp.");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(13, "\r\n                ");
@@ -68,7 +68,7 @@ public class PersonBars : ComponentBase
                 __builder.AddMarkupContent(23, "\r\n                ");
                 __builder.OpenElement(24, "span");
                 __builder.AddAttribute(25, "class", "num");
-                __builder.AddContent(26, (object?)p.Count);
+                __builder.AddContent(26, p.Count);
                 __builder.CloseElement();
             }
             __builder.CloseElement();

@@ -151,22 +151,22 @@ public class TeachAssistant : ComponentBase
             if (SenderEmail != null || _scope == RuleScope.Sender)
             {
                 __builder.OpenElement(49, "option");
-                __builder.AddAttribute(50, "value", (object)RuleScope.Sender);
+                __builder.AddAttribute(50, "value", RuleScope.Sender);
                 __builder.AddContent(51, "nadawcy");
                 __builder.CloseElement();
             }
             __builder.OpenElement(52, "option");
-            __builder.AddAttribute(53, "value", (object)RuleScope.Domain);
+            __builder.AddAttribute(53, "value", RuleScope.Domain);
             __builder.AddContent(54, "domeny");
             __builder.CloseElement();
             __builder.AddMarkupContent(55, "\n                        ");
             __builder.OpenElement(56, "option");
-            __builder.AddAttribute(57, "value", (object)RuleScope.Subject);
+            __builder.AddAttribute(57, "value", RuleScope.Subject);
             __builder.AddMarkupContent(58, "tematu zawierającego");
             __builder.CloseElement();
             __builder.AddMarkupContent(59, "\n                        ");
             __builder.OpenElement(60, "option");
-            __builder.AddAttribute(61, "value", (object)RuleScope.All);
+            __builder.AddAttribute(61, "value", RuleScope.All);
             __builder.AddContent(62, "wszystkich maili");
             __builder.CloseElement();
             __builder.CloseElement();
