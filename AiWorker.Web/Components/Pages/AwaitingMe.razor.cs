@@ -164,8 +164,7 @@ public class AwaitingMe : PageBase
 
     protected override async Task LoadAsync()
     {
-        var a = await Use((QueryService q) => q.GetAwaitingMeAsync());
-        _items = a;
+        _items = await Use((QueryService q) => q.GetAwaitingMeAsync());
     }
 
     private async Task Reply(AwaitingMeItem a)
