@@ -17,7 +17,7 @@ public partial class Dashboard : PageBase
     [Inject] private SyncTrigger Trigger { get; set; } = default!;
     [Inject] private SyncStatus Sync { get; set; } = default!;
 
-    private DashboardVm _d = new();
+    private DashboardVm _dashboard = new();
     private IReadOnlyList<WorkItemVm> _tasks = [];
     private IReadOnlyList<WorkItemVm> _deleg = [];
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -26,7 +26,7 @@ public partial class Dashboard : PageBase
     {
         await Use<QueryService>(async q =>
         {
-            _d = await q.GetDashboardAsync(7);
+            _dashboard = await q.GetDashboardAsync(7);
             _tasks = await q.GetWorkItemsAsync(WorkItemKind.Task);
             _deleg = await q.GetWorkItemsAsync(WorkItemKind.Delegation);
         });

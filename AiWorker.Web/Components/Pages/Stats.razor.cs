@@ -5,7 +5,7 @@ namespace AiWorker.Web.Components.Pages;
 
 public partial class Stats : PageBase
 {
-    StatsVm _s = new();
+    StatsVm _stats = new();
     int _days = 30;
 
     /// <summary>
@@ -19,7 +19,7 @@ public partial class Stats : PageBase
         System.Globalization.CultureInfo.GetCultureInfo("pl-PL");
 
     protected override async Task LoadAsync()
-        => _s = await Use<StatsService, StatsVm>(s => s.GetAsync(_days));
+        => _stats = await Use<StatsService, StatsVm>(s => s.GetAsync(_days));
 
     async Task SetPeriod(int days)
     {
