@@ -2,7 +2,7 @@ namespace AiWorker.Infrastructure.Services;
 
 using AiWorker.Core.Domain;
 
-/// <summary>Ein Posteingang-Eintrag mit offener Rückfrage im aktiven Thread.</summary>
+/// <summary>An inbox entry with an open question in an active thread.</summary>
 public sealed record AwaitingMeItem(
     long MessageId, string Sender, string SenderEmail, string Subject,
     string? Summary, DateTime ReceivedAt, int WorkingDays,

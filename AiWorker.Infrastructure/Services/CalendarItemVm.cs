@@ -2,7 +2,7 @@ namespace AiWorker.Infrastructure.Services;
 
 using AiWorker.Core.Domain;
 
-/// <summary>Ein Kalender-Eintrag in der App (bestätigter Termin oder externer Hinweis).</summary>
+/// <summary>A calendar entry in the app (a confirmed appointment or an external hint).</summary>
 public sealed record CalendarItemVm(
     string Key,
     DateTime Start,

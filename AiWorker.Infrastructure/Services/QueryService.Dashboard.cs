@@ -31,7 +31,7 @@ public sealed partial class QueryService
                 NeedsAction = m.Analysis != null && m.Analysis.NeedsAction
             }).ToListAsync(ct);
 
-        // Ежедневный график
+        // Daily chart
         var daily = Enumerable.Range(0, days + 1)
             .Select(i => from.Date.AddDays(i))
             .Select(d => new DailyCount(d, msgs.Count(x => x.Direction == MessageDirection.Inbound && TimeDisplay.Local(x.ReceivedAt).Date == d), msgs.Count(x => x.Direction == MessageDirection.Outbound && TimeDisplay.Local(x.SentAt).Date == d)))

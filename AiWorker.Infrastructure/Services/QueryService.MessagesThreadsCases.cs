@@ -16,7 +16,7 @@ public sealed record WorkItemListItem(
     DateTime CreatedAt,
     DateTime? ClosedAt);
 
-/// <summary>Доска уточнений в дашборде «Тендера».</summary>
+/// <summary>Clarifications board on the "Tender" dashboard.</summary>
 public sealed record TenderClarificationsVm(
     IReadOnlyList<DeadlinePoint> Heatmap,
     IReadOnlyList<Clarification> DueSoon,
@@ -32,16 +32,16 @@ public sealed record ModelListItem(
     decimal? AvgUnitPrice);
 
 /// <summary>
-/// Deadline-точка для heatmap: дата + счётчики уточнений на эту дату.
+/// Deadline point for the heatmap: a date plus the clarification counts for that date.
 /// </summary>
 public sealed record DeadlinePoint(DateTime Day, int TotalCount, int ItemsCount, int OverdueCount);
 
-/// <summary>Service-слой для UI: выборки с фильтрами, агрегатами и пагинацией.</summary>
+/// <summary>Service layer for the UI: queries with filters, aggregates and paging.</summary>
 public sealed partial class QueryService
 {
     /// <summary>
-    /// Карточка письма со всеми связанными сущностями. Поднимает full-detail для одного письма —
-    /// опираемся на Include().AsNoTracking(); EF не кэширует, выборка дешёвая.
+    /// Mail card with all its related entities. Loads the full detail of one message,
+    /// relying on Include().AsNoTracking(); EF does not cache it and the query is cheap.
     /// </summary>
     public async Task<MailDetailVm?> GetMessageDetailAsync(long id, CancellationToken ct = default)
     {
@@ -85,13 +85,13 @@ public sealed partial class QueryService
         };
     }
 
-    /// <summary>Все треды (сущности переписки).</summary>
+    /// <summary>All threads (conversation entities).</summary>
     public async Task<IReadOnlyList<MailThread>> GetThreadsAsync(CancellationToken ct = default)
     {
         return await _db.MailThreads.AsNoTracking().OrderByDescending(t => t.FirstMessageAt).ToListAsync(ct);
     }
 
-    /// <summary>Один тред по id, с его сообщениями и вложениями.</summary>
+    /// <summary>One thread by id, with its messages and attachments.</summary>
     public async Task<MailThread?> GetThreadAsync(long id, CancellationToken ct = default)
     {
         var thread = await _db.MailThreads.AsNoTracking()
@@ -110,13 +110,13 @@ public sealed partial class QueryService
         return thread;
     }
 
-    /// <summary>Все Кейсы (Кейс), по новизне первых сверху.</summary>
+    /// <summary>All cases, newest first.</summary>
     public async Task<IReadOnlyList<Case>> GetCasesAsync(CancellationToken ct = default)
     {
         return await _db.Cases.AsNoTracking().OrderByDescending(c => c.CreatedAt).ToListAsync(ct);
     }
 
-    /// <summary>Один Кейс по id.</summary>
+    /// <summary>One case by id.</summary>
     public async Task<Case?> GetCaseAsync(long id, CancellationToken ct = default)
     {
         var c = await _db.Cases.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct);

@@ -3,7 +3,7 @@ using AiWorker.Core.Domain;
 namespace AiWorker.Infrastructure.Services;
 
 /// <summary>
-/// Kompakte Mail-Zeile für Liste und Dashboard.
+/// Compact mail row for the list and the dashboard.
 /// </summary>
 public sealed record MailListItem(
     long Id,
@@ -25,10 +25,10 @@ public sealed record MailListItem(
     bool HasAttachments,
     string CaseName);
 
-/// <summary>Tages-Buckets für den Eingang/Ausgang-Verlauf.</summary>
+/// <summary>Daily buckets for the inbound/outbound history.</summary>
 public sealed record DailyCount(DateTime Day, int Inbound, int Outbound);
 
-/// <summary>Ein Punkt der Wichtigkeits-Liste.</summary>
+/// <summary>One item of the importance list.</summary>
 public sealed record UrgentItem(
     DateTime? When,
     bool HasTime,
@@ -39,11 +39,11 @@ public sealed record UrgentItem(
     PriorityLevel Level);
 
 /// <summary>
-/// Aggregat der Dashboard-Kacheln.
+/// Aggregate of the dashboard tiles.
 /// </summary>
 public sealed class DashboardVm
 {
-    /// <summary>Gewählter Zeitraum.</summary>
+    /// <summary>Start of the chosen period.</summary>
     public DateTime PeriodFrom { get; init; }
 
     /// <summary>
@@ -67,12 +67,12 @@ public sealed class DashboardVm
     /// </summary>
     public int Unanswered { get; init; }
 
-    /// <summary>Offene Aufgaben mit hoher Priorität.</summary>
+    /// <summary>Open tasks with high priority.</summary>
     public int HighTasks { get; init; }
 
     public int OpenTasks { get; init; }
 
-    /// <summary>Fristen in den nächsten 7 Tagen.</summary>
+    /// <summary>Deadlines in the next 7 days.</summary>
     public int Deadlines7 { get; init; }
 
     public int SecurityAlerts { get; init; }
@@ -81,10 +81,10 @@ public sealed class DashboardVm
 
     public int OpenCases { get; init; }
 
-    /// <summary>Wartet auf andere.</summary>
+    /// <summary>Waiting for others.</summary>
     public int WaitingFor { get; init; }
 
-    /// <summary>Wartet auf mich.</summary>
+    /// <summary>Waiting for me.</summary>
     public int AwaitingMe { get; init; }
 
     public int Clarifications { get; init; }
@@ -93,13 +93,13 @@ public sealed class DashboardVm
 
     public int Delegations { get; init; }
 
-    /// <summary>Verteilung nach Wichtigkeit.</summary>
+    /// <summary>Distribution by importance.</summary>
     public (int High, int Medium, int Low) ThreadsByImportance { get; init; }
 
-    /// <summary>Anteil je Quelle (Robot/Chat/Mail).</summary>
+    /// <summary>Share per source (Robot/Chat/Mail).</summary>
     public (int Robot, int Chat, int Mail) Sources { get; init; }
 
-    /// <summary>Analyse-Pipeline: wie viele Mails warten, wie viele sind gescheitert.</summary>
+    /// <summary>Analysis pipeline: how many mails are waiting, how many have failed.</summary>
     public int PendingAnalysis { get; init; }
 
     /// <summary>
@@ -108,9 +108,9 @@ public sealed class DashboardVm
     /// </summary>
     public int FailedAnalysis { get; init; }
 
-    /// <summary>Verlauf Eingang/Ausgang je Tag.</summary>
+    /// <summary>Inbound/outbound history per day.</summary>
     public IReadOnlyList<DailyCount> Daily { get; init; } = Array.Empty<DailyCount>();
 
-    /// <summary>Wichtigkeits-Liste.</summary>
+    /// <summary>Importance list.</summary>
     public IReadOnlyList<UrgentItem> Urgent { get; init; } = Array.Empty<UrgentItem>();
 }

@@ -1,10 +1,10 @@
 namespace AiWorker.Infrastructure.Services;
 
-/// <summary>Одна строка ТОП-треда.</summary>
+/// <summary>One row of the top threads list.</summary>
 public sealed record StatThread(long MessageId, string Subject, int Messages, int People, DateTime LastAt);
 
 /// <summary>
-/// Снимок «отчёта о производительности» за период.
+/// Snapshot of the "performance report" for a period.
 /// </summary>
 public sealed class StatsVm
 {
@@ -21,7 +21,7 @@ public sealed class StatsVm
     /// </summary>
     public double ExternalPct { get; init; }
 
-    /// <summary>Медиана часа моих ответов (на чужие входящие).</summary>
+    /// <summary>Median hours of my replies (to other people's inbound mail).</summary>
     public double? MyReplyMedianHours { get; init; }
     public int MyReplies { get; init; }
 
@@ -59,13 +59,13 @@ public sealed class StatsVm
 
     public IReadOnlyList<StatValue> Categories { get; init; } = Array.Empty<StatValue>();
 
-    /// <summary>Самые долгие треды за период (по числу сообщений).</summary>
+    /// <summary>Longest threads in the period (by message count).</summary>
     public IReadOnlyList<StatThread> LongestThreads { get; init; } = Array.Empty<StatThread>();
 
-    /// <summary>Самые быстрые к ответу собеседники (медиана часа).</summary>
+    /// <summary>Correspondents answered fastest (median hours).</summary>
     public IReadOnlyList<StatPerson> FastestRepliers { get; init; } = Array.Empty<StatPerson>();
 
-    /// <summary>Самые долгие к ответу собеседники.</summary>
+    /// <summary>Correspondents answered slowest.</summary>
     public IReadOnlyList<StatPerson> SlowestRepliers { get; init; } = Array.Empty<StatPerson>();
 
     public StatsVm() { }
