@@ -23,7 +23,7 @@ public sealed class NoteDto
 }
 
 /// <summary>
-/// Notatki użytkownika na danych (krok 35): lista/szukaj, przypięcie. Notatka może być
+/// Notatki użytkownika na danych: lista/szukaj, przypięcie. Notatka może być
 /// wpięta do kalendarza jako zdarzenie — wtedy wpis w <c>CalendarEvent</c> (Source=Note)
 /// żyje kluczem <c>"note:{id}"</c>.
 /// </summary>
