@@ -13,14 +13,14 @@ public sealed partial class QueryService
   /// </summary>
   public async Task<(Case Case, IReadOnlyList<TimelineEntry> Timeline)> GetCaseWithTimelineAsync(long caseId, CancellationToken ct)
   {
-    Case? c = await abc.Cases.AsNoTracking().FirstOrDefaultAsync(x => x.Id == caseId, ct);
+    Case? c = await db.Cases.AsNoTracking().FirstOrDefaultAsync(x => x.Id == caseId, ct);
     if (c == null)
       return (null!, Array.Empty<TimelineEntry>());
 
     var entries = new List<TimelineEntry>();
     // Drafts are excluded; the summary falls back to the body preview when the message has no
     // analysis.
-    var msgs = await abc.Messages.AsNoTracking()
+    var msgs = await db.Messages.AsNoTracking()
         .Where(m => m.Thread.CaseId == caseId && m.Folder != MessageFolder.Drafts)
         .Select(m => new
         {
@@ -51,11 +51,11 @@ public sealed partial class QueryService
     }
     // Soft-deleted events are skipped; unconfirmed ones are still shown but marked as detected by
     // AI.
-    var events = await abc.Events.AsNoTracking().Where(e => e.CaseId == caseId && !e.IsDeleted).ToListAsync(ct);
+    var events = await db.Events.AsNoTracking().Where(e => e.CaseId == caseId && !e.IsDeleted).ToListAsync(ct);
     entries.AddRange(events.Select(e => new TimelineEntry(e.StartAt, "event", e.Title,
         $"{(e.AllDay ? "cały dzień" : e.StartAt.ToString("HH:mm"))}{(e.Location == null ? "" : " · " + e.Location)}{(e.IsConfirmed ? "" : " · wykryte przez AI")}",
         "/kalendarz", "tl-event", e.SourceMessageId)));
-    var items = await abc.WorkItems.AsNoTracking().Include(w => w.SourceMessage)
+    var items = await db.WorkItems.AsNoTracking().Include(w => w.SourceMessage)
         .Where(w => w.CaseId == caseId)
         .ToListAsync(ct);
     // Work items take their source message's time, or their creation time without one, plus two

@@ -11,7 +11,7 @@ namespace AiWorker.Infrastructure.Services;
 
 /// <summary>
 /// Wspólne pola części QueryService oraz metody pod nazwami, których używają wywołujący.
-/// Części nazywają kontekst bazy różnie (_db, abc, Db, _ctx) — wszystkie wskazują ten sam
+/// Części sięgają do kontekstu bazy przez <c>db</c> albo <c>_db</c> — oba wskazują ten sam
 /// kontekst z konstruktora głównego.
 /// </summary>
 public sealed partial class QueryService
@@ -27,9 +27,6 @@ public sealed partial class QueryService
     }
 
     private AiWorkerDbContext _db => db;
-    private AiWorkerDbContext abc => db;
-    private AiWorkerDbContext Db => db;
-    private AiWorkerDbContext _ctx => db;
 
     /// <summary>Osobny kontekst na jedno zapytanie (zamykany przez <c>using</c>), z tymi samymi opcjami co główny.</summary>
     private ContextFactory _dbf => new(db);

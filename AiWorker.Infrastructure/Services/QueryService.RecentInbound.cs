@@ -24,7 +24,7 @@ public sealed partial class QueryService
 
         // Only messages with Direction 0 that have an analysis qualify. Folder 2 is excluded here
         // and again in the thread query below.
-        var query = _ctx.Messages.AsNoTracking()
+        var query = db.Messages.AsNoTracking()
             .Where(m =>
                 (int)m.Direction == 0 &&
                 m.ReceivedAt >= since &&
@@ -75,7 +75,7 @@ public sealed partial class QueryService
             .Distinct()
             .ToList();
 
-        var outbound = await _ctx.Messages.AsNoTracking()
+        var outbound = await db.Messages.AsNoTracking()
             .Where(m => threadIds.Contains(m.ThreadId) &&
                         (int)m.Direction == 1 &&
                         (int)m.Folder != 2)

@@ -15,8 +15,8 @@ public sealed partial class QueryService
         var soon = today.AddDays(2);
 
         // obowiązki NIS2 z bliskim lub minionym terminem
-        if (await Features.IsNis2EnabledAsync(Db, ct))
-        foreach (var inc in await Db.Incidents.AsNoTracking().Where(i => i.Status != IncidentStatus.FinalSent && i.Status != IncidentStatus.Closed).ToListAsync(ct))
+        if (await Features.IsNis2EnabledAsync(db, ct))
+        foreach (var inc in await db.Incidents.AsNoTracking().Where(i => i.Status != IncidentStatus.FinalSent && i.Status != IncidentStatus.Closed).ToListAsync(ct))
         {
             // Each status shows only its next reporting deadline. Any status other than the first
             // two falls through to the final report.
@@ -34,7 +34,7 @@ public sealed partial class QueryService
         }
 
         // własne zadania, obowiązki, sprawy – już po terminie
-        var overdueWork = await Db.WorkItems.AsNoTracking()
+        var overdueWork = await db.WorkItems.AsNoTracking()
             .Where(w => w.Status == WorkItemStatus.Open && w.DueAt != null && w.DueAt < today)
             .OrderBy(w => w.DueAt).Take(5).ToListAsync(ct);
         // At most the five oldest overdue items are shown. Entries with a time are only those
@@ -68,7 +68,7 @@ public sealed partial class QueryService
     /// <summary>Obowiązki i sprawy, na które czekasz: do akcji i oczekujące, z ostatnim zdaniem z korespondencji.</summary>
     public async Task<IReadOnlyList<WaitingItem>> GetWaitingAsync(bool includeAnswered, CancellationToken ct = default)
     {
-        var q = Db.WorkItems.AsNoTracking().Where(w => w.Kind == WorkItemKind.Obligation);
+        var q = db.WorkItems.AsNoTracking().Where(w => w.Kind == WorkItemKind.Obligation);
         q = includeAnswered
             ? q.Where(w => w.Status == WorkItemStatus.ActionRequired || w.Status == WorkItemStatus.Waiting || w.Status == WorkItemStatus.Answered)
             : q.Where(w => w.Status == WorkItemStatus.ActionRequired || w.Status == WorkItemStatus.Waiting);
@@ -77,7 +77,7 @@ public sealed partial class QueryService
         // Items without a thread get no last-contact line. Distinct keeps the IN list short when
         // several items share a thread.
         var threadIds = list.Where(i => i.ThreadId.HasValue).Select(i => i.ThreadId!.Value).Distinct().ToList();
-        var lastMsgs = await Db.Messages.AsNoTracking()
+        var lastMsgs = await db.Messages.AsNoTracking()
             .Where(m => threadIds.Contains(m.ThreadId) && m.Folder != FolderKind.Drafts)
             .Select(m => new { m.ThreadId, m.SentAt, m.SenderName, m.BodyPreview })
             .ToListAsync(ct);
