@@ -22,21 +22,21 @@ public sealed partial class QueryService
         // included. With days = 0 only today's mail is included.
         var since = Now.Date.AddDays(-days);
 
-        // Only messages with Direction 0 that have an analysis qualify. Folder 2 is excluded here
+        // Only inbound messages that have an analysis qualify. Drafts are excluded here
         // and again in the thread query below.
         var query = db.Messages.AsNoTracking()
             .Where(m =>
-                (int)m.Direction == 0 &&
+                m.Direction == MessageDirection.Inbound &&
                 m.ReceivedAt >= since &&
                 m.Analysis != null &&
-                (int)m.Folder != 2);
+                m.Folder != FolderKind.Drafts);
 
         if (importance.HasValue)
         {
             // The value is copied into a non-nullable local, so the query compares against a plain
             // value rather than the nullable.
             var imp = importance.GetValueOrDefault();
-            query = query.Where(m => (int)m.Analysis!.Importance == (int)imp);
+            query = query.Where(m => m.Analysis!.Importance == imp);
         }
 
         if (!includeHandled)
@@ -77,8 +77,8 @@ public sealed partial class QueryService
 
         var outbound = await db.Messages.AsNoTracking()
             .Where(m => threadIds.Contains(m.ThreadId) &&
-                        (int)m.Direction == 1 &&
-                        (int)m.Folder != 2)
+                        m.Direction == MessageDirection.Outbound &&
+                        m.Folder != FolderKind.Drafts)
             .Select(m => new { m.ThreadId, m.SentAt, m.Subject })
             .ToListAsync(ct);
 
