@@ -96,7 +96,7 @@ public sealed class CalendarDedupService
         // notatka (do pytania AI) + skąd pochodzi wpis (do wyniku).
         var entries = new List<DedupEntry>();
         var notes = new Dictionary<string, string?>();
-        var postedTo = new Dictionary<string, string>();
+        var sources = new Dictionary<string, string>();
         foreach (var e in events)
         {
             var key = "ev" + e.Id;
@@ -112,7 +112,7 @@ public sealed class CalendarDedupService
             entries.Add(new DedupEntry(key, e.Title, e.StartAt, e.AllDay, e.Location, trust,
                 e.Source == EventSource.Outlook, e.Source == EventSource.Manual, e.ExternalId, e.ThreadId));
             notes[key] = e.Notes;
-            postedTo[key] = e.Source switch
+            sources[key] = e.Source switch
             {
                 EventSource.Outlook => "Outlook",
                 EventSource.AiDetected => "wykryte przez AI",
@@ -127,7 +127,7 @@ public sealed class CalendarDedupService
             entries.Add(new DedupEntry(key, w.Title, w.DueAt!.Value, !w.DueHasTime, null, 3,
                 false, w.IsUserCreated, null, w.ThreadId));
             notes[key] = w.Description;
-            postedTo[key] = "termin zadania";
+            sources[key] = "termin zadania";
         }
 
         var notDup = await LoadNotDupAsync(ct);
@@ -136,7 +136,7 @@ public sealed class CalendarDedupService
         // path it walks, so later lookups stay short.
         string Find(string k) => parent[k] == k ? k : parent[k] = Find(parent[k]);
 
-        var aiCache = new Dictionary<string, string>();
+        var pairReasons = new Dictionary<string, string>();
         // Availability is checked once per run. The check is skipped entirely when AI is off or
         // the limit is zero or negative.
         var aiAvailable = useAi && maxAiQuestions > 0 && await SafeAvailableAsync(ct);
@@ -191,7 +191,7 @@ public sealed class CalendarDedupService
                 parent[Find(b.Key)] = Find(a.Key);     // łączenie grup — jeden „ojciec" na grupę
                 // The key is "a|b" in ordinal order. TryAdd keeps the first reason if the same
                 // pair were ever recorded twice.
-                aiCache.TryAdd(a.Key + "|" + b.Key, reason);
+                pairReasons.TryAdd(a.Key + "|" + b.Key, reason);
             }
         }
 
@@ -215,7 +215,7 @@ public sealed class CalendarDedupService
                 // pair with a different member than the keeper. Falls back to "ten sam wpis" when
                 // none was recorded, so local matches recorded as grouped only through a chain
                 // still get a text.
-                var how = aiCache.FirstOrDefault(r => r.Key.Split('|').Contains(dup.Key)).Value
+                var how = pairReasons.FirstOrDefault(r => r.Key.Split('|').Contains(dup.Key)).Value
                           ?? "ten sam wpis";
 
                 // This only changes tracked entities. Nothing is written until the
@@ -223,7 +223,7 @@ public sealed class CalendarDedupService
                 await HideAsync(dup.Key, keep.Key, ct);
                 result.Hidden.Add(new DedupHidden(
                     dup.Key, dup.Title, dup.Start, dup.AllDay,
-                    postedTo[dup.Key],
+                    sources[dup.Key],
                     keep.Key, keep.Title, how));
             }
         }

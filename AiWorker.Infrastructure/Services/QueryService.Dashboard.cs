@@ -43,7 +43,7 @@ public sealed partial class QueryService
                        .GroupBy(m => m.ThreadId)
                        .Select(g => g.Max(x => x.Imp ?? ImportanceLevel.Unknown)).ToList();
         // This holds external messages, not threads; only SecurityAlerts counts them.
-        var activeThreads = msgs.Where(x => x.IsExternal).ToList();
+        var externalMsgs = msgs.Where(x => x.IsExternal).ToList();
 
         // One query is loaded into memory so that HighTasks and OpenTasks both come from the same
         // set of rows.
@@ -62,7 +62,7 @@ public sealed partial class QueryService
         var awaitingMe = await GetAwaitingMeAsync(ct);
 
         // The same count fills both WaitingFor and Delegations.
-        var committingItems = await db.WorkItems
+        var waitingDelegations = await db.WorkItems
             .CountAsync(w => w.Kind == WorkItemKind.Delegation
                      && (w.Status == WorkItemStatus.Waiting || w.Status == WorkItemStatus.WaitingClient), ct);
 
@@ -81,12 +81,12 @@ public sealed partial class QueryService
             HighTasks = tasks.Count(t => t.Priority is PriorityLevel.High or PriorityLevel.Urgent),
             OpenTasks = tasks.Count,
             Deadlines7 = deadlines7,
-            SecurityAlerts = activeThreads.Count(m => (m.Cat &
+            SecurityAlerts = externalMsgs.Count(m => (m.Cat &
                 (MailCategory.Phishing | MailCategory.Security)) != 0),
             ToArchive = imps.Count(i => i is ImportanceLevel.Low or ImportanceLevel.FYI),
             OpenCases = await db.Cases.CountAsync(c => c.Status == CaseStatus.Open, ct),
-            WaitingFor = committingItems,
-            Delegations = committingItems,
+            WaitingFor = waitingDelegations,
+            Delegations = waitingDelegations,
             AwaitingMe = awaitingMe.Count,
             Clarifications = await db.Clarifications.CountAsync(c => c.Status == ClarificationStatus.Open, ct),
             Commitments = await db.WorkItems.CountAsync(w => w.Kind == WorkItemKind.Commitment

@@ -249,7 +249,7 @@ public sealed partial class QueryService
                 // Completed items get Niski, then are dropped by the filter below. An overdue due
                 // date or reaching AlertAfterDays is critical; after that come
                 // NoResponseAfterDays, then 2 working days.
-                var highRisk = w.Status == WorkItemStatus.Zrealizowany
+                var risk = w.Status == WorkItemStatus.Zrealizowany
                     ? PriorityLevel.Niski
                     : (w.DueAt is { } d && d < Now) || wd >= _o.FollowUp.AlertAfterDays
                         ? PriorityLevel.Krytyczny
@@ -264,7 +264,7 @@ public sealed partial class QueryService
                 return new WaitingItem(w.Id, w.Title, w.Description, cp, w.Counterparty?.Email,
                     w.CreatedAt, wd, w.Status, w.AnswerSummary,
                     last?.SentAt, last?.SenderName, last?.BodyPreview,
-                    w.ReminderCount, w.LastReminderAt, w.DueAt, highRisk, w.SourceMessageId);
+                    w.ReminderCount, w.LastReminderAt, w.DueAt, risk, w.SourceMessageId);
             })
             .Where(x => x.Status != WorkItemStatus.Zrealizowany)
             .OrderByDescending(x => x.WorkingDaysWaiting).ToList();
