@@ -137,8 +137,8 @@ public sealed class AdminService(AiWorkerDbContext db, AuditService audit, IEnum
     public async Task SetNis2EnabledAsync(bool enabled, CancellationToken ct = default)
     {
         // The setting row is created lazily, so a missing key is inserted on first toggle.
-        var s = await db.Settings.FirstOrDefaultAsync(x => x.Key == "features.nis2", ct);
-        if (s is null) db.Settings.Add(s = new AppSetting { Key = "features.nis2" });
+        var s = await db.Settings.FirstOrDefaultAsync(x => x.Key == Features.Nis2Key, ct);
+        if (s is null) db.Settings.Add(s = new AppSetting { Key = Features.Nis2Key });
         s.Value = enabled ? "1" : "0";
         s.UpdatedAt = DateTime.Now;
         await db.SaveChangesAsync(ct);

@@ -155,7 +155,7 @@ public sealed class CalendarService
             {
                 w = new WorkItem
                 {
-                    Kind = default(WorkItemKind),
+                    Kind = WorkItemKind.Task,
                     Title = title,
                     DueAt = startAt,
                     DueHasTime = !dto.AllDay,
@@ -235,8 +235,8 @@ public sealed class CalendarService
                     // Strips a leading "🗒 " so the marker is never stored in the note title, then
                     // re-adds exactly one to the event title. Example: "🗒 🗒 Plan" and "Plan" both
                     // give note title "🗒 Plan" or "Plan" and event title "🗒 " + that.
-                    note.Title = title.StartsWith("🗒 ") ? title["🗒 ".Length..].Trim() : title;
-                    ev.Title = "🗒 " + note.Title;
+                    note.Title = title.StartsWith(NoteService.CalendarPrefix) ? title[NoteService.CalendarPrefix.Length..].Trim() : title;
+                    ev.Title = NoteService.CalendarPrefix + note.Title;
                     note.CalendarAt = startAt;
                     note.CalendarAllDay = dto.AllDay;
                     // Only short note content is overwritten from the calendar notes; content
