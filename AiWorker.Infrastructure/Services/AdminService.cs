@@ -154,7 +154,7 @@ public sealed class AdminService(AiWorkerDbContext db, AuditService audit, IEnum
         var a = await db.Accounts.FirstAsync(x => x.Id == id, ct);
         // Only the first registered ImapConnector is used; without one the call throws instead of
         // returning an empty list.
-        var imap = (ImapConnector?)connectors.OfType<ImapConnector>().FirstOrDefault()
+        var imap = connectors.OfType<ImapConnector>().FirstOrDefault()
                    ?? throw new InvalidOperationException("Brak obsługi IMAP.");
         var pinBefore = a.PinnedCertThumbprint;
         var result = await imap.ListFoldersAsync(a, ct);
