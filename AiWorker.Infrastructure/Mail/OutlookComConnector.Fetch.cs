@@ -50,7 +50,7 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
                         }
                         catch (Exception ex)
                         {
-                            ahw.LogWarning(ex, "Błąd odczytu folderu {Kind} w magazynie {Store}", kind, storeName);
+                            _log.LogWarning(ex, "Błąd odczytu folderu {Kind} w magazynie {Store}", kind, storeName);
                         }
                         finally { Release(folder); }
                     }
@@ -96,7 +96,7 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
                     Release(f);
             }
         }
-        catch (COMException ex) { ahw.LogDebug(ex, "Nie można odczytać folderów magazynu."); }
+        catch (COMException ex) { _log.LogDebug(ex, "Nie można odczytać folderów magazynu."); }
         return found;
     }
 }

@@ -49,7 +49,7 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
                 }
                 catch (Exception ex)
                 {
-                    ahw.LogDebug(ex, "Pominięto element w {Path}", path);
+                    _log.LogDebug(ex, "Pominięto element w {Path}", path);
                 }
                 finally
                 {
@@ -63,6 +63,6 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
             Release(item);
             Release(filtered);
             Release(items);
-            ahw.LogInformation("Outlook: {Path} – pobrano {Count} wiadomości", path, taken);
+            _log.LogInformation("Outlook: {Path} – pobrano {Count} wiadomości", path, taken);
         }
 }

@@ -6,9 +6,6 @@ namespace AiWorker.Infrastructure.Mail;
 
 public sealed partial class OutlookComConnector : IMailConnector, ICalendarConnector, IDraftWriter, IDisposable
 {
-    // Folder reading (.2, .3) logs through this name; it is the connector's logger.
-    private ILogger<OutlookComConnector> ahw => _log;
-
     /// <summary>Test połączenia z kontem Outlook: błąd COM (albo brak Outlooka) wraca jako komunikat, nie wyjątek.</summary>
     public async Task<(bool Ok, string Message)> TestAsync(MailAccount account, CancellationToken ct)
     {
