@@ -4,16 +4,16 @@ using Microsoft.Extensions.Logging;
 namespace AiWorker.Infrastructure.Mail;
 
 /// <summary>
-/// Arbeitet mit der lokal in Outlook eingerichteten E-Mail (COM/MAPI). Mail, Kalender und Entwuerfe
-/// laufen ueber Outlook.
+/// Works with the mail set up locally in Outlook (COM/MAPI); mail, calendar and drafts go through
+/// Outlook.
 /// </summary>
 public sealed partial class OutlookComConnector : IMailConnector, ICalendarConnector, IDraftWriter, IDisposable
 {
-    // Die tatsaechliche SMTP-Adresse des Absenders -- je nach Outlook-Version liefert SenderEmailAddress eine
-    // Exchange-Serveradresse (/o=.../cn=... bzw. /ex/...) oder einen E-Mail-Typ "EX", sodass man damit den
-    // Stil-/Alias-Abgleich "von wessen Postfach stammt die Mail?" nicht machen kann. Reihenfolge:
-    // 1) PR_SENDER_SMTP_ADDRESS / PR_SENT_REPRESENTING_SMTP_ADDRESS der Mail, 2) Exchange-Benutzer des
-    // Absenders, 3) PR_SMTP_ADDRESS des Absenders, 4) Exchange-Verteilerliste des Absenders.
+    // The sender's real SMTP address. Depending on the Outlook version, SenderEmailAddress gives an
+    // Exchange server address (/o=.../cn=... or /ex/...) or the mail type "EX", which cannot answer
+    // "whose mailbox did this mail come from?" when matching styles and aliases. Order: 1) the mail's
+    // PR_SENDER_SMTP_ADDRESS / PR_SENT_REPRESENTING_SMTP_ADDRESS, 2) the sender's Exchange user,
+    // 3) the sender's PR_SMTP_ADDRESS, 4) the sender's Exchange distribution list.
     private static string ResolveSender(dynamic m)
     {
         // A missing sender address becomes an empty string, so the method never returns null and
