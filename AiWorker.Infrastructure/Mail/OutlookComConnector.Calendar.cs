@@ -13,7 +13,7 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
         List<RawCalendarItem> result = new List<RawCalendarItem>();
         EnsureProfile();
         dynamic ns = App().GetNamespace("MAPI");
-        dynamic folder = ns.GetDefaultFolder(9); // olFolderCalendar
+        dynamic folder = ns.GetDefaultFolder(OlFolderCalendar);
         dynamic items = folder.Items;
         items.IncludeRecurrences = true;
         // Recurring appointments are only expanded when IncludeRecurrences is set and the

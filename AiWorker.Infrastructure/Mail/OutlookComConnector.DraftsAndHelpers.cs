@@ -46,7 +46,7 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
             EnsureProfile();
             app = App();
             ns = app.GetNamespace("MAPI");
-            defDrafts = ns.GetDefaultFolder(16);     // olFolderDrafts — validates that the drafts folder is reachable for this profile
+            defDrafts = ns.GetDefaultFolder(OlFolderDrafts);     // validates that the drafts folder is reachable for this profile
 
             if (!string.IsNullOrWhiteSpace(replyToSourceId))      // thread the draft under the original
             {

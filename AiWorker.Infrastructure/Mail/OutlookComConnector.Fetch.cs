@@ -65,8 +65,8 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
         var found = new List<dynamic>();
         int? idx = kind switch
         {
-            FolderKind.Inbox => 6,
-            FolderKind.Sent => 5,
+            FolderKind.Inbox => OlFolderInbox,
+            FolderKind.Sent => OlFolderSent,
             FolderKind.Drafts => OlFolderDrafts,
             _ => null
         };
