@@ -106,7 +106,7 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
             }
         }
 
-        var mail = new RawMail
+        return new RawMail
         {
             SourceId = m.EntryID,
             InternetMessageId = SafeGet<string>(() => (string)pa.GetProperty(PrMessageId)),
@@ -131,6 +131,5 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
             HasListUnsubscribe = headers.Contains("List-Unsubscribe:", StringComparison.OrdinalIgnoreCase),
             Attachments = attachments,
         };
-        return mail;
     }
 }

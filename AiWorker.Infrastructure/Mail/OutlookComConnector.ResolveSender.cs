@@ -18,19 +18,19 @@ public sealed partial class OutlookComConnector : IMailConnector, ICalendarConne
     {
         // A missing sender address becomes an empty string, so the method never returns null and
         // later calls on raw cannot fail.
-        string raw = (string?)SafeGet(() => (string)m.SenderEmailAddress) ?? "";
+        string raw = SafeGet(() => (string)m.SenderEmailAddress) ?? "";
         // If the type cannot be read, it is treated as SMTP, and only an Exchange-style address
         // then forces the lookup chain.
-        string emailType = (string?)SafeGet(() => (string)m.SenderEmailType) ?? "SMTP";
+        string emailType = SafeGet(() => (string)m.SenderEmailType) ?? "SMTP";
         if (emailType != "EX" && !IsExchangeDn(raw)) return raw.ToLowerInvariant();
 
         // Each step is tried only when the one before yields null or throws, so the earlier
         // sources win.
-        string? smtp = (string?)SafeGet(() => (string)m.PropertyAccessor.GetProperty(PrSenderSmtp))
-                    ?? (string?)SafeGet(() => (string)m.PropertyAccessor.GetProperty(PrSentRepresentingSmtp))
-                    ?? (string?)SafeGet(() => (string)m.Sender.GetExchangeUser().PrimarySmtpAddress)
-                    ?? (string?)SafeGet(() => (string)m.Sender.PropertyAccessor.GetProperty(PrSmtpAddress))
-                    ?? (string?)SafeGet(() => (string)m.Sender.GetExchangeDistributionList().PrimarySmtpAddress);
+        string? smtp = SafeGet(() => (string)m.PropertyAccessor.GetProperty(PrSenderSmtp))
+                    ?? SafeGet(() => (string)m.PropertyAccessor.GetProperty(PrSentRepresentingSmtp))
+                    ?? SafeGet(() => (string)m.Sender.GetExchangeUser().PrimarySmtpAddress)
+                    ?? SafeGet(() => (string)m.Sender.PropertyAccessor.GetProperty(PrSmtpAddress))
+                    ?? SafeGet(() => (string)m.Sender.GetExchangeDistributionList().PrimarySmtpAddress);
         // A result without '@' is not taken as an SMTP address, and the lowercased raw value is
         // returned instead.
         return (smtp != null && smtp.Contains('@')) ? smtp.ToLowerInvariant() : raw.ToLowerInvariant();
