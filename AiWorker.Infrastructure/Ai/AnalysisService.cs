@@ -185,8 +185,8 @@ public sealed class AnalysisService(
         }
 
         var openRequests = await db.WorkItems.AsNoTracking()
-            .Where(w => w.ThreadId == msg.ThreadId && (int)w.Kind == (int)WorkItemKind.DelegationOwed
-                     && (int)w.Status == (int)WorkItemStatus.WaitingAnswer)
+            .Where(w => w.ThreadId == msg.ThreadId && w.Kind == WorkItemKind.DelegationOwed
+                     && w.Status == WorkItemStatus.WaitingAnswer)
             .Select(w => w.Title)
             .ToListAsync(ct);
 
