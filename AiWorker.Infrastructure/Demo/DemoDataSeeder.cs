@@ -97,7 +97,7 @@ public sealed class DemoDataSeeder
         // Kalendarz: 10 zdarzeń.
         db.Events.AddRange(
             Ev(today, null, true, "Start kontroli grantu „Cyberbezpieczny Rząd” (NASK)", EventKind.Kontrola, location: "mail NASK"),
-            Ev(today.AddHours(10), today.AddHours(13), false, _asString("ZENRORA – wspólne testy procesów ITSM i IAM oraz katalog spraw"), EventKind.Spotkanie, true, location: "Organizator: K. Lis (LOG Plus)"),
+            Ev(today.AddHours(10), today.AddHours(13), false, "ZENRORA – wspólne testy procesów ITSM i IAM oraz katalog spraw", EventKind.Spotkanie, true, location: "Organizator: K. Lis (LOG Plus)"),
             Ev(today.AddDays(1).AddHours(7.5), today.AddDays(1).AddHours(12), false, "Przegląd klimatyzacji (CLIMAG) w Urzędzie Statystycznym – dostęp na dach", EventKind.Kontrola, location: "ul. Przykładowa 1-3"),
             Ev(today.AddDays(1).AddHours(9), today.AddDays(1).AddHours(10), false, "KP – odprawa tygodniowa", EventKind.Spotkanie, true),
             Ev(today.AddDays(-2).AddHours(9), today.AddDays(-2).AddHours(10), false, "Zespół IT – status projektów", EventKind.Spotkanie, location: "sala 104"),
@@ -346,9 +346,4 @@ public sealed class DemoDataSeeder
         // The list is returned in creation order, which is the order of the demo numbers.
         return list;
     }
-
-    /// <summary>
-    /// A null title becomes an empty string, so an event title is never null.
-    /// </summary>
-    internal static string _asString(string? title) => title ?? "";
 }
