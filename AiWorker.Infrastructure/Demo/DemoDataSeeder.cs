@@ -77,7 +77,7 @@ public sealed class DemoDataSeeder
         // organisation names below can only be applied after this call, when those contacts exist.
         await sync.StoreAsync(account, mails, ct);
 
-        // VIP + wzmocnienie ważności relacji (spec: importance_weight = 15).
+        // VIP + wzmocnienie ważności relacji (importance_weight = 15).
         foreach (var c in await db.Contacts.Where(c => vip.Contains(c.Email)).ToListAsync(ct))
         {
             c.IsVip = true;

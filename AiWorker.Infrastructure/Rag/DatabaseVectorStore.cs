@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace AiWorker.Infrastructure.Rag;
 
 /// <summary>
-/// Wariant B: wektory leżą w lokalnej bazie (EF: Chunks.Embedding, BLOB float[]),
+/// Wektory leżą w lokalnej bazie (EF: Chunks.Embedding, BLOB float[]),
 /// wyszukiwanie = brute-force cosinus po przefiltrowanych wektorach. Wolniejsze niż Qdrant,
 /// ale bez zewnętrznych usług.
 /// </summary>

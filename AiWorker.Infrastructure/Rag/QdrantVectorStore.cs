@@ -134,7 +134,7 @@ public sealed class QdrantVectorStore : IVectorStore
             });
         }
         // wait=true: upsert blokuje do momentu, aż wektory są widoczne w kolejnych
-        // operacjach — wymaganie checkpointu ("chunki gotowe OD RAZU").
+        // operacjach, więc nowe fragmenty są od razu gotowe do wyszukiwania.
         using var r = await _http.PutAsync($"collections/{_o.Collection}/points?wait=true",
             Json(new JsonObject { ["points"] = batch }), ct);
         r.EnsureSuccessStatusCode();
