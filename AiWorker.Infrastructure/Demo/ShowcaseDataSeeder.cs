@@ -40,18 +40,18 @@ public sealed class ShowcaseDataSeeder
         var myEmail = options.Value.Me.Emails.FirstOrDefault() ?? "k.zielinska@" + Dom;
         db.Accounts.Add(new MailAccount { Name = "Nordtech – skrzynka służbowa", Address = myEmail, SourceType = MailSourceType.Showcase, Enabled = true, LastSyncAt = DateTime.Now });
         db.Settings.Add(new AppSetting { Key = "features.nis2", Value = "0", UpdatedAt = DateTime.Now });
-        var n0 = DateTime.Now;
+        var now = DateTime.Now;
         // W weekend korespondencja pochodzi z ostatniego dnia roboczego,
         // a kalendarz startuje od najbliższego poniedziałku.
         var weekend = DateTime.Today.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday;
         var today = weekend ? LastWorkday(DateTime.Today) : DateTime.Today;
         var next = weekend ? NextMonday(DateTime.Today) : DateTime.Today;
         db.Cases.AddRange(
-            new Case { Name = "Linia NT-500", Keywords = "NT-500, plan produkcji, obudowy, SSD", Description = "Uruchomienie produkcji laptopów biznesowych NT-500.", Color = "#1f5f8b", IsPinned = true, CreatedAt = today.AddDays(-45), LastActivityAt = n0 },
-            new Case { Name = "Dostawy pamięci DDR5", Keywords = "DDR5, MemoryWorks, PO-7781", Description = "Zamówienia modułów pamięci u MemoryWorks.", Color = "#b5651d", CreatedAt = today.AddDays(-30), LastActivityAt = n0 },
-            new Case { Name = "Zamówienie Kraków Retail", Keywords = "Kraków Retail, ZK-2026-412", Color = "#2e7d4f", CreatedAt = today.AddDays(-12), LastActivityAt = n0 },
-            new Case { Name = "Audyt ISO 9001", Keywords = "ISO 9001, audyt, CertPol", Color = "#a8323e", CreatedAt = today.AddDays(-20), LastActivityAt = n0 },
-            new Case { Name = "Reklamacje matryc", Keywords = "RMA-2291, PanelTech, matryce", Color = "#7b3fa0", CreatedAt = today.AddDays(-8), LastActivityAt = n0 }
+            new Case { Name = "Linia NT-500", Keywords = "NT-500, plan produkcji, obudowy, SSD", Description = "Uruchomienie produkcji laptopów biznesowych NT-500.", Color = "#1f5f8b", IsPinned = true, CreatedAt = today.AddDays(-45), LastActivityAt = now },
+            new Case { Name = "Dostawy pamięci DDR5", Keywords = "DDR5, MemoryWorks, PO-7781", Description = "Zamówienia modułów pamięci u MemoryWorks.", Color = "#b5651d", CreatedAt = today.AddDays(-30), LastActivityAt = now },
+            new Case { Name = "Zamówienie Kraków Retail", Keywords = "Kraków Retail, ZK-2026-412", Color = "#2e7d4f", CreatedAt = today.AddDays(-12), LastActivityAt = now },
+            new Case { Name = "Audyt ISO 9001", Keywords = "ISO 9001, audyt, CertPol", Color = "#a8323e", CreatedAt = today.AddDays(-20), LastActivityAt = now },
+            new Case { Name = "Reklamacje matryc", Keywords = "RMA-2291, PanelTech, matryce", Color = "#7b3fa0", CreatedAt = today.AddDays(-8), LastActivityAt = now }
         );
         // Saved before mail storage so the account and cases exist in the database when StoreAsync
         // runs.
@@ -79,7 +79,7 @@ public sealed class ShowcaseDataSeeder
 
         // Kalendarz: najbliższe dni, kolejny poniedziałek, kilka dni wstecz,
         // jedno wydarzenie całodniowe i jedno odwołane.
-        var thisWeek = NextMonday(next);
+        var nextMonday = NextMonday(next);
         // From here on "today" means the calendar start day, not the mail day: on a weekend events
         // start next Monday while mails stay on the last workday. The mails were already built
         // with the earlier value, so this reassignment only affects events.
@@ -91,7 +91,7 @@ public sealed class ShowcaseDataSeeder
             Ev(today.AddDays(1).AddHours(13), today.AddDays(1).AddHours(14), false, "Premiera NT Gaming X – przegląd materiałów", EventKind.Meeting, true, null),
             Ev(today.AddDays(-3).AddHours(11), today.AddDays(-3).AddHours(12), false, "Ocena dostawców Q3", EventKind.Meeting, false, "sala Gdańsk"),
             Ev(today.AddDays(-4).AddHours(15), today.AddDays(-4).AddHours(16), false, "1:1 z Dyrektorem Operacyjnym", EventKind.Meeting, false, null),
-            Ev(thisWeek.AddHours(10), thisWeek.AddHours(11.5), false, "MemoryWorks – negocjacje kontraktu Q1", EventKind.Meeting, true, null),
+            Ev(nextMonday.AddHours(10), nextMonday.AddHours(11.5), false, "MemoryWorks – negocjacje kontraktu Q1", EventKind.Meeting, true, null),
             Ev(today.AddDays(3).AddHours(8), today.AddDays(3).AddHours(9), false, "Wizyta w magazynie – inwentaryzacja SSD", EventKind.Reminder, false, "Magazyn B, Wieliczka"),
             Ev(today.AddDays(10), null, true, "Audyt nadzoru ISO 9001 (CertPol)", EventKind.Reminder, false, null),
             Ev(today.AddDays(2).AddHours(12), today.AddDays(2).AddHours(13), false, "Przegląd jakości dostawców (odwołane)", EventKind.Meeting, false, null, cancelled: true));
