@@ -34,13 +34,13 @@ public sealed class ImapConnector : IMailConnector, IDraftWriter
         try
         {
             using var client = await ConnectAsync(account, ct);
-            var folder = new List<string> { client.Inbox.FullName };
+            var folders = new List<string> { client.Inbox.FullName };
             foreach (var f in new[] { SpecialFolder.Sent, SpecialFolder.Drafts, SpecialFolder.Archive })
             {
-                var sf = TryGetSpecial(client, f); if (sf != null) folder.Add(sf.FullName);
+                var sf = TryGetSpecial(client, f); if (sf != null) folders.Add(sf.FullName);
             }
             await client.DisconnectAsync(true, ct);
-            return (true, "IMAP OK. Foldery: " + string.Join(", ", folder));
+            return (true, "IMAP OK. Foldery: " + string.Join(", ", folders));
         }
         catch (Exception ex) { return (false, "Błąd IMAP: " + ex.Message); }
     }
