@@ -87,17 +87,17 @@ public sealed class ReportService
             sb.AppendLine($"- **{c.Name}**{(c.Signature is null ? "" : $" ({c.Signature})")}: " +
                           $"{c.Mails} maili, otwarte zadania: {c.OpenTasks}");
 
-        var onDue = await _queries.GetWorkItemsAsync(WorkItemKind.Task, ct: ct);
+        var openTasks = await _queries.GetWorkItemsAsync(WorkItemKind.Task, ct: ct);
         sb.AppendLine("\n## W toku");
         // Only the first 15 open tasks are listed, while overdue items below are taken from the
         // full list.
-        foreach (var t in onDue.Take(15))
+        foreach (var t in openTasks.Take(15))
             sb.AppendLine($"- {t.Title} — termin: {(t.DueAt is { } d ? Labels.ShortDue(d, t.DueHasTime) : "brak")}, priorytet {Labels.Label(t.Priority)}");
 
         var waiting = await _queries.GetWaitingForAsync(false, ct);
         // Overdue is measured against the current clock, not the report end, so a past report can
         // show items that were late only later.
-        var overdue = onDue.Where(t => t.DueAt != null && t.DueAt < _clock.Now).ToList();
+        var overdue = openTasks.Where(t => t.DueAt != null && t.DueAt < _clock.Now).ToList();
         sb.AppendLine("\n## Ryzyka i opóźnienia");
         foreach (var t in overdue) sb.AppendLine($"- po terminie: {t.Title} ({t.DueAt:dd.MM})");
         foreach (var w in waiting.Where(w => w.Risk >= WaitingRisk.High))
