@@ -194,7 +194,7 @@ public sealed class ChatService
 
         // The count in the header is the full number of open tasks, even though only the first 25
         // are listed.
-        var work = await _queries.GetWorkItemsAsync(0, false, ct);
+        var work = await _queries.GetWorkItemsAsync(WorkItemKind.Task, false, ct);
         sb.AppendLine($"\nZADANIA OTWARTE ({work.Count}):");
         foreach (var w in work.Take(25)) sb.AppendLine($"- {w.Title} | termin: {Due(w.DueAt, w.DueHasTime)} | priorytet: {Labels.Label(w.Priority)} | źródło: {w.SourceLabel}");
 
