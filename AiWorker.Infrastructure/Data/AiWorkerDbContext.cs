@@ -34,10 +34,6 @@ public class AiWorkerDbContext(DbContextOptions<AiWorkerDbContext> options) : Db
     public DbSet<AppUser> Users { get; set; } = null!;
     public DbSet<AuditLog> AuditLogs { get; set; } = null!;
 
-    /// <summary>Inne nazwy tych samych zbiorów, używane przez część zapytań QueryService.</summary>
-    public DbSet<MailMessage> MailMessages => Messages;
-    public DbSet<CalendarEvent> CalendarEvents => Events;
-
     protected override void OnModelCreating(ModelBuilder b)
     {
         b.Entity<MailAccount>().ToTable("mail_accounts");

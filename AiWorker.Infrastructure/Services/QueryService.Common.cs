@@ -11,8 +11,7 @@ namespace AiWorker.Infrastructure.Services;
 
 /// <summary>
 /// Wspólne pola części QueryService oraz metody pod nazwami, których używają wywołujący.
-/// Części sięgają do kontekstu bazy przez <c>db</c> albo <c>_db</c> — oba wskazują ten sam
-/// kontekst z konstruktora głównego.
+/// Części sięgają do kontekstu bazy przez <c>db</c> z konstruktora głównego.
 /// </summary>
 public sealed partial class QueryService
 {
@@ -25,8 +24,6 @@ public sealed partial class QueryService
         _o = options.Value;
         _clock = clock;
     }
-
-    private AiWorkerDbContext _db => db;
 
     /// <summary>Osobny kontekst na jedno zapytanie (zamykany przez <c>using</c>), z tymi samymi opcjami co główny.</summary>
     private ContextFactory _dbf => new(db);
@@ -137,14 +134,5 @@ public sealed partial class QueryService
             a?.Importance ?? ImportanceLevel.Unknown, a?.Categories ?? MailCategory.None,
             IsNewMail(receivedAt, openedAt, isRead), isHandled, replyState,
             a?.PhishingSuspected ?? false, isExternal, hasAttachments, caseName ?? "");
-    }
-}
-
-/// <summary>Inne nazwy zbiorów kontekstu, używane przez starsze zapytania QueryService.</summary>
-internal static class QueryServiceDbNames
-{
-    extension(AiWorkerDbContext db)
-    {
-        public DbSet<MailThread> MailThreads => db.Threads;
     }
 }

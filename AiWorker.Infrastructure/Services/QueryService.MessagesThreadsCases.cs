@@ -45,7 +45,7 @@ public sealed partial class QueryService
     /// </summary>
     public async Task<MailDetailVm?> GetMessageDetailAsync(long id, CancellationToken ct = default)
     {
-        var msg = await _db.Messages
+        var msg = await db.Messages
             .AsNoTracking()
             .Include(x => x.Sender)
             .Include(x => x.Thread).ThenInclude(t => t!.Case)
@@ -55,7 +55,7 @@ public sealed partial class QueryService
         if (msg is null) return null;
 
         // Every message of the thread is loaded, including the requested one, oldest first.
-        var thread = await _db.Messages
+        var thread = await db.Messages
             .AsNoTracking()
             .Include(x => x.Analysis)
             .Include(x => x.Attachments)
@@ -63,13 +63,13 @@ public sealed partial class QueryService
             .OrderBy(x => x.SentAt)
             .ToListAsync(ct);
 
-        var workItems = await _db.WorkItems
+        var workItems = await db.WorkItems
             .AsNoTracking()
             .Where(w => w.ThreadId == msg.ThreadId)
             .OrderBy(w => w.CreatedAt)
             .ToListAsync(ct);
 
-        var clarifications = await _db.Clarifications
+        var clarifications = await db.Clarifications
             .AsNoTracking()
             .Where(c => c.ThreadId == msg.ThreadId)
             .ToListAsync(ct);
@@ -88,19 +88,19 @@ public sealed partial class QueryService
     /// <summary>All threads (conversation entities).</summary>
     public async Task<IReadOnlyList<MailThread>> GetThreadsAsync(CancellationToken ct = default)
     {
-        return await _db.MailThreads.AsNoTracking().OrderByDescending(t => t.FirstMessageAt).ToListAsync(ct);
+        return await db.Threads.AsNoTracking().OrderByDescending(t => t.FirstMessageAt).ToListAsync(ct);
     }
 
     /// <summary>One thread by id, with its messages and attachments.</summary>
     public async Task<MailThread?> GetThreadAsync(long id, CancellationToken ct = default)
     {
-        var thread = await _db.MailThreads.AsNoTracking()
+        var thread = await db.Threads.AsNoTracking()
             .Include(t => t.Case)
             .FirstOrDefaultAsync(t => t.Id == id, ct);
         if (thread is null) return null;
         // Messages are loaded separately, ordered by SentAt, and assigned to the detached thread,
         // so the Case include stays a single-row query.
-        thread.Messages = await _db.Messages.AsNoTracking()
+        thread.Messages = await db.Messages.AsNoTracking()
             .Include(m => m.Sender)
             .Include(m => m.Attachments)
             .Include(m => m.Analysis)
@@ -113,16 +113,16 @@ public sealed partial class QueryService
     /// <summary>All cases, newest first.</summary>
     public async Task<IReadOnlyList<Case>> GetCasesAsync(CancellationToken ct = default)
     {
-        return await _db.Cases.AsNoTracking().OrderByDescending(c => c.CreatedAt).ToListAsync(ct);
+        return await db.Cases.AsNoTracking().OrderByDescending(c => c.CreatedAt).ToListAsync(ct);
     }
 
     /// <summary>One case by id.</summary>
     public async Task<Case?> GetCaseAsync(long id, CancellationToken ct = default)
     {
-        var c = await _db.Cases.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct);
+        var c = await db.Cases.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct);
         if (c is null) return null;
         // The threads are attached to an untracked case and carry no messages.
-        c.Threads = await _db.MailThreads.AsNoTracking().Where(t => t.CaseId == id).ToListAsync(ct);
+        c.Threads = await db.Threads.AsNoTracking().Where(t => t.CaseId == id).ToListAsync(ct);
         return c;
     }
 }

@@ -10,7 +10,7 @@ public sealed partial class QueryService
     {
         var since = Now.AddDays(-7);
         using var db = _dbf.Create();
-        var rows = await db.MailMessages
+        var rows = await db.Messages
             .Where(m => m.ReceivedAt >= since && !m.IsHandled && m.Analysis != null && m.Analysis.NeedsReply
                         && m.Direction == MessageDirection.Incoming && (m.Thread!.LastOutboundAt == null || m.Thread.LastOutboundAt < m.ReceivedAt))
             .Select(m => new
@@ -46,9 +46,9 @@ public sealed partial class QueryService
     /// <summary>Wydarzenia kalendarza i terminy zadań w podanym okresie (widok kalendarza).</summary>
     public async Task<IReadOnlyList<CalendarItemVm>> GetCalendarAsync(DateTime from, DateTime to, CancellationToken ct = default)
     {
-        var evs = await _db.CalendarEvents.AsNoTracking().Where(e => e.StartAt >= from && e.StartAt < to && !e.IsDeleted)
+        var evs = await db.Events.AsNoTracking().Where(e => e.StartAt >= from && e.StartAt < to && !e.IsDeleted)
             .ToListAsync(ct);
-        var wis = await _db.WorkItems.AsNoTracking()
+        var wis = await db.WorkItems.AsNoTracking()
             .Where(w => w.Status != WorkItemStatus.Done && w.Status != WorkItemStatus.Cancelled && w.CalendarDuplicateOf == null && w.DueAt != null && w.DueAt >= from && w.DueAt < to)
             .Select(w => new
             {
@@ -100,7 +100,7 @@ public sealed partial class QueryService
     public async Task<IReadOnlyList<DailyCount>> GetMailVolumeAsync(DateTime from, DateTime toExclusive, CancellationToken ct = default)
     {
         using var db = _dbf.Create();
-        var msgs = await db.MailMessages.Where(m =>
+        var msgs = await db.Messages.Where(m =>
                 ((m.Direction == MessageDirection.Incoming && m.ReceivedAt >= from && m.ReceivedAt < toExclusive)
                  || (m.Direction == MessageDirection.Outgoing && m.SentAt >= from && m.SentAt < toExclusive)))
             .Select(m => new { m.Direction, m.ReceivedAt, m.SentAt }).ToListAsync(ct);
@@ -124,7 +124,7 @@ public sealed partial class QueryService
     public async Task<IReadOnlyList<QuestionRow>> GetQuestionsAsync(DateTime from, DateTime toExclusive, CancellationToken ct = default)
     {
         using var db = _dbf.Create();
-        var rows = await db.MailMessages.AsNoTracking()
+        var rows = await db.Messages.AsNoTracking()
             .Where(m => m.ReceivedAt >= from && m.ReceivedAt < toExclusive
                         && m.Direction == MessageDirection.Incoming
                         && m.Analysis != null
@@ -147,7 +147,7 @@ public sealed partial class QueryService
     public async Task<IReadOnlyList<MailListItem>> GetRequireReactionMailsAsync(
         DateTime since, ImportanceLevel? minImportance = ImportanceLevel.Wysoka, CancellationToken ct = default)
     {
-        var rows = await _db.MailMessages.AsNoTracking().Where(m => m.ReceivedAt >= since
+        var rows = await db.Messages.AsNoTracking().Where(m => m.ReceivedAt >= since
                         && (m.Analysis!.Categories & MailCategory.NeedsAction) != 0
                         && m.Direction == MessageDirection.Incoming
                         && m.Analysis != null && m.Analysis.NeedsAction
@@ -162,7 +162,7 @@ public sealed partial class QueryService
             .ToListAsync(ct);
 
         var threadIds = rows.Select(m => m.ThreadId).Distinct().ToList();
-        var outbound = await _db.MailMessages.AsNoTracking()
+        var outbound = await db.Messages.AsNoTracking()
             .Where(m => m.Direction == MessageDirection.Outgoing && threadIds.Contains(m.ThreadId))
             .Select(m => new { m.ThreadId, m.SentAt, m.Subject })
             .ToListAsync(ct);
@@ -191,7 +191,7 @@ public sealed partial class QueryService
 
     public async Task<IReadOnlyList<WorkItemVm>> GetOpenWorkItemsAsync(WorkItemKind kind, long? caseId = null, CancellationToken ct = default)
     {
-        IQueryable<WorkItem> q = _db.WorkItems.AsNoTracking()
+        IQueryable<WorkItem> q = db.WorkItems.AsNoTracking()
             .Where(w => w.Status != WorkItemStatus.Done && w.Status != WorkItemStatus.Cancelled)
             .Where(w => w.Kind == kind);
         if (caseId is long cid)
@@ -207,7 +207,7 @@ public sealed partial class QueryService
                 MsgSubject = w.SourceMessage == null ? null : w.SourceMessage.Subject,
                 Cp = w.Counterparty == null ? null : w.Counterparty.DisplayName,
                 CpOrg = w.Counterparty == null ? null : w.Counterparty.Organization,
-                CaseName = _db.Cases.Where(c => c.Id == w.CaseId).Select(c => (string?)c.Name).FirstOrDefault(),
+                CaseName = db.Cases.Where(c => c.Id == w.CaseId).Select(c => (string?)c.Name).FirstOrDefault(),
             }).ToListAsync(ct);
         return rows.Select(r =>
         {
@@ -227,13 +227,13 @@ public sealed partial class QueryService
 
     public async Task<IReadOnlyList<WaitingItem>> GetWaitingItemsAsync(CancellationToken ct = default)
     {
-        var items = await _db.WorkItems.AsNoTracking()
+        var items = await db.WorkItems.AsNoTracking()
             .Include(w => w.Counterparty).Where(w => w.Kind == WorkItemKind.Delegation
                       && w.Status != WorkItemStatus.Done && w.Status != WorkItemStatus.Cancelled)
             .ToListAsync(ct);
 
         var threadIds = items.Where(i => i.ThreadId != null).Select(i => i.ThreadId!.Value).Distinct().ToList();
-        var lastMsgs = (await _db.MailMessages.AsNoTracking()
+        var lastMsgs = (await db.Messages.AsNoTracking()
                 .Where(m => m.Direction == MessageDirection.Outgoing && threadIds.Contains(m.ThreadId))
                 .Select(m => new { m.ThreadId, m.SentAt, m.SenderName, m.BodyPreview })
                 .ToListAsync(ct))
@@ -289,10 +289,10 @@ public sealed partial class QueryService
     {
         // Unlike the calendar view, this range includes its end and leaves out cancelled events.
         // Each list is capped at 200 before merging.
-        var evs = await _db.CalendarEvents.AsNoTracking().Where(e => e.StartAt >= from && e.StartAt <= to && !e.IsCancelled)
+        var evs = await db.Events.AsNoTracking().Where(e => e.StartAt >= from && e.StartAt <= to && !e.IsCancelled)
             .OrderBy(e => e.StartAt).Take(200).ToListAsync(ct);
         // Items are placed by their due date; those without one by their creation time.
-        var wis = await _db.WorkItems.AsNoTracking().Where(w => (w.DueAt ?? w.CreatedAt) >= from && (w.DueAt ?? w.CreatedAt) <= to)
+        var wis = await db.WorkItems.AsNoTracking().Where(w => (w.DueAt ?? w.CreatedAt) >= from && (w.DueAt ?? w.CreatedAt) <= to)
             .OrderByDescending(w => w.CreatedAt).Take(200).ToListAsync(ct);
 
         var list = new List<TimelineEntry>();
@@ -317,7 +317,7 @@ public sealed partial class QueryService
     public async Task<IReadOnlyList<string>> GetThreadPlusEmailsAsync(int threadId, CancellationToken ct = default)
     {
         var me = _o.Me.Email.ToLowerInvariant();
-        var msgs = await _db.MailMessages.AsNoTracking()
+        var msgs = await db.Messages.AsNoTracking()
             .Where(m => m.ThreadId == threadId).OrderBy(m => m.ReceivedAt).Take(25)
             .Select(m => new { ParsedTo = m.ToLine, ParsedCc = m.CcLine }).ToListAsync(ct);
         var set = new List<string>();
