@@ -153,9 +153,8 @@ public sealed class AiEngineService(
         using var resp = await http.SendAsync(req, ct);
         if (!resp.IsSuccessStatusCode)
         {
-            var failed = model;
             var err = await resp.Content.ReadAsStringAsync(ct);
-            throw new HttpRequestException($"Nie udało się usunąć {failed}: {err}");
+            throw new HttpRequestException($"Nie udało się usunąć {model}: {err}");
         }
 
         // The preload entry is removed only after the server confirms deletion. A failed delete

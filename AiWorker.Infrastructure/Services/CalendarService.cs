@@ -39,7 +39,7 @@ public sealed class CalendarService
         {
             var ev = await _db.Events.AsNoTracking().FirstOrDefaultAsync(x => x.Id == evId, ct);
             if (ev is null) return null;
-            var dto = new CalendarEntryDto
+            return new CalendarEntryDto
             {
                 Key = key,
                 Type = ev.Kind switch
@@ -72,13 +72,12 @@ public sealed class CalendarService
                     : ev.SourceMessageId is long mid ? $"/mail/{mid}"
                     : null,
             };
-            return dto;
         }
         if (TryId(key, "wi") is long wiId)
         {
             var w = await _db.WorkItems.AsNoTracking().FirstOrDefaultAsync(x => x.Id == wiId, ct);
             if (w is null) return null;
-            var dto = new CalendarEntryDto
+            return new CalendarEntryDto
             {
                 Key = key,
                 Type = CalendarEntryType.Task,
@@ -97,7 +96,6 @@ public sealed class CalendarService
                 },
                 Link = w.SourceMessageId is long mid ? $"/mail/{mid}" : null,
             };
-            return dto;
         }
         // Also reached for a prefix followed by a non-numeric id.
         return null; // nieznana forma klucza - nie powinno sie zdarzyc
