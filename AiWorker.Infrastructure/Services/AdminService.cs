@@ -109,19 +109,19 @@ public sealed class AdminService(AiWorkerDbContext db, AuditService audit, IEnum
     public async Task<MailAccount> AddOutlookAccountAsync(OutlookAccountInfo info, CancellationToken ct)
     {
         var smtp = info.Smtp.Trim().ToLowerInvariant();
-        var OutlookAccounts = await db.Accounts
+        var outlookAccounts = await db.Accounts
             .Where(a => a.SourceType == MailSourceType.Outlook)
             .ToListAsync(ct);
         // An address match wins; otherwise a disabled account with a blank address is reused
         // rather than creating a new row. Matching is case-insensitive while the stored address is
         // always lower-cased.
-        var existing = OutlookAccounts.FirstOrDefault(a => a.Address.Equals(smtp, StringComparison.OrdinalIgnoreCase))
-                     ?? OutlookAccounts.FirstOrDefault(x => string.IsNullOrWhiteSpace(x.Address) && !x.Enabled);
+        var existing = outlookAccounts.FirstOrDefault(a => a.Address.Equals(smtp, StringComparison.OrdinalIgnoreCase))
+                     ?? outlookAccounts.FirstOrDefault(x => string.IsNullOrWhiteSpace(x.Address) && !x.Enabled);
         var a = existing ?? db.Accounts.Add(new MailAccount { SourceType = MailSourceType.Outlook }).Entity;
 
         // The count leaves this account out, so the first enabled Outlook account gets the plain
         // name "Outlook" and later ones get the display name appended.
-        a.Name = OutlookAccounts.Count(x => x.Enabled && x != a) == 0 ? "Outlook" : "Outlook – " + info.DisplayName;
+        a.Name = outlookAccounts.Count(x => x.Enabled && x != a) == 0 ? "Outlook" : "Outlook – " + info.DisplayName;
         a.Address = smtp;
         a.OutlookStore = info.StoreName;
         a.Enabled = true;

@@ -78,14 +78,14 @@ public sealed class FollowUpService
                 // Only the three reporting stages map to a deadline; any other open status gets
                 // DateTime.MaxValue, so the subtraction below stays far above six hours and no
                 // alert is raised.
-                var (step, due2) = i.Status switch
+                var (step, deadline) = i.Status switch
                 {
                     IncidentStatus.Detected => ("wczesne ostrzeżenie do CSIRT (24 h)", i.EarlyWarningDue),
                     IncidentStatus.EarlyWarning => ("zgłoszenie incydentu (72 h)", i.NotificationDue),
                     IncidentStatus.Notified => ("raport końcowy (1 miesiąc)", i.FinalReportDue),
                     _ => ("", DateTime.MaxValue)
                 };
-                var left = due2 - now;
+                var left = deadline - now;
                 // Fires once less than six hours remain, including past deadlines where the
                 // difference is negative.
                 if (left < TimeSpan.FromHours(6))
