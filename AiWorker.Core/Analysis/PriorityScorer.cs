@@ -78,7 +78,7 @@ public static class PriorityScorer
             Add(days < 0 ? "termin przekroczony" : "bliski termin", pts);
         }
 
-        if (i.Direction == MailDirection.Incoming)
+        if (i.Direction == MessageDirection.Incoming)
         {
             if (i.IsDirectTo) Add("bezpośrednio do mnie", 5);
             else if (i.IsCcOnly) Add("tylko DW", -5);

@@ -1,6 +1,3 @@
-// Older parts of the code name the message direction MailDirection; it is the same type.
-global using MailDirection = AiWorker.Core.Domain.MessageDirection;
-
 namespace AiWorker.Core.Domain;
 
 // Enums are stored in the database as integers, so the numbers below must never change.

@@ -5,7 +5,6 @@ using AiWorker.Core.Options;
 using AiWorker.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
-using MailDirection = AiWorker.Core.Domain.MessageDirection;
 
 namespace AiWorker.Infrastructure.Services;
 
@@ -106,7 +105,7 @@ public sealed class FollowUpService
             if (w.ThreadId is { } tid)
             {
                 var reply = await _db.Messages.Include(m => m.Analysis)
-                    .Where(m => m.ThreadId == tid && m.Direction == MailDirection.Inbound && m.ReceivedAt > w.CreatedAt &&
+                    .Where(m => m.ThreadId == tid && m.Direction == MessageDirection.Inbound && m.ReceivedAt > w.CreatedAt &&
                                 (w.CounterpartyContactId == null || m.SenderContactId == w.CounterpartyContactId))
                     .OrderBy(m => m.ReceivedAt).FirstOrDefaultAsync(ct);
                 if (reply is not null)

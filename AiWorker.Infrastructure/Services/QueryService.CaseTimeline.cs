@@ -1,6 +1,5 @@
 using AiWorker.Core.Analysis;
 using AiWorker.Core.Domain;
-using MessageFolder = AiWorker.Core.Domain.FolderKind;
 using Microsoft.EntityFrameworkCore;
 
 namespace AiWorker.Infrastructure.Services;
@@ -21,7 +20,7 @@ public sealed partial class QueryService
     // Drafts are excluded; the summary falls back to the body preview when the message has no
     // analysis.
     var msgs = await db.Messages.AsNoTracking()
-        .Where(m => m.Thread.CaseId == caseId && m.Folder != MessageFolder.Drafts)
+        .Where(m => m.Thread.CaseId == caseId && m.Folder != FolderKind.Drafts)
         .Select(m => new
         {
           m.Id,

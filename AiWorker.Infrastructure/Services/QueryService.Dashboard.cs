@@ -1,5 +1,4 @@
 using AiWorker.Core.Domain;
-using MailFolder = AiWorker.Core.Domain.FolderKind;
 using Microsoft.EntityFrameworkCore;
 
 namespace AiWorker.Infrastructure.Services;
@@ -15,7 +14,7 @@ public sealed partial class QueryService
         // Sent-folder messages are excluded here, so outbound counts only include messages stored
         // in other folders.
         var msgs = await db.Messages.AsNoTracking()
-            .Where(m => m.ReceivedAt >= from && m.Folder != MailFolder.Sent)
+            .Where(m => m.ReceivedAt >= from && m.Folder != FolderKind.Sent)
             .Select(m => new
             {
                 m.Id,

@@ -6,7 +6,6 @@ using AiWorker.Infrastructure.Ai;
 using AiWorker.Infrastructure.Mail;
 using AiWorker.Infrastructure.Security;
 using Microsoft.EntityFrameworkCore;
-using MailDirection = AiWorker.Core.Domain.MessageDirection;
 
 namespace AiWorker.Infrastructure.Services;
 
@@ -159,7 +158,7 @@ public sealed class WorkItemService
         // Marking as handled also covers earlier received mails in the same thread (ReceivedAt up
         // to this mail's time). Unmarking touches only this one mail.
         var targets = handled
-            ? await _db.Messages.Where(x => x.Id == m.Id || (x.ThreadId == m.ThreadId && x.Direction == MailDirection.Received && x.ReceivedAt <= m.When)).ToListAsync(ct)
+            ? await _db.Messages.Where(x => x.Id == m.Id || (x.ThreadId == m.ThreadId && x.Direction == MessageDirection.Received && x.ReceivedAt <= m.When)).ToListAsync(ct)
             : new List<MailMessage> { m };
         foreach (var x in targets) { x.IsHandled = handled; x.HandledAt = handled ? _clock.Now : null; }
         if (handled)
