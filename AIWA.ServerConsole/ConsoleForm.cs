@@ -86,8 +86,8 @@ internal sealed class ConsoleForm : Form
         // --- Przyciski dolne ---
         var bottom = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
         var refreshBtn = new Button { Text = "Odśwież", AutoSize = true };
-        var cancelBtn = new Button { Text = "Zamknij", AutoSize = true };
-        bottom.Controls.AddRange(new Control[] { _save, refreshBtn, cancelBtn, _footer });
+        var closeBtn = new Button { Text = "Zamknij", AutoSize = true };
+        bottom.Controls.AddRange(new Control[] { _save, refreshBtn, closeBtn, _footer });
         root.Controls.Add(bottom, 0, 3);
 
         // --- Zdarzenia ---
@@ -111,7 +111,7 @@ internal sealed class ConsoleForm : Form
         };
         _save.Click += (_, _) => Save();
         refreshBtn.Click += async (_, _) => await LoadAsync();
-        cancelBtn.Click += (_, _) => Close();
+        closeBtn.Click += (_, _) => Close();
         FormClosing += (_, e) =>
         {
             // Save being enabled is the single unsaved-changes flag. Answering anything but Yes
